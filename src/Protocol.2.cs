@@ -1,0 +1,36 @@
+namespace Welmetia;
+
+public static class ControlCodes
+{
+    public const int AckAll = -1;
+    /// <summary>
+    /// Permission values are distinct powers of two, so several combine into one int with bitwise
+    /// OR.
+    /// </summary>
+    public const int PermControl = 1;
+    public const int PermClipboard = 2;
+    public const int PermFiles = 4;
+    public const int PermAudio = 8;
+    public const int CancelBySender = 1;
+    public const int CancelByReceiver = 2;
+}
+
+public enum MsgType : byte
+{
+    Frame = 1,
+    Input = 2,
+    Chat = 3,
+    FileStart = 4,
+    FileChunk = 5,
+    FileEnd = 6,
+    Control = 7,
+    Clipboard = 8,
+    Audio = 9,
+    Tiles = 10,
+}
+
+public static class RemoteAudioFormat
+{
+    public const int SampleRate = 24000;
+    public const int ChunkBytes = 960;
+}
