@@ -22,6 +22,14 @@ internal static class Glyphs
     public const string ChevronDown = "\uE70D";
     public const string Check = "\uE73E";
     public const string Eye = "\uE7B3";
+    public const string File = DarkUi.GlyphDocument;
+    public const string Search = DarkUi.GlyphSearch;
+    public const string Folder = DarkUi.GlyphFolder;
+    public const string Delete = DarkUi.GlyphDelete;
+    public const string Refresh = DarkUi.GlyphRefresh;
+    public const string Eraser = DarkUi.GlyphBroom;
+    public const string Copy = DarkUi.GlyphCopy;
+    public const string Cog = Settings;
     private static string _family;
 
     public static Font Font(float size)

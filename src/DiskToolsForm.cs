@@ -246,7 +246,7 @@ public sealed class DiskToolsForm : Form
     /// Bağlantı noktaları (reparse point) izlenmez; böylece aynı dosya iki kez sayılmaz.</summary>
     private (DirNode root, List<BigFile> top) Scan(string rootPath, CancellationToken ct)
     {
-        var topQueue = new PriorityQueue<BigFile, long>();      // min-heap, en büyük 100
+        var topQueue = new List<BigFile>();      // en büyük 100, sonda seçilir
         var options = new EnumerationOptions
         {
             IgnoreInaccessible = true,
@@ -291,10 +291,7 @@ public sealed class DiskToolsForm : Form
                         if (len >= BigFileThreshold)
                         {
                             node.BigFiles.Add(new BigFile(f.FullName, len));
-                            topQueue.Enqueue(new BigFile(f.FullName, len), len);
-                            // The queue is a min-heap keyed by length, so Dequeue drops the
-                            // smallest entry and the 100 largest files remain.
-                            if (topQueue.Count > 100) topQueue.Dequeue();
+                            topQueue.Add(new BigFile(f.FullName, len));
                         }
                         else
                         {
@@ -324,10 +321,8 @@ public sealed class DiskToolsForm : Form
             n.FileCount = n.OwnFiles + n.Dirs.Sum(c => c.FileCount);
         }
 
-        var top = new List<BigFile>();
-        while (topQueue.Count > 0) top.Add(topQueue.Dequeue());
-        // Draining a min-heap yields ascending sizes; reversing puts the largest file first.
-        top.Reverse();
+        // The 100 largest files, the largest first.
+        var top = topQueue.OrderByDescending(b => b.Size).Take(100).ToList();
         return (root, top);
     }
 

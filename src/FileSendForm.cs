@@ -252,7 +252,7 @@ public sealed class FileSendForm : Form
                 // an empty FileEnd. The receiver checks each header against the offer in order. A
                 // false return from any send means the link is gone.
                 if (!await conn.SendJsonAsync(MsgType.FileStart, new FileHeader(f.Name, f.Length))) throw new IOException("Bağlantı koptu.");
-                await using (var fs = File.OpenRead(f.FullName))
+                using (var fs = File.OpenRead(f.FullName))
                 {
                     int n;
                     while ((n = await fs.ReadAsync(buf, token)) > 0)
@@ -374,7 +374,7 @@ public sealed class FileSendForm : Form
         };
     }
 
-    private static string DownloadsDir()
+    internal static string DownloadsDir()
     {
         var profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         return Path.Combine(profile, "Downloads", "Welmetia");
@@ -635,7 +635,7 @@ public sealed class FileSendForm : Form
 
     /// <summary>Karşı tarafın gönderdiği ad yalnız yolun son bileşenine indirgenir ve geçersiz
     /// karakterler '_' ile değiştirilir; boş kalırsa "dosya" kullanılır.</summary>
-    private static string SafeName(string raw)
+    internal static string SafeName(string raw)
     {
         string name = Path.GetFileName(raw);
         foreach (char c in Path.GetInvalidFileNameChars()) name = name.Replace(c, '_');

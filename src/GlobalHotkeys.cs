@@ -81,7 +81,7 @@ public sealed class GlobalHotkeys : NativeWindow, IDisposable
         mods = 0; key = Keys.None;
         if (string.IsNullOrWhiteSpace(text)) return false;
         // Entries are trimmed, so display text such as "Win + Alt + V" also parses.
-        var parts = text.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = text.Split('+').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
         // At least one modifier and one key are required.
         if (parts.Length < 2) return false;
         // Every part except the last must be a modifier name, matched case-insensitively. A
@@ -180,7 +180,7 @@ public sealed class GlobalHotkeys : NativeWindow, IDisposable
     {
         _actions = actions;
         // This hidden window's handle is the target of the WM_HOTKEY messages.
-        CreateHandle(new CreateParams());
+        CreateHandle(new CreateParams { Caption = "" });
         Instance = this;
     }
 
@@ -198,7 +198,10 @@ public sealed class GlobalHotkeys : NativeWindow, IDisposable
             // Hotkeys without an action are neither registered nor reported as failed.
             if (!_actions.ContainsKey(d.Id)) continue;
             var (m, k) = Effective(d, p);
-            if (RegisterHotKey(Handle, (int)d.Id, m | MOD_NOREPEAT, (uint)k))
+            bool ok;
+            // Where user32 is missing the call throws; the hotkey then counts as failed.
+            try { ok = RegisterHotKey(Handle, (int)d.Id, m | MOD_NOREPEAT, (uint)k); } catch { ok = false; }
+            if (ok)
                 _registered.Add(d.Id);
             else
                 Failed.Add(d);

@@ -1477,7 +1477,7 @@ public sealed class PdfToolsForm : Form
         // output bytes. Only XObjects listed directly in each page's /Resources are visited.
         var extracted = 0;
         var skipped = 0;
-        var seenImages = new HashSet<PdfDictionary>(ReferenceEqualityComparer.Instance);
+        var seenImages = new HashSet<PdfDictionary>(ReferenceComparer.Instance);
         var seenContent = new HashSet<string>();
         var writtenFiles = new List<string>();
         for (var p = 0; p < doc.PageCount; p++)

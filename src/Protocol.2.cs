@@ -34,3 +34,9 @@ public static class RemoteAudioFormat
     public const int SampleRate = 24000;
     public const int ChunkBytes = 960;
 }
+
+/// <summary>Control message between viewer and host; T names it, the other fields depend on T.</summary>
+public record ControlMsg(string T, int W = 0, int H = 0, string Name = "", bool Flag = false);
+
+/// <summary>Viewer input: move (normalised X, Y), down/up (B = l/r/m), wheel (D), key (Vk, Up).</summary>
+public record InputMsg(string K, double X = 0, double Y = 0, string B = "", int D = 0, int Vk = 0, bool Up = false);

@@ -43,6 +43,6 @@ public static class ClipboardWire
     public static (byte kind, byte[] data)? Unpack(byte[] payload)
     {
         if (payload.Length == 0) return null;
-        return (payload[0], payload[1..]);
+        return (payload[0], payload.AsSpan(1).ToArray());
     }
 }

@@ -803,7 +803,7 @@ public sealed class ScreenRecorderForm : Form
             MessageBox.Show(this,
                 "Kayıt için ffmpeg gerekiyor. Yüklü değilse https://ffmpeg.org adresinden indirin, ardından aşağıdaki pencerede ffmpeg.exe dosyasını seçin.",
                 "Welmetia: ffmpeg gerekli");
-            using var dlg = new OpenFileDialog { Title = "ffmpeg.exe seçin", Filter = "ffmpeg.exe|ffmpeg.exe|Tüm dosyalar|*.*" };
+            using var dlg = new System.Windows.Forms.OpenFileDialog { Title = "ffmpeg.exe seçin", Filter = "ffmpeg.exe|ffmpeg.exe|Tüm dosyalar|*.*" };
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
             _ffmpegPath = dlg.FileName;
         }

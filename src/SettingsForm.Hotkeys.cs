@@ -108,7 +108,7 @@ public sealed partial class SettingsForm
         {
             AppPrefs savedPrefs = AppPrefs.Load();
             savedPrefs.CloseToTray = tray.Checked;
-            savedPrefs.Save(createDirectory: true);
+            savedPrefs.Save();
         };
 
         int py = 154;
@@ -180,7 +180,7 @@ public sealed partial class SettingsForm
                     );
                 }
 
-                savedPrefs.Save(createDirectory: true);
+                savedPrefs.Save();
                 ShowHotkeyStatus();
             };
 
@@ -228,7 +228,7 @@ public sealed partial class SettingsForm
             }
 
             savedPrefs.HotkeyOverrides.Clear();
-            savedPrefs.Save(createDirectory: true);
+            savedPrefs.Save();
 
             RefreshKeyLabels();
             ShowHotkeyStatus();
@@ -377,7 +377,7 @@ public sealed partial class SettingsForm
                 prefs.HotkeyOverrides[done.Id.ToString()] = value;
             }
 
-            prefs.Save(createDirectory: true);
+            prefs.Save();
         }
 
         GlobalHotkeys.Instance?.Apply();

@@ -235,7 +235,7 @@ public sealed class StartupManagerForm : Form
             if (e.Kind != Kind.Folder && e.ExePath is null)
             {
                 var candidate = ExeCandidate(e.Command);
-                if (candidate is not null && Path.IsPathFullyQualified(candidate) && !File.Exists(candidate))
+                if (candidate is not null && Path.IsPathRooted(candidate) && !File.Exists(candidate))
                     e.Missing = true;
             }
             if (e.ExePath is not null)

@@ -7,7 +7,7 @@ namespace Welmetia;
 public static class Transfer
 {
     /// <summary>
-    /// Each FileData message carries at most 64 KiB, and the last one may be shorter.
+    /// Each FileChunk message carries at most 64 KiB, and the last one may be shorter.
     /// </summary>
     public const int ChunkSize = 65536;
 
@@ -17,7 +17,7 @@ public static class Transfer
         var info = new FileInfo(path);
         // Opening the file before the header means a missing or locked file fails before anything
         // is sent.
-        await using var fs = File.OpenRead(path);
+        using var fs = File.OpenRead(path);
         if (!await conn.SendJsonAsync(MsgType.FileStart, new FileHeader(info.Name, info.Length)))
             throw new ConnectionLostException();
         var buf = new byte[ChunkSize];
@@ -29,7 +29,7 @@ public static class Transfer
             {
                 // Cancellation is also checked between a read and its send.
                 ct.ThrowIfCancellationRequested();
-                if (!await conn.SendAsync(MsgType.FileData, buf.AsMemory(0, n)))
+                if (!await conn.SendAsync(MsgType.FileChunk, buf.AsMemory(0, n)))
                     throw new ConnectionLostException();
                 sent += n;
                 // Progress is cumulative: 65536, then 131072, and so on up to the file length.

@@ -46,7 +46,7 @@ public static class Updater
 
     private static HttpClient CreateClient()
     {
-        var h = new HttpClient(new SocketsHttpHandler { ConnectTimeout = ConnectTimeout });
+        var h = new HttpClient(new HttpClientHandler());
         // The default 100-second whole-request limit would cut long downloads; each call sets its
         // own limits instead.
         h.Timeout = Timeout.InfiniteTimeSpan; // indirme kendi idle denetiminde
@@ -166,10 +166,10 @@ public static class Updater
 
                 long? total = resp.Content.Headers.ContentLength;
                 idle.CancelAfter(IdleTimeout); // başlık geldi; bundan sonra yalnız indirme süresi sınırlanır
-                await using var src = await resp.Content.ReadAsStreamAsync(idle.Token);
+                using var src = await resp.Content.ReadAsStreamAsync(idle.Token);
                 // Create truncates a leftover file of the same version. FileShare.None keeps other
                 // openers out while writing, and throws if the file is still open elsewhere.
-                await using var dst = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+                using var dst = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
                 var buffer = new byte[80 * 1024];
                 long read = 0;
                 int lastPercent = -1;
@@ -216,7 +216,7 @@ public static class Updater
         {
             // The hash is read back from the file on disk after writing, so it covers the same
             // bytes the installer will run from.
-            await using var rd = File.OpenRead(path);
+            using var rd = File.OpenRead(path);
             var hash = await SHA256.HashDataAsync(rd, ct);
             actual = Convert.ToHexString(hash).ToLowerInvariant();
         }
@@ -370,7 +370,7 @@ public static class Updater
             };
             var guid = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
             // With the state action ignored, there is no state handle to close afterwards.
-            return WinVerifyTrust(nint.Zero, ref guid, ref data);
+            return WinVerifyTrust(IntPtr.Zero, ref guid, ref data);
         }
         finally
         {

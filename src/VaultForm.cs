@@ -348,7 +348,7 @@ public sealed class VaultForm : Form
 	private static string TempPathFor(string dst) => dst + "." + Guid.NewGuid().ToString("N") + ".yaziliyor";
 
 	private static byte[] DeriveKey(string password, byte[] salt, int iterations)
-		=> Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(password), salt, iterations, HashAlgorithmName.SHA256, 32);
+		=> new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password), salt, iterations, HashAlgorithmName.SHA256).GetBytes(32);
 
 	// AAD binds each chunk (and its last-chunk flag) to the header, so chunks can't be
 	// reordered or truncated.
@@ -420,7 +420,7 @@ public sealed class VaultForm : Form
 					// because read reaches total. An empty file still writes one zero-length last
 					// chunk, so every file has at least one record.
 					bool last = read >= total || n < ChunkSize;
-					aes.Encrypt(Nonce(noncePrefix, index), plain.AsSpan(..n), cipher.AsSpan(..n), tag,
+					aes.Encrypt(Nonce(noncePrefix, index), plain.AsSpan(0, n), cipher.AsSpan(0, n), tag,
 						ChunkAad(header, index, last));
 					chunkHdr[0] = last ? (byte)1 : (byte)0;
 					BinaryPrimitives.WriteInt32BigEndian(chunkHdr.AsSpan(1), n);
@@ -528,7 +528,7 @@ public sealed class VaultForm : Form
 					throw new InvalidDataException("Dosya eksik ya da kesilmiş.");
 				try
 				{
-					aes.Decrypt(Nonce(noncePrefix, index), cipher.AsSpan(..n), tag, plain.AsSpan(..n),
+					aes.Decrypt(Nonce(noncePrefix, index), cipher.AsSpan(0, n), tag, plain.AsSpan(0, n),
 						ChunkAad(header, index, last));
 				}
 				catch (AuthenticationTagMismatchException)

@@ -349,7 +349,7 @@ internal sealed class ClipboardOptionsDialog : Form
         {
             // Names may be split by lines, commas or semicolons. The empty piece between \r and \n
             // is dropped. Duplicates are kept.
-            var apps = _apps.Text.Split(['\r', '\n', ',', ';'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList();
+            var apps = _apps.Text.Split(['\r', '\n', ',', ';']).Select(a => a.Trim()).Where(a => a.Length > 0).ToList();
             // SelectedIndex is -1 when nothing is selected; clamping maps that to 0.
             ClipboardHistoryStore.SaveOptions(new ClipboardOptions { IgnoredApps = apps, AutoClearMinutes = ClearChoices[Math.Max(0, _clear.SelectedIndex)] });
             DialogResult = DialogResult.OK;

@@ -132,7 +132,7 @@ public static class WindowCapture
     private static bool IsUsable(nint hwnd)
     {
         if (!IsWindowVisible(hwnd)) return false;
-        var ex = GetWindowLongPtr(hwnd, GWL_EXSTYLE).ToInt64();
+        var ex = ((IntPtr)GetWindowLongPtr(hwnd, GWL_EXSTYLE)).ToInt64();
         if ((ex & WS_EX_TOOLWINDOW) != 0) return false;
         // Owned windows count only when they set WS_EX_APPWINDOW.
         if (GetWindow(hwnd, GW_OWNER) != IntPtr.Zero && (ex & WS_EX_APPWINDOW) == 0) return false;
@@ -189,7 +189,7 @@ public static class WindowCapture
                 // Unlike ListWindows, untitled and owned windows are allowed here; minimized and
                 // click-through windows are not.
                 if (!IsWindowVisible(hwnd) || IsIconic(hwnd)) return true;
-                var ex = GetWindowLongPtr(hwnd, GWL_EXSTYLE).ToInt64();
+                var ex = ((IntPtr)GetWindowLongPtr(hwnd, GWL_EXSTYLE)).ToInt64();
                 if ((ex & WS_EX_TRANSPARENT) != 0) return true;
                 if ((ex & WS_EX_TOOLWINDOW) != 0 && (ex & WS_EX_APPWINDOW) == 0) return true;
                 if (DwmGetWindowAttribute(hwnd, DWMWA_CLOAKED, out int cloaked, 4) == 0 && cloaked != 0) return true;

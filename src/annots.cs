@@ -6,5 +6,5 @@ namespace Welmetia {
     /// </summary>
     sealed internal record PenAnnot(Point[] Points, Color Color) : Annot(Color);
     sealed internal record NumberAnnot(Point Center, int Number, Color Color) : Annot(Color);
-    sealed internal record CropAnnot(Rectangle Rect) : Annot();
+    sealed internal record CropAnnot(Rectangle Rect) : Annot(Color.Transparent);
 }
