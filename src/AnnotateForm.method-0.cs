@@ -259,7 +259,7 @@ public sealed partial class AnnotateForm : Form
     /// <summary>
     /// Scales 96-DPI pixels to the window's DPI: at 144 DPI, Dpi(16) = 24. Never returns 0.
     /// </summary>
-    private int Dpi(int px) => Math.Max(1, (int)Math.Round(px * DeviceDpi / 96.0));
+    private int Dpi(int px) => Math.Max(1, (int)Math.Round(px * this.ScreenDpi / 96.0));
 
     private bool _layingOut;
 

@@ -19,6 +19,15 @@ internal static class Compat
         public static long TickCount64 => Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
     }
 
+    extension(Control control)
+    {
+        /// <summary>The DPI of the control's screen, read through GDI+ (Mono has no DeviceDpi).</summary>
+        public int ScreenDpi
+        {
+            get { using var g = control.CreateGraphics(); return (int)Math.Round(g.DpiX); }
+        }
+    }
+
     extension(TextBox box)
     {
         /// <summary>Grey hint shown while the box is empty and not focused.</summary>

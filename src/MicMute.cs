@@ -473,7 +473,7 @@ public static class MicMute
             _glyph = glyph; _text = text; _accent = accent; _fontSize = fontSize;
             // Layout is in 96-DPI pixels scaled by s; at 144 DPI, s = 1.5, so the 18 px pad
             // becomes 27.
-            float s = DeviceDpi / 96f;
+            float s = this.ScreenDpi / 96f;
             using var textFont = new Font("Segoe UI Semibold", fontSize);
             using var glyphFont = Glyphs.Font(fontSize + 1);
             var tSize = TextRenderer.MeasureText(text, textFont, Size.Empty, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix);
@@ -516,7 +516,7 @@ public static class MicMute
             var g = e.Graphics;
             g.Clear(BackColor);
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            float s = DeviceDpi / 96f;
+            float s = this.ScreenDpi / 96f;
             var body = new Rectangle(0, 0, Width - 1, Height - 1);
             using (var pen = new Pen(DarkTheme.Dim(_accent, BackColor, 110), Math.Max(1f, 1.5f * s)))
             using (var path = UiKit.RoundedRect(new Rectangle(1, 1, Width - 3, Height - 3), (Height - 3) / 2))

@@ -151,9 +151,9 @@ public sealed partial class SettingsForm
         // gives 135.
         b.AppendLine(
             "DPI: " +
-            DeviceDpi.ToString() +
+            this.ScreenDpi.ToString() +
             " (%" +
-            (DeviceDpi * 100 / 96).ToString() +
+            (this.ScreenDpi * 100 / 96).ToString() +
             ")"
         );
 

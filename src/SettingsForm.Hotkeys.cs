@@ -423,9 +423,15 @@ public sealed partial class SettingsForm
             return true;
         }
 
-        bool winDown =
-            (GetKeyState((int)Keys.LWin) & 0x8000) != 0 ||
-            (GetKeyState((int)Keys.RWin) & 0x8000) != 0;
+        bool winDown;
+        // Where user32 is missing (Mono) the Win key state cannot be read and counts as up.
+        try
+        {
+            winDown =
+                (GetKeyState((int)Keys.LWin) & 0x8000) != 0 ||
+                (GetKeyState((int)Keys.RWin) & 0x8000) != 0;
+        }
+        catch { winDown = false; }
 
         // Only a bare Esc cancels. Esc with a modifier goes on to validation.
         if (
