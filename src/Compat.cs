@@ -38,13 +38,14 @@ internal static class Compat
             {
                 if (!Hints.TryGetValue(box, out var hint))
                 {
-                    hint = new Label { AutoSize = false, Cursor = Cursors.IBeam, UseMnemonic = false, Location = new Point(1, 1) };
+                    hint = new Label { AutoSize = false, Cursor = Cursors.IBeam, UseMnemonic = false, Location = new Point(1, 0) };
                     void Sync()
                     {
                         hint.Font = box.Font;
                         hint.BackColor = box.BackColor;
                         hint.ForeColor = UiKit.InkSoft;
-                        hint.Size = new Size(Math.Max(0, box.ClientSize.Width - 2), Math.Max(0, box.ClientSize.Height - 2));
+                        // At least one line high: a label draws no line that does not fit whole.
+                        hint.Size = new Size(Math.Max(0, box.ClientSize.Width - 2), Math.Max(box.ClientSize.Height, box.Font.Height));
                         hint.Visible = box.TextLength == 0 && !box.Focused;
                     }
                     hint.Click += (_, _) => box.Focus();
