@@ -1,3 +1,5 @@
+using Microsoft.Win32;
+
 namespace Welmetia.Tests;
 
 public class ShellTests
@@ -7,9 +9,91 @@ public class ShellTests
     {
         ErrorLog.Write(new InvalidOperationException("birinci"), "deneme");
         ErrorLog.Write(new InvalidOperationException("ikinci"), "deneme");
-        var tail = ErrorLog.Tail(1);
-        Assert.Single(tail);
+        Assert.Single(ErrorLog.Tail(1));
         Assert.Contains(ErrorLog.Tail(500), l => l.Contains("birinci"));
         Assert.Contains("ikinci", File.ReadAllText(ErrorLog.FilePath));
+    }
+
+    [Fact]
+    public void HubSearchFiltersCardsAndEscClears()
+    {
+        using var hub = new HubForm();
+        hub.Show();
+        var search = Priv.Get<TextBox>(hub, "_search");
+        var cards = Priv.Get<List<(ModuleCard Card, string Haz)>>(hub, "_cards");
+        Assert.Equal(20, cards.Count);
+
+        search.Text = "pdf";
+        Assert.Equal(["PDF Araç Kutusu"], cards.Where(c => c.Card.Visible).Select(c => c.Card.Title));
+
+        search.Text = "zzqqxx";
+        Assert.DoesNotContain(cards, c => c.Card.Visible);
+        Assert.True(Priv.Get<Label>(hub, "_noResult").Visible);
+
+        Priv.Raise(search, "OnKeyDown", new KeyEventArgs(Keys.Escape));
+        Assert.Equal("", search.Text);
+        Assert.All(cards, c => Assert.True(c.Card.Visible));
+    }
+
+    [Fact]
+    public void OpeningToolsFromCardsFillsTheRecentRowMostUsedFirst()
+    {
+        using var hub = new HubForm();
+        hub.Show();
+        var cards = Priv.Get<List<(ModuleCard Card, string Haz)>>(hub, "_cards");
+        void Open(string title) => Priv.Raise(cards.Single(c => c.Card.Title == title).Card, "OnClick", EventArgs.Empty);
+        Open("Hash ve Parola");
+        Open("Medya Dönüştürücü");
+        Open("Medya Dönüştürücü");
+        var prefs = AppPrefs.Load();
+        Assert.Equal(2, prefs.ToolUses["Medya Dönüştürücü"]);
+        var row = Priv.Get<FlowLayoutPanel>(hub, "_recentRow").Controls.Cast<Control>().Select(c => c.Text).ToList();
+        Assert.Equal(["Medya Dönüştürücü", "Hash ve Parola"], row.Take(2));
+        foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != hub).ToList()) f.Dispose();
+    }
+
+    [Fact]
+    public void AutoStartWritesAndRemovesTheRunValueWithTheTrayFlag()
+    {
+        AutoStart.SetEnabled(true);
+        Assert.True(AutoStart.IsEnabled());
+        using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+            Assert.EndsWith(Program.TrayFlag, (string)key!.GetValue("Welmetia")!);
+        AutoStart.SetEnabled(false);
+        Assert.False(AutoStart.IsEnabled());
+    }
+
+    [Fact]
+    public void SecondStartHandsItsToolToTheFirstInstance()
+    {
+        var got = new TaskCompletionSource<string?>();
+        Action<string?> handler = t => got.TrySetResult(t);
+        SingleInstance.ShowRequested += handler;
+        try
+        {
+            Assert.True(SingleInstance.StartListening());
+            Assert.True(SingleInstance.TryHandOff("vault"));
+            Assert.True(got.Task.Wait(5000));
+            Assert.Equal("vault", got.Task.Result);
+        }
+        finally { SingleInstance.ShowRequested -= handler; }
+    }
+
+    [Fact]
+    public void HotkeyCaptureRejectsShiftOnlyAndStoresAValidCombination()
+    {
+        using var form = new SettingsForm();
+        form.Show();
+        var def = GlobalHotkeys.All.First(d => d.Customizable);
+        Priv.Call(form, "StartCapture", def);
+        var status = Priv.Get<Label>(form, "_hotkeyStatus");
+        var msg = new Message();
+        object[] args = [msg, Keys.Shift | Keys.K];
+        Priv.Call(form, "ProcessCmdKey", args);
+        Assert.StartsWith("Birleşimde Win, Ctrl ya da Alt olmalı", status.Text);
+
+        args = [msg, Keys.Control | Keys.Shift | Keys.K];
+        Priv.Call(form, "ProcessCmdKey", args);
+        Assert.Equal("Ctrl+Shift+K", AppPrefs.Load().HotkeyOverrides[def.Id.ToString()]);
     }
 }
