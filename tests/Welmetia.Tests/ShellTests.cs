@@ -53,6 +53,20 @@ public class ShellTests
     }
 
     [Fact]
+    public void ClosingHidesToTrayOnceHintedAndTrayExitCloses()
+    {
+        var hub = new HubForm();
+        hub.Show();
+        hub.Close();
+        Assert.False(hub.IsDisposed);
+        Assert.False(hub.Visible);
+        Assert.True(AppPrefs.Load().TrayHintShown);
+        var menu = Priv.Get<ContextMenuStrip>(hub, "_trayMenu");
+        menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Çıkış").PerformClick();
+        Assert.True(hub.IsDisposed);
+    }
+
+    [Fact]
     public void AutoStartWritesAndRemovesTheRunValueWithTheTrayFlag()
     {
         AutoStart.SetEnabled(true);
