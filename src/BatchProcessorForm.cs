@@ -505,7 +505,7 @@ public sealed class BatchProcessorForm : Form
         return ImgResult.Saved;
     }
 
-    private static string UniqueTarget(string folder, string baseName, string ext)
+    internal static string UniqueTarget(string folder, string baseName, string ext)
     {
         // Example: if "foto.jpg" exists, "foto_1.jpg" and then "foto_2.jpg" are tried. Folders
         // with those names count as taken too.
@@ -520,7 +520,7 @@ public sealed class BatchProcessorForm : Form
     }
 
     /// <summary>Önce aynı klasörde geçici dosyaya yazar, sonra hedefin yerine koyar.</summary>
-    private static void WriteAtomic(string destPath, byte[] data)
+    internal static void WriteAtomic(string destPath, byte[] data)
     {
         // The temporary file sits in the target's own folder so the final replace or move stays on
         // one volume. CreateNew with a GUID never overwrites an existing file.
@@ -553,7 +553,7 @@ public sealed class BatchProcessorForm : Form
         }
     }
 
-    private static int GetOrientation(Image img)
+    internal static int GetOrientation(Image img)
     {
         try
         {
@@ -571,7 +571,7 @@ public sealed class BatchProcessorForm : Form
         }
     }
 
-    private static RotateFlipType OrientationFlip(int orientation) => orientation switch
+    internal static RotateFlipType OrientationFlip(int orientation) => orientation switch
     {
         2 => RotateFlipType.RotateNoneFlipX,
         3 => RotateFlipType.Rotate180FlipNone,

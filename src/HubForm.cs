@@ -1188,7 +1188,7 @@ public sealed class HubForm : Form
     }
 
     /// <summary>Aramada büyük/küçük harf ve aksan farkı engel olmasın: hepsi normalize edilir.</summary>
-    private static string Norm(string t) =>
+    internal static string Norm(string t) =>
         new string(t.ToLower(new System.Globalization.CultureInfo("tr-TR"))
                     .Normalize(System.Text.NormalizationForm.FormD)
                     .Where(ch => System.Globalization.CharUnicodeInfo.GetUnicodeCategory(ch) !=
