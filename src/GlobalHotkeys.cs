@@ -296,7 +296,8 @@ public sealed class GlobalHotkeys : NativeWindow, IDisposable
     public void Dispose()
     {
         // After DestroyHandle the handle is zero, so a repeated Dispose skips unregistering.
-        if (Handle != IntPtr.Zero) { UnregisterAll(); DestroyHandle(); }
+        // Mono's X11 driver takes every window it destroys for a control and throws for this one.
+        if (Handle != IntPtr.Zero) { UnregisterAll(); try { DestroyHandle(); } catch (InvalidCastException) { } }
         if (Instance == this) Instance = null;
     }
 }

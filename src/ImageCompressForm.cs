@@ -52,7 +52,7 @@ internal sealed class ImageCompressForm : Form
         _target.Bounds = new Rectangle(140, y + 334, 480, 38);
         var info = DarkUi.InfoCard(new Rectangle(20, y + 384, 600, 56),
             "Kopyalar JPEG olarak hazır ayarın ekiyle (ör. foto_eposta.jpg) yazılır; orijinallere dokunulmaz.\n" +
-            "Zaten küçük bir resim yalnız yeniden kaydetmek küçültüyorsa kaydedilir, yoksa olduğu gibi kopyalanır.", 8.75f);
+            "Zaten küçük bir resim, yeniden kaydetmek küçültmüyorsa olduğu gibi kopyalanır.", 8.75f);
         _run.Bounds = new Rectangle(20, y + 452, 600, 48);
         _progress.Bounds = new Rectangle(20, y + 514, 600, 10);
         _status.Bounds = new Rectangle(20, y + 528, 600, 42);

@@ -34,7 +34,7 @@ internal sealed class UpdateForm : Form
         var notes = new TextBox
         {
             Multiline = true, ReadOnly = true, BorderStyle = BorderStyle.None, ScrollBars = ScrollBars.Vertical,
-            BackColor = UiKit.Field, ForeColor = UiKit.Ink, Font = new Font("Segoe UI", 10f),
+            BackColor = UiKit.Field, ForeColor = UiKit.Ink, Font = new Font("Segoe UI", 10f), TabStop = false,
             Text = info.Notes.Length > 0 ? info.Notes : "Sürüm notu yok.",
         };
         var notesFrame = new RoundedPanel { Fill = UiKit.Field, BorderColor = UiKit.FieldLine, Radius = 10, Bounds = new Rectangle(20, y + 64, 500, 130) };
@@ -57,6 +57,7 @@ internal sealed class UpdateForm : Form
         _skip.Bounds = new Rectangle(140, y + 304, 170, 42);
         _update.Bounds = new Rectangle(320, y + 304, 200, 42);
         Controls.AddRange(new Control[] { _later, _skip, _update });
+        ActiveControl = _update;
 
         _update.Click += async (_, _) => await DownloadAsync();
         _skip.Click += (_, _) =>
@@ -85,7 +86,7 @@ internal sealed class UpdateForm : Form
         {
             var path = await Updater.DownloadAsync(_info, new Progress<int>(p =>
             {
-                if (IsDisposed) return;
+                if (IsDisposed || _cts == null) return; // geç gelen bildirim sonucu ezmesin
                 _progress.Value = p;
                 _status.Text = $"İndiriliyor… %{p}";
             }), _cts.Token);

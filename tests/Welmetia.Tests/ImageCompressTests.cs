@@ -26,10 +26,10 @@ public class ImageCompressTests
         var jpg = Save(dir, "foto.jpg", 4000, 3000, ImageFormat.Jpeg, Color.SteelBlue);
         var png = Save(dir, "seffaf.png", 3000, 4000, ImageFormat.Png, Color.Transparent);
         var hashes = new[] { Hash(jpg), Hash(png) };
-        var ui = QueuedUiContext.Install();
         using var form = new ImageCompressForm();
         form.Show();
         form.Controls.OfType<FileDropList>().Single().AddFiles(new[] { jpg, png });
+        var ui = QueuedUiContext.Install();
         form.Controls.OfType<PillButton>().Single(b => b.Text == "Küçült").PerformClick();
         var status = form.Controls.OfType<Label>().Single(l => l.Text.StartsWith("Resim ekleyin"));
         ui.RunUntil(() => status.Text.StartsWith("Tamamlandı"));

@@ -35,10 +35,10 @@ public class UpdateTests : IClassFixture<UpdateServerFixture>
     /// <summary>Clicks "Şimdi güncelle" and pumps messages until the dialog ends or reports.</summary>
     private static (UpdateForm Form, Label Status) ClickUpdate(UpdateInfo info)
     {
-        var ui = QueuedUiContext.Install();
         var form = new UpdateForm(info, false, null);
         form.Show();
         var status = form.Controls.OfType<Label>().Single(l => l.Text == "");
+        var ui = QueuedUiContext.Install();
         form.Controls.OfType<PillButton>().Single(b => b.Text == "Şimdi güncelle").PerformClick();
         ui.RunUntil(() => form.DialogResult == DialogResult.OK || !status.Text.StartsWith("İndiriliyor"));
         return (form, status);
@@ -80,6 +80,14 @@ public class UpdateTests : IClassFixture<UpdateServerFixture>
     }
 
     [Fact]
+    public void HotkeyWindowIsReleasedBeforeTheInstallerTakesOver()
+    {
+        var hotkeys = new GlobalHotkeys(new());
+        hotkeys.Dispose();
+        Assert.NotSame(hotkeys, GlobalHotkeys.Instance);
+    }
+
+    [Fact]
     public void SkipStoresTheVersion()
     {
         using var form = new UpdateForm(new UpdateInfo(Newer, "https://updates.example/x.exe", new string('0', 64), "", ""), true, null);
@@ -92,7 +100,8 @@ public class UpdateTests : IClassFixture<UpdateServerFixture>
 
 /// <summary>Runs posted continuations on the test thread that owns the forms (Mono's
 /// WindowsFormsSynchronizationContext posts to the thread that first used it, which under xunit
-/// need not be this one).</summary>
+/// need not be this one). Install it after the forms are made: Mono's Control constructor puts
+/// its own context back.</summary>
 internal sealed class QueuedUiContext : SynchronizationContext
 {
     private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _posted = new();
