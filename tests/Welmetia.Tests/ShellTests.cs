@@ -42,11 +42,12 @@ public class ShellTests
         hub.Show();
         var cards = Priv.Get<List<(ModuleCard Card, string Haz)>>(hub, "_cards");
         void Open(string title) => Priv.Raise(cards.Single(c => c.Card.Title == title).Card, "OnClick", EventArgs.Empty);
+        int Uses() => AppPrefs.Load().ToolUses.TryGetValue("Medya Dönüştürücü", out int n) ? n : 0;
+        int before = Uses();
         Open("Hash ve Parola");
         Open("Medya Dönüştürücü");
         Open("Medya Dönüştürücü");
-        var prefs = AppPrefs.Load();
-        Assert.Equal(2, prefs.ToolUses["Medya Dönüştürücü"]);
+        Assert.Equal(before + 2, Uses());
         var row = Priv.Get<FlowLayoutPanel>(hub, "_recentRow").Controls.Cast<Control>().Select(c => c.Text).ToList();
         Assert.Equal(["Medya Dönüştürücü", "Hash ve Parola"], row.Take(2));
         foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != hub).ToList()) f.Dispose();
