@@ -15,8 +15,21 @@ internal static class ClipboardSafe
     public static bool TrySetImage(Bitmap img, out string? error)
     {
         var copy = new Bitmap(img);
-        return Try(() => Clipboard.SetImage(copy), out error);
+        var ok = Try(() => Clipboard.SetImage(copy), out error);
+        // Pano Geçmişi programın kendi kopyaladığı resmi de alır (Mono panodan resim okuyamaz).
+        if (ok) ClipboardHistoryStore.NoteImage(copy);
+        return ok;
     }
+
+    /// <summary>Panodaki metin; metin yoksa boş, okunamazsa null.</summary>
+    public static string? TryGetText(out string? error)
+    {
+        string? result = null;
+        Try(() => result = Clipboard.GetText(), out error);
+        return result;
+    }
+
+    public static bool TryClear(out string? error) => Try(Clipboard.Clear, out error);
 
     /// <summary>Yeni bir bitmap (çağıran sahiplenir); resim yoksa null ve hata null.</summary>
     public static Bitmap? TryGetImage(out string? error)
