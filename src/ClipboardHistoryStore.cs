@@ -16,7 +16,7 @@ internal static class ClipboardHistoryStore
     private const int MaxEntries = 60;
     private static readonly List<ClipboardHistoryEntry> _entries = new();
     private static readonly HashSet<ClipboardHistoryEntry> _pinned = new(ReferenceComparer.Instance);
-    private static System.Windows.Forms.Timer? _timer;
+    private static System.Threading.Timer? _timer;
     private static bool _persist, _polling, _noSequence;
     private static uint? _lastSeq;
     /// <summary>Son görülen pano içeriği (metin ya da resim özeti); aynısı yeniden alınmaz.</summary>
@@ -43,9 +43,10 @@ internal static class ClipboardHistoryStore
         try
         {
             Load();
-            _timer = new System.Windows.Forms.Timer { Interval = 700 };
-            _timer.Tick += (_, _) => Poll();
-            _timer.Start();
+            // Pano UI iş parçacığında okunur; havuzdaki zamanlayıcı oraya gönderir (Mono, ana pencere gizli
+            // başlayınca, --tray/--tool, Forms.Timer'ı hiç çalıştırmaz).
+            var ui = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
+            _timer = new System.Threading.Timer(_ => ui.Post(_ => Poll(), null), null, 700, 700);
         }
         catch (Exception ex) { ErrorLog.Write(ex, "pano geçmişi"); }
     }
