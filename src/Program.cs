@@ -37,6 +37,11 @@ internal static class Program
 
         if (!elevated && SingleInstance.TryHandOff(tool)) return;
         SingleInstance.StartListening();
-        Application.Run(new HubForm(tray || updated, tool, updated));
+        var hub = new HubForm(tray || updated, tool, updated);
+        // Mono runs no WinForms timer while the main form of Application.Run stays hidden (a tray
+        // or --tool start), so the loop runs without a main form and ends when the hub closes.
+        hub.FormClosed += (_, _) => Application.ExitThread();
+        hub.Show();
+        Application.Run(new ApplicationContext());
     }
 }
