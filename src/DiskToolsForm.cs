@@ -14,6 +14,8 @@ public sealed class DiskToolsForm : Form
     /// smaller ones are lumped into one row per folder.
     /// </summary>
     private const long BigFileThreshold = 1024 * 1024;
+    /// <summary>The platform's path separator ("\\" on Windows).</summary>
+    private static readonly string Sep = Path.DirectorySeparatorChar.ToString();
 
     private readonly DarkTabs _tabs = new();
     private readonly DarkCombo _drives = new();
@@ -351,7 +353,7 @@ public sealed class DiskToolsForm : Form
 
         // The prefix ends in a backslash so that viewing C:\Foo does not also list files from
         // C:\Foobar.
-        string prefix = node.Path.EndsWith("\\") ? node.Path : node.Path + "\\";
+        string prefix = node.Path.EndsWith(Sep) ? node.Path : node.Path + Sep;
         _bigFiles.BeginUpdate();
         _bigFiles.Items.Clear();
         // Only top files inside the folder being viewed are shown, up to 50.
@@ -483,10 +485,10 @@ public sealed class DiskToolsForm : Form
             // Removing a folder also removes every top-list file under it. The trailing backslash
             // keeps C:\Foobar\x when C:\Foo is removed.
             _topFiles.RemoveAll(f => string.Equals(f.Path, path, StringComparison.OrdinalIgnoreCase) ||
-                                     f.Path.StartsWith(path.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase));
+                                     f.Path.StartsWith(path.TrimEnd(Sep[0]) + Sep, StringComparison.OrdinalIgnoreCase));
             ShowNode(_current);
         }
-        _scanStatus.Text = (permanent ? "Kalıcı olarak silindi: " : "Geri Dönüşüm Kutusu'na gönderildi: ") + Path.GetFileName(path.TrimEnd('\\'));
+        _scanStatus.Text = (permanent ? "Kalıcı olarak silindi: " : "Geri Dönüşüm Kutusu'na gönderildi: ") + Path.GetFileName(path.TrimEnd(Sep[0]));
     }
 
     private static DirNode? FindNodeOf(DirNode? node, string dirPath)
@@ -494,10 +496,10 @@ public sealed class DiskToolsForm : Form
         if (node is null) return null;
         // Backslashes are trimmed on both sides so that the root "C:\" matches "C:", the value
         // GetDirectoryName gives for a file at the drive root.
-        if (string.Equals(node.Path.TrimEnd('\\'), dirPath.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) return node;
+        if (string.Equals(node.Path.TrimEnd(Sep[0]), dirPath.TrimEnd(Sep[0]), StringComparison.OrdinalIgnoreCase)) return node;
         foreach (var d in node.Dirs)
-            if (dirPath.StartsWith(d.Path.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(d.Path.TrimEnd('\\'), dirPath.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+            if (dirPath.StartsWith(d.Path.TrimEnd(Sep[0]) + Sep, StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(d.Path.TrimEnd(Sep[0]), dirPath.TrimEnd(Sep[0]), StringComparison.OrdinalIgnoreCase))
                 return FindNodeOf(d, dirPath);
         return null;
     }
