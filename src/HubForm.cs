@@ -711,7 +711,7 @@ public sealed class HubForm : Form
         if (f is FileSendForm && PrivateField(f, "_sendCts") != null)
             return "Dosya Gönder'de aktarım sürüyor. Bitmesini bekleyin ya da durdurun.";
         // Unsaved screenshot edits block the update only while the window is visible.
-        if (f is ScreenshotForm && PrivateField(f, "_dirty") is bool v3 && v3 && f.Visible)
+        if (f is AnnotateForm && PrivateField(f, "_dirty") is bool v3 && v3 && f.Visible)
             return "Ekran görüntüsünde kaydedilmemiş düzenlemeler var. Kaydedin ya da kopyalayın, sonra tekrar deneyin.";
         // Devre dışı ya da bekleme imleci gösteren görünür bir pencerede işlem sürüyor sayılır.
         if (f.Visible && (!f.Enabled || f.UseWaitCursor))
