@@ -40,6 +40,7 @@ public static class MicMute
     private static System.Windows.Forms.Timer? _toastTimer;
     private static long _toastStart;
     private static Action<bool>? _stateChanged;
+    private static string? _pollError;                             // last poll failure logged; null after a good poll
 
     /// <summary>Fires with the current state whenever it changes (hotkey-driven toggles included).</summary>
     public static event Action<bool> StateChanged
@@ -275,8 +276,15 @@ public static class MicMute
                 _indicator.MoveTo(IndicatorLocation(_indicator.Size));   // follows monitor/taskbar changes
                 _indicator.KeepOnTop();
             }
+            _pollError = null;
         }
-        catch (Exception ex) { ErrorLog.Write(ex, "mikrofon yoklama"); }
+        catch (Exception ex)
+        {
+            // A failure is logged once until it changes, not on every tick.
+            if (ex.ToString() == _pollError) return;
+            _pollError = ex.ToString();
+            ErrorLog.Write(ex, "mikrofon yoklama");
+        }
     }
 
     private static void SetLast(bool? state)
@@ -505,7 +513,8 @@ public static class MicMute
             const uint flags = 0x0010 | 0x0002 | 0x0001 | 0x0200; // NOACTIVATE|NOMOVE|NOSIZE|NOOWNERZORDER
             // -1 is HWND_TOPMOST. Topmost is re-asserted because other topmost windows can cover
             // the pill.
-            SetWindowPos(Handle, new IntPtr(-1), 0, 0, 0, 0, flags);
+            // Without user32 (Mono) TopMost alone keeps it up.
+            try { SetWindowPos(Handle, new IntPtr(-1), 0, 0, 0, 0, flags); } catch { }
         }
 
         [DllImport("user32.dll")]

@@ -228,7 +228,7 @@ public sealed class ScreenRecorder
             var stdin = ff.StandardInput.BaseStream;
             // A 1 ms timer period makes the short Task.Delay waits closer to their requested
             // length. PeriodScope undoes it on every exit from the loop.
-            timeBeginPeriod(1);
+            try { timeBeginPeriod(1); } catch { } // winmm yoksa (Mono) varsayılan çözünürlükle devam
             using var _ = new PeriodScope();
             var clock = Stopwatch.StartNew();
             long written = 0;
@@ -317,7 +317,7 @@ public sealed class ScreenRecorder
     /// <summary>Zamanlayıcı çözünürlüğünü kayıt bitince geri bırakır.</summary>
     private sealed class PeriodScope : IDisposable
     {
-        public void Dispose() => timeEndPeriod(1);
+        public void Dispose() { try { timeEndPeriod(1); } catch { } }
     }
 
     /// <summary>Durdurma — idempotent: paralel çağrılar aynı işlemi paylaşır.</summary>
@@ -681,7 +681,13 @@ public sealed class ScreenRecorder
 
         public CursorOverlay(bool physical) => _physical = physical;
 
+        /// <summary>An unreadable cursor only leaves the cursor out of this frame.</summary>
         public void Draw(Graphics g, Point origin, double scale, Point offset)
+        {
+            try { DrawCore(g, origin, scale, offset); } catch { }
+        }
+
+        private void DrawCore(Graphics g, Point origin, double scale, Point offset)
         {
             // Example: cursor (500,300), origin (100,100), scale 0.72, offset (64,0) maps to (352,
             // 144).

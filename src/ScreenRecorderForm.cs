@@ -236,6 +236,7 @@ public sealed class ScreenRecorderForm : Form
         {
             if (_recorder.IsRecording) FinishAsync("Kayıt beklenmedik şekilde durdu. " + reason);
         });
+        _ffmpegPath = ScreenRecorder.FindFfmpeg(); // SetMode reads it for the status line
         SetMode(Mode.Screen);
 
         _startStop.Click += async (_, _) => await RunToggleAsync();
@@ -306,7 +307,6 @@ public sealed class ScreenRecorderForm : Form
             }
         };
 
-        _ffmpegPath = ScreenRecorder.FindFfmpeg();
         if (_ffmpegPath == null)
             SetStatus("Durum:", "ffmpeg bulunamadı — kayda başlarken konumunu seçmeniz istenecek.", UiKit.InkSoft);
     }
@@ -448,8 +448,8 @@ public sealed class ScreenRecorderForm : Form
         if (_recorder.IsRecording) return;
         if (mode == Mode.Window)
         {
-            RefreshWindows();
             SetStatus("Durum:", "Yalnızca seçtiğiniz uygulamanın penceresi kaydedilir; üstüne başka pencere gelse de görünmez. Pencere küçültülürse görüntü donar.", UiKit.InkSoft);
+            RefreshWindows();
         }
         else if (mode == Mode.Region)
         {
@@ -542,8 +542,12 @@ public sealed class ScreenRecorderForm : Form
         // selected, or none if the list is empty.
         var previous = _windowPicker.SelectedItem as WindowInfo;
         _windowPicker.Items.Clear();
-        foreach (var w in WindowCapture.ListWindows(Handle))
-            _windowPicker.Items.Add(w);
+        try
+        {
+            foreach (var w in WindowCapture.ListWindows(Handle))
+                _windowPicker.Items.Add(w);
+        }
+        catch (Exception ex) { SetStatus("Hata:", "Açık uygulamalar listelenemedi: " + ex.Message, DarkUi.Red); }
         int idx = previous == null ? -1 : _windowPicker.Items.FindIndex(o => o is WindowInfo w && w.Handle == previous.Handle);
         _windowPicker.SelectedIndex = idx >= 0 ? idx : -1;
         if (idx < 0 && _windowPicker.Items.Count > 0)
