@@ -837,16 +837,23 @@ public sealed partial class AnnotateForm : Form
         _canvas.CommitText();
         try
         {
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "Welmetia Ekran Görüntüleri");
-            Directory.CreateDirectory(folder);
-            // Timestamps are per second; a second save in the same second gets -1, -2 and so on.
-            string path = Path.Combine(folder, $"ekran-{DateTime.Now:yyyyMMdd-HHmmss}.png");
-            int n = 1;
-            while (File.Exists(path)) path = Path.Combine(folder, $"ekran-{DateTime.Now:yyyyMMdd-HHmmss}-{n++}.png");
+            string path = QuickSavePath();
             Composite.Save(path, ImageFormat.Png);
             SavedTo(path);
         }
         catch (Exception ex) { ShowToast("Kaydedilemedi: " + ex.Message); }
+    }
+
+    /// <summary>A free name in the screenshots folder, which is created when missing.</summary>
+    internal static string QuickSavePath()
+    {
+        string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "Welmetia Ekran Görüntüleri");
+        Directory.CreateDirectory(folder);
+        // Timestamps are per second; a second save in the same second gets -1, -2 and so on.
+        string path = Path.Combine(folder, $"ekran-{DateTime.Now:yyyyMMdd-HHmmss}.png");
+        int n = 1;
+        while (File.Exists(path)) path = Path.Combine(folder, $"ekran-{DateTime.Now:yyyyMMdd-HHmmss}-{n++}.png");
+        return path;
     }
 
     private void SaveAs()

@@ -400,12 +400,7 @@ internal sealed class ScreenAnnotateOverlay : Form
     {
         try
         {
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "Welmetia Ekran Görüntüleri");
-            Directory.CreateDirectory(folder);
-            // Named like the screenshots; a second save in the same second gets -1, -2 and so on.
-            string path = Path.Combine(folder, $"ekran-{DateTime.Now:yyyyMMdd-HHmmss}.png");
-            int n = 1;
-            while (File.Exists(path)) path = Path.Combine(folder, $"ekran-{DateTime.Now:yyyyMMdd-HHmmss}-{n++}.png");
+            string path = AnnotateForm.QuickSavePath();
             using var shot = Snapshot();
             shot.Save(path, ImageFormat.Png);
             ShowToast("Kaydedildi: " + path);
