@@ -44,7 +44,8 @@ internal static class Compat
                         hint.Font = box.Font;
                         hint.BackColor = box.BackColor;
                         hint.ForeColor = UiKit.InkSoft;
-                        hint.Size = new Size(Math.Max(0, box.ClientSize.Width - 2), Math.Max(0, box.ClientSize.Height - 2));
+                        // At least one text line high: Mono's Label draws no line that does not fit (single-line boxes).
+                        hint.Size = new Size(Math.Max(0, box.ClientSize.Width - 2), Math.Max(box.Font.Height + 4, box.ClientSize.Height - 2));
                         hint.Visible = box.TextLength == 0 && !box.Focused;
                     }
                     hint.Click += (_, _) => box.Focus();
