@@ -385,7 +385,7 @@ public sealed class FileSendForm : Form
         try { var d = DownloadsDir(); Directory.CreateDirectory(d); Process.Start("explorer.exe", "\"" + d + "\""); } catch { }
     }
 
-    private static string NewId()
+    internal static string NewId()
     {
         var sb = new StringBuilder();
         // Nine digits with the first in 1–9, so there is never a leading zero. That gives
@@ -394,7 +394,7 @@ public sealed class FileSendForm : Form
         return sb.ToString();
     }
 
-    private static string NewPassword()
+    internal static string NewPassword()
     {
         // A 31-character set without i, l, o, 0 and 1. Eight picks give 31^8 ≈ 8.5×10^11 possible
         // passwords.
@@ -407,7 +407,7 @@ public sealed class FileSendForm : Form
     /// <summary>
     /// "123456789" becomes "123 456 789". Any other length is returned unchanged.
     /// </summary>
-    private static string FormatId(string id) => id.Length == 9 ? $"{id[..3]} {id[3..6]} {id[6..]}" : id;
+    internal static string FormatId(string id) => id.Length == 9 ? $"{id[..3]} {id[3..6]} {id[6..]}" : id;
 
     private void RecvStatus(string text, Color? color = null)
     {
