@@ -19,14 +19,12 @@ internal sealed class ClipboardSync : IDisposable
 
     public ClipboardSync()
     {
+        PollNow();   // records what is there now; only later changes are sent
         _timer.Tick += (_, _) => PollNow();
         _timer.Start();
     }
 
-    /// <summary>
-    /// Reads the clipboard now. The first read only records what is there, so content copied before
-    /// the session is not sent.
-    /// </summary>
+    /// <summary>Reads the clipboard now and reports new content.</summary>
     public void PollNow()
     {
         try
@@ -63,7 +61,6 @@ internal sealed class ClipboardSync : IDisposable
     {
         _lastText = null;
         _lastImage = null;
-        _primed = true;
     }
 
     public void ApplyRemoteText(string text)

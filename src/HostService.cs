@@ -25,7 +25,7 @@ public sealed class HostService : IDisposable
     private volatile int _session, _captureSession, _monitor, _perms, _quality = 65, _frameMs = 100;
     private volatile bool _live, _viewerViewOnly, _tiles, _inputFailed, _blockedNoticeSent;
     private int _keyRequest, _sentFrame, _ackedFrame, _idleMinutes;
-    private long _lastActivity; int _dbg;
+    private long _lastActivity;
     private bool _lockOnEnd;
     private readonly AutoResetEvent _ackSignal = new(false);
     private CancellationTokenSource? _consentCts;
@@ -473,7 +473,6 @@ public sealed class HostService : IDisposable
             using var bmp = new Bitmap(b.Width, b.Height, PixelFormat.Format32bppRgb);
             using (var g = Graphics.FromImage(bmp)) g.CopyFromScreen(b.Location, Point.Empty, b.Size);
             var pixels = Pixels(bmp);
-            try { bmp.Save("/tmp/i1819/dbg/h" + (_dbg++) + ".png"); } catch { }
             bool tiles = _tiles;
             bool key = Interlocked.Exchange(ref _keyRequest, 0) == 1 || prev == null || prevSize != b.Size || tiles != wasTiles;
             var full = new Rectangle(Point.Empty, b.Size);

@@ -77,8 +77,9 @@ internal sealed class RemoteView : Control
         lock (_lock)
         {
             if (_buffer == null) return;
+            // JPEG tiles are opaque, so the default compositing copies them (SourceCopy would
+            // clear the rest of the buffer under libgdiplus).
             using var g = Graphics.FromImage(_buffer);
-            g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
             g.DrawImage(bmp, rect);
         }
     }

@@ -1,5 +1,6 @@
 // Stand-in for the relay server that remote desktop and file send reach through Settings.RelayUrl.
 // Usage: dotnet run --project stubs/Relay -- 5081   → ws://127.0.0.1:5081/ws
+// (tests add "--parent <pid>": the relay then ends when that process does)
 // A client connects to /ws?role=host|viewer&id=..&pw=.. . A host registers its ID and password; a
 // viewer with the right ID and password is paired with it, and binary messages then pass through
 // unchanged and in order both ways. Relay → client text frames are RelayMsg JSON ({"t":..,"m":..}).
@@ -13,6 +14,11 @@ var listener = new HttpListener();
 listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 listener.Start();
 Console.WriteLine($"Relay stand-in: ws://127.0.0.1:{port}/ws");
+if (args.Length > 2 && args[1] == "--parent")
+{
+    var parent = System.Diagnostics.Process.GetProcessById(int.Parse(args[2]));
+    _ = Task.Run(async () => { await parent.WaitForExitAsync(); Environment.Exit(0); });
+}
 while (true)
 {
     var ctx = await listener.GetContextAsync();

@@ -20,7 +20,9 @@ public sealed class RelayFixture : IDisposable
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        _relay = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        // With --parent the relay also ends by itself should this test process die before Dispose.
+        _relay = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {port} --parent {Process.GetCurrentProcess().Id}")
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
         _relay.StandardOutput.ReadLine();   // printed once it listens
         Url = $"ws://127.0.0.1:{port}/ws";
         var s = Settings.Load();
