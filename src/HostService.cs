@@ -432,8 +432,9 @@ public sealed class HostService : IDisposable
         {
             // SendInput yoksa ya da reddedildiyse girdi uygulanmaz; oturumun geri kalanı sürer.
             _inputFailed = true;
+            ErrorLog.Write(ex, "uzaktan girdi");
             _ = Notice(conn, "Fare ve klavye bu bilgisayarda uygulanamıyor.");
-            Post(() => Info?.Invoke("Uzaktan fare ve klavye uygulanamadı: " + ex.Message));
+            Post(() => Info?.Invoke("Uzaktan fare ve klavye bu bilgisayarda uygulanamadı."));
         }
     }
 

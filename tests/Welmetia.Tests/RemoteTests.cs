@@ -176,7 +176,7 @@ public class RemoteTests(RelayFixture relay)
         host.RefreshPermissions();
         Assert.True(host.InputAllowed);
         Run(conn.SendJsonAsync(MsgType.Input, new InputMsg("key", Vk: 0x41)));
-        Assert.True(Until(() => infos.Any(i => i.StartsWith("Uzaktan fare ve klavye uygulanamadı"))));
+        Assert.True(Until(() => infos.Contains("Uzaktan fare ve klavye bu bilgisayarda uygulanamadı.")));
     }
 
     [Fact]
