@@ -75,15 +75,17 @@ public class RemoteTests(RelayFixture relay)
         var view = All(viewer).OfType<RemoteView>().Single();
         Assert.True(Until(() => view.FrameSize == Screen.PrimaryScreen!.Bounds.Size, 30000));
         Assert.True(Until(() => host.ViewerName == Environment.MachineName && Application.OpenForms.OfType<HostSessionForm>().Any()));
+        Assert.True(view.TryMap(new Point(view.Width / 2, view.Height / 2), out var x, out var y) && Math.Abs(x - 0.5) < 0.01 && Math.Abs(y - 0.5) < 0.01);
         // The marker window in the top left corner of the host's screen shows in the viewer's picture.
         using var shot = new Bitmap(view.Width, view.Height);
-        view.DrawToBitmap(shot, new Rectangle(Point.Empty, view.Size));
-        Assert.True(view.TryMap(new Point(view.Width / 2, view.Height / 2), out var x, out var y) && Math.Abs(x - 0.5) < 0.01 && Math.Abs(y - 0.5) < 0.01);
-        bool seen = false;
-        for (int py = 0; py < shot.Height && !seen; py += 8)
-            for (int px = 0; px < shot.Width / 3 && !seen; px += 8)
-                seen = shot.GetPixel(px, py).ToArgb() == Color.Magenta.ToArgb();
-        Assert.True(seen);
+        Assert.True(Until(() =>
+        {
+            view.DrawToBitmap(shot, new Rectangle(Point.Empty, view.Size));
+            for (int py = 0; py < shot.Height; py += 8)
+                for (int px = 0; px < shot.Width / 3; px += 8)
+                    if (shot.GetPixel(px, py) is { R: > 200, G: < 60, B: > 200 }) return true;   // JPEG: near magenta
+            return false;
+        }, 30000));
     }
 
     [Fact]
