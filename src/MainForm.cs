@@ -358,7 +358,7 @@ internal sealed class MainForm : Form
         var quality = new DarkCombo { Bounds = new Rectangle(250, 282, 220, 34), Items = { "Hız", "Dengeli", "En iyi kalite" } };
         quality.SelectedIndex = Math.Clamp(s.QualityPreset, 0, 2);
         quality.SelectedIndexChanged += (_, _) => { if (quality.SelectedIndex >= 0) Change(x => x.QualityPreset = quality.SelectedIndex); };
-        page.Controls.Add(DarkUi.MakeText("Hareketsizlikte kes (dk, 0 = kapalı)", new Rectangle(484, 258, 220, 22), 9.75f, UiKit.InkSoft));
+        page.Controls.Add(DarkUi.MakeText("Hareketsizlikte kes (dakika)", new Rectangle(484, 258, 220, 22), 9.75f, UiKit.InkSoft));
         var idle = new DarkNumber(0, 240, s.InactivityTimeoutMinutes) { Bounds = new Rectangle(484, 282, 120, 34) };
         idle.ValueChanged += (_, _) => Change(x => x.InactivityTimeoutMinutes = idle.Value);
         page.Controls.AddRange(new Control[] { monitor, quality, idle });
@@ -386,7 +386,7 @@ internal sealed class MainForm : Form
             if (_host.IsSharing) await StartSharingAsync();   // yeni kimlikle kayıt olunur
         };
         page.Controls.Add(DarkUi.InfoCard(new Rectangle(16, 446, 688, 56),
-            "İzinler bağlı oturuma hemen uygulanır. Sunucu adresi ve kimlik değişince paylaşım yeniden başlar."));
+            "İzinler bağlı oturuma hemen uygulanır; hareketsizlik süresi 0 ise kesilmez. Sunucu adresi ve kimlik değişince paylaşım yeniden başlar."));
     }
 
     private void AddCheck(Control page, string text, int x, int y, bool value, Action<Settings, bool> set)
