@@ -1,0 +1,85 @@
+using System.Diagnostics;
+using System.Reflection;
+
+namespace Welmetia.Tests;
+
+public class ConverterTests
+{
+    private static string NewDir()
+    {
+        var d = Path.Combine(Path.GetTempPath(), "conv-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(d);
+        return d;
+    }
+
+    private static string Run(string exe, string args)
+    {
+        using var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return output;
+    }
+
+    private static string Clip(string dir)
+    {
+        var f = Path.Combine(dir, "klip.mp4");
+        Run("ffmpeg", $"-v error -f lavfi -i testsrc=duration=3:size=160x120:rate=10 -f lavfi -i sine=duration=3 -c:v libx264 -pix_fmt yuv420p -c:a aac -shortest \"{f}\"");
+        return f;
+    }
+
+    // Adds the file and picks the target the way the user does, then runs the form's conversion
+    // (off the test's synchronization context, which no message loop pumps here).
+    private static Task Convert(ConverterForm form, string file, string ext)
+    {
+        form.Controls.OfType<FileDropList>().Single().AddFiles(new[] { file });
+        form.Controls.OfType<DarkCombo>().Single().SelectedIndex = Array.FindIndex(ConverterForm.Targets, t => t.Ext == ext);
+        return Task.Run(() => form.ConvertAllAsync("ffmpeg"));
+    }
+
+    [Fact]
+    public async Task Mp4ToMp3KeepsTheDuration()
+    {
+        var clip = Clip(NewDir());
+        await Convert(new ConverterForm(), clip, ".mp3");
+        var mp3 = Path.ChangeExtension(clip, ".mp3");
+        var duration = double.Parse(Run("ffprobe", $"-v error -show_entries format=duration -of csv=p=0 \"{mp3}\""), System.Globalization.CultureInfo.InvariantCulture);
+        Assert.InRange(duration, 2.8, 3.3);
+    }
+
+    [Fact]
+    public async Task Mp4ToGifIsAnimated()
+    {
+        var clip = Clip(NewDir());
+        await Convert(new ConverterForm(), clip, ".gif");
+        var frames = Run("ffprobe", $"-v error -count_frames -show_entries stream=nb_read_frames -of csv=p=0 \"{Path.ChangeExtension(clip, ".gif")}\"");
+        Assert.True(int.Parse(frames.Trim()) > 10);
+    }
+
+    [Fact]
+    public async Task StopRemovesThePartialFile()
+    {
+        var wav = Path.Combine(NewDir(), "uzun.wav");
+        Run("ffmpeg", $"-v error -f lavfi -i sine=duration=1800:sample_rate=8000 -c:a pcm_u8 \"{wav}\"");
+        var form = new ConverterForm();
+        var run = Convert(form, wav, ".mp3");
+        var mp3 = Path.ChangeExtension(wav, ".mp3");
+        SpinWait.SpinUntil(() => File.Exists(mp3), 30000);
+        Assert.True(File.Exists(mp3));
+        form.Controls.OfType<PillButton>().Single(b => b.Text == "Durdur").PerformClick();
+        await run;
+        Assert.False(File.Exists(mp3));
+        Assert.Null(typeof(ConverterForm).GetField("_cts", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form));
+    }
+
+    [Fact]
+    public async Task NonMediaReportsFfmpegsErrorAndLeavesNothing()
+    {
+        var dir = NewDir();
+        var bad = Path.Combine(dir, "metin.mp4");
+        File.WriteAllText(bad, "bu bir video değil");
+        var form = new ConverterForm();
+        await Convert(form, bad, ".mp3");
+        Assert.Contains(form.Controls.OfType<Label>(), l => l.Text.Contains("metin.mp4: ") && l.Text.Contains("Invalid data"));
+        Assert.Equal(new[] { bad }, Directory.GetFiles(dir));
+    }
+}
