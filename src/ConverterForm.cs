@@ -96,7 +96,7 @@ internal sealed class ConverterForm : Form
     }
 
     /// <summary>Listedeki dosyaları sırayla seçili hedefe çevirir; durum satırı her sonucu bildirir.</summary>
-    internal async Task ConvertAllAsync(string ffmpeg)
+    private async Task ConvertAllAsync(string ffmpeg)
     {
         if (_cts != null) return;
         var files = _drop.List.Items.Cast<string>().ToList();

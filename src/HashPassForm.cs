@@ -109,8 +109,8 @@ internal sealed class HashPassForm : Form
         _passStatus = DarkUi.MakeText("", new Rectangle(16, 330, 608, 30), 9.75f, UiKit.InkSoft);
         _length.Bounds = new Rectangle(106, 16, 120, 40);
         _wordCount.Bounds = new Rectangle(106, 232, 120, 40);
-        var makePass = new PillButton { Text = "Üret", Glyph = DarkUi.GlyphRefresh, Primary = true, Bounds = new Rectangle(424, 106, 100, 42) };
-        var makePhrase = new PillButton { Text = "Üret", Glyph = DarkUi.GlyphRefresh, Primary = true, Bounds = new Rectangle(424, 284, 100, 42) };
+        var makePass = new PillButton { Text = "Üret", Glyph = DarkUi.GlyphRefresh, Primary = true, Bounds = new Rectangle(414, 106, 100, 42) };
+        var makePhrase = new PillButton { Text = "Üret", Glyph = DarkUi.GlyphRefresh, Primary = true, Bounds = new Rectangle(414, 284, 100, 42) };
         makePass.Click += (_, _) =>
         {
             _password.Text = MakePassword(_length.Value, _upper.Checked, _lower.Checked, _digits.Checked, _symbols.Checked);
@@ -120,14 +120,14 @@ internal sealed class HashPassForm : Form
         foreach (Control c in new Control[]
                  {
                      DarkUi.MakeText("Uzunluk", new Rectangle(16, 16, 90, 40)), _length, _upper, _lower, _digits, _symbols,
-                     new FieldBox(_password) { Bounds = new Rectangle(16, 106, 398, 42) }, makePass,
-                     CopyButton(_password, new Rectangle(534, 106, 90, 42), () => _passStatus),
+                     new FieldBox(_password) { Bounds = new Rectangle(16, 106, 388, 42) }, makePass,
+                     CopyButton(_password, new Rectangle(524, 106, 100, 42), () => _passStatus),
                      new Panel { Bounds = new Rectangle(16, 170, 608, 1), BackColor = UiKit.SurfaceLine },
                      DarkUi.MakeText("Parola cümlesi (Türkçe kelimeler)", new Rectangle(16, 184, 400, 36), 11f),
                      DarkUi.MakeText("Kelime", new Rectangle(16, 232, 90, 40)), _wordCount,
                      DarkUi.MakeText("Ayraç", new Rectangle(246, 232, 70, 40)), new FieldBox(_separator) { Bounds = new Rectangle(316, 232, 80, 40) },
-                     new FieldBox(_phrase) { Bounds = new Rectangle(16, 284, 398, 42) }, makePhrase,
-                     CopyButton(_phrase, new Rectangle(534, 284, 90, 42), () => _passStatus), _passStatus,
+                     new FieldBox(_phrase) { Bounds = new Rectangle(16, 284, 388, 42) }, makePhrase,
+                     CopyButton(_phrase, new Rectangle(524, 284, 100, 42), () => _passStatus), _passStatus,
                  })
             pass.Controls.Add(c);
 

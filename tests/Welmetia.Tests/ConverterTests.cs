@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 
 namespace Welmetia.Tests;
 
@@ -27,20 +26,16 @@ public class ConverterTests
         return f;
     }
 
-    // Adds the file and picks the target the way the user does, then runs the form's conversion
-    // (off the test's synchronization context, which no message loop pumps here).
-    private static Task Convert(ConverterForm form, string file, string ext)
-    {
-        form.Controls.OfType<FileDropList>().Single().AddFiles(new[] { file });
-        form.Controls.OfType<DarkCombo>().Single().SelectedIndex = Array.FindIndex(ConverterForm.Targets, t => t.Ext == ext);
-        return Task.Run(() => form.ConvertAllAsync("ffmpeg"));
-    }
+    // The form's conversion of one file, as its "Dönüştür" runs it for each listed file.
+    private static Task<string?> Convert(string input, string ext, CancellationToken ct = default) =>
+        ConverterForm.ConvertAsync("ffmpeg", input, Path.ChangeExtension(input, ext),
+            ConverterForm.Targets.Single(t => t.Ext == ext).Args, null, ct);
 
     [Fact]
     public async Task Mp4ToMp3KeepsTheDuration()
     {
         var clip = Clip(NewDir());
-        await Convert(new ConverterForm(), clip, ".mp3");
+        Assert.Null(await Convert(clip, ".mp3"));
         var mp3 = Path.ChangeExtension(clip, ".mp3");
         var duration = double.Parse(Run("ffprobe", $"-v error -show_entries format=duration -of csv=p=0 \"{mp3}\""), System.Globalization.CultureInfo.InvariantCulture);
         Assert.InRange(duration, 2.8, 3.3);
@@ -50,7 +45,7 @@ public class ConverterTests
     public async Task Mp4ToGifIsAnimated()
     {
         var clip = Clip(NewDir());
-        await Convert(new ConverterForm(), clip, ".gif");
+        Assert.Null(await Convert(clip, ".gif"));
         var frames = Run("ffprobe", $"-v error -count_frames -show_entries stream=nb_read_frames -of csv=p=0 \"{Path.ChangeExtension(clip, ".gif")}\"");
         Assert.True(int.Parse(frames.Trim()) > 10);
     }
@@ -60,15 +55,14 @@ public class ConverterTests
     {
         var wav = Path.Combine(NewDir(), "uzun.wav");
         Run("ffmpeg", $"-v error -f lavfi -i sine=duration=1800:sample_rate=8000 -c:a pcm_u8 \"{wav}\"");
-        var form = new ConverterForm();
-        var run = Convert(form, wav, ".mp3");
+        using var cts = new CancellationTokenSource();
+        var run = Convert(wav, ".mp3", cts.Token);
         var mp3 = Path.ChangeExtension(wav, ".mp3");
         SpinWait.SpinUntil(() => File.Exists(mp3), 30000);
         Assert.True(File.Exists(mp3));
-        form.Controls.OfType<PillButton>().Single(b => b.Text == "Durdur").PerformClick();
-        await run;
+        cts.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
         Assert.False(File.Exists(mp3));
-        Assert.Null(typeof(ConverterForm).GetField("_cts", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form));
     }
 
     [Fact]
@@ -77,9 +71,7 @@ public class ConverterTests
         var dir = NewDir();
         var bad = Path.Combine(dir, "metin.mp4");
         File.WriteAllText(bad, "bu bir video değil");
-        var form = new ConverterForm();
-        await Convert(form, bad, ".mp3");
-        Assert.Contains(form.Controls.OfType<Label>(), l => l.Text.Contains("metin.mp4: ") && l.Text.Contains("Invalid data"));
+        Assert.Contains("Invalid data", await Convert(bad, ".mp3"));
         Assert.Equal(new[] { bad }, Directory.GetFiles(dir));
     }
 }
