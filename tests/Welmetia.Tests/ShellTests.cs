@@ -19,8 +19,8 @@ public class ShellTests
     {
         using var hub = new HubForm();
         hub.Show();
-        var search = Priv.Get<TextBox>(hub, "_search");
-        var cards = Priv.Get<List<(ModuleCard Card, string Haz)>>(hub, "_cards");
+        var search = FormDriver.Get<TextBox>(hub, "_search");
+        var cards = FormDriver.Get<List<(ModuleCard Card, string Haz)>>(hub, "_cards");
         Assert.Equal(20, cards.Count);
 
         search.Text = "pdf";
@@ -28,9 +28,9 @@ public class ShellTests
 
         search.Text = "zzqqxx";
         Assert.DoesNotContain(cards, c => c.Card.Visible);
-        Assert.True(Priv.Get<Label>(hub, "_noResult").Visible);
+        Assert.True(FormDriver.Get<Label>(hub, "_noResult").Visible);
 
-        Priv.Raise(search, "OnKeyDown", new KeyEventArgs(Keys.Escape));
+        FormDriver.Raise(search, "OnKeyDown", new KeyEventArgs(Keys.Escape));
         Assert.Equal("", search.Text);
         Assert.All(cards, c => Assert.True(c.Card.Visible));
     }
@@ -40,15 +40,15 @@ public class ShellTests
     {
         using var hub = new HubForm();
         hub.Show();
-        var cards = Priv.Get<List<(ModuleCard Card, string Haz)>>(hub, "_cards");
-        void Open(string title) => Priv.Raise(cards.Single(c => c.Card.Title == title).Card, "OnClick", EventArgs.Empty);
+        var cards = FormDriver.Get<List<(ModuleCard Card, string Haz)>>(hub, "_cards");
+        void Open(string title) => FormDriver.Raise(cards.Single(c => c.Card.Title == title).Card, "OnClick", EventArgs.Empty);
         int Uses() => AppPrefs.Load().ToolUses.TryGetValue("Medya Dönüştürücü", out int n) ? n : 0;
         int before = Uses();
         Open("Hash ve Parola");
         Open("Medya Dönüştürücü");
         Open("Medya Dönüştürücü");
         Assert.Equal(before + 2, Uses());
-        var row = Priv.Get<FlowLayoutPanel>(hub, "_recentRow").Controls.Cast<Control>().Select(c => c.Text).ToList();
+        var row = FormDriver.Get<FlowLayoutPanel>(hub, "_recentRow").Controls.Cast<Control>().Select(c => c.Text).ToList();
         Assert.Equal(["Medya Dönüştürücü", "Hash ve Parola"], row.Take(2));
         foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != hub).ToList()) f.Dispose();
     }
@@ -56,15 +56,29 @@ public class ShellTests
     [Fact]
     public void ClosingHidesToTrayOnceHintedAndTrayExitCloses()
     {
-        var hub = new HubForm();
-        hub.Show();
-        hub.Close();
-        Assert.False(hub.IsDisposed);
-        Assert.False(hub.Visible);
-        Assert.True(AppPrefs.Load().TrayHintShown);
-        var menu = Priv.Get<ContextMenuStrip>(hub, "_trayMenu");
-        menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Çıkış").PerformClick();
-        Assert.True(hub.IsDisposed);
+        // Mono's Application.Exit posts a quit message to the calling thread's queue: a thread of
+        // its own keeps that from ending the modal loops of later tests.
+        Exception? failure = null;
+        var thread = new Thread(() =>
+        {
+            try
+            {
+                var hub = new HubForm();
+                hub.Show();
+                hub.Close();
+                Assert.False(hub.IsDisposed);
+                Assert.False(hub.Visible);
+                Assert.True(AppPrefs.Load().TrayHintShown);
+                var menu = FormDriver.Get<ContextMenuStrip>(hub, "_trayMenu");
+                menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Çıkış").PerformClick();
+                Assert.True(hub.IsDisposed);
+            }
+            catch (Exception ex) { failure = ex; }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (failure != null) throw failure;
     }
 
     [Fact]
@@ -100,15 +114,15 @@ public class ShellTests
         using var form = new SettingsForm();
         form.Show();
         var def = GlobalHotkeys.All.First(d => d.Customizable);
-        Priv.Call(form, "StartCapture", def);
-        var status = Priv.Get<Label>(form, "_hotkeyStatus");
+        FormDriver.Call(form, "StartCapture", def);
+        var status = FormDriver.Get<Label>(form, "_hotkeyStatus");
         var msg = new Message();
         object[] args = [msg, Keys.Shift | Keys.K];
-        Priv.Call(form, "ProcessCmdKey", args);
+        FormDriver.Call(form, "ProcessCmdKey", args);
         Assert.StartsWith("Birleşimde Win, Ctrl ya da Alt olmalı", status.Text);
 
         args = [msg, Keys.Control | Keys.Shift | Keys.K];
-        Priv.Call(form, "ProcessCmdKey", args);
+        FormDriver.Call(form, "ProcessCmdKey", args);
         Assert.Equal("Ctrl+Shift+K", AppPrefs.Load().HotkeyOverrides[def.Id.ToString()]);
     }
 }
