@@ -71,6 +71,7 @@ public sealed class HubForm : Form
     private ToolStripMenuItem? _trayUpdateItem;
     private GlobalHotkeys? _hotkeys;
     private bool _exiting;
+    private bool _cleanedUp;
     private readonly bool _trayStart;
     private bool _startHidden;
     private readonly bool _afterUpdate;
@@ -181,6 +182,8 @@ public sealed class HubForm : Form
             }
         };
         FormClosed += (_, _) => Cleanup();
+        // Mono's Application.Exit can dispose the hidden hub without FormClosed: clean up then too.
+        Disposed += (_, _) => Cleanup();
         SingleInstance.ShowRequested += OnShowRequested;
     }
 
@@ -493,6 +496,8 @@ public sealed class HubForm : Form
 
     private void Cleanup()
     {
+        if (_cleanedUp) return;
+        _cleanedUp = true;
         // Static event handlers are removed so a closed hub is no longer invoked.
         AppPrefs.Changed -= OnPrefsChanged;
         SingleInstance.ShowRequested -= OnShowRequested;

@@ -16,6 +16,8 @@ internal sealed class Modal : IDisposable
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = 200 };
     private readonly SynchronizationContext? _oldContext = SynchronizationContext.Current;
     private Form? _seen;
+    // A window left open by an earlier test is never taken for this test's dialog.
+    private readonly HashSet<Form> _before = [.. Application.OpenForms.Cast<Form>()];
     private string? _fault;
     public readonly List<string> Messages = [];
 
@@ -34,7 +36,7 @@ internal sealed class Modal : IDisposable
         SynchronizationContext.SetSynchronizationContext(_pump);
         _timer.Tick += (_, _) =>
         {
-            var m = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !f.InvokeRequired);
+            var m = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !f.InvokeRequired && !_before.Contains(f));
             // Answered on the second look, once Mono's file dialog has filled its view.
             if (m == null || m != _seen) { _seen = m; return; }
             _seen = null;
