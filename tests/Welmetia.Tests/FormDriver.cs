@@ -46,6 +46,19 @@ internal static class FormDriver
 
     [ThreadStatic] private static PumpContext? _pump;
 
+    private sealed class Restore(SynchronizationContext? old) : IDisposable
+    {
+        public void Dispose() => SynchronizationContext.SetSynchronizationContext(old);
+    }
+
+    /// <summary>Until disposed, what the code under test awaits comes back through Until.</summary>
+    public static IDisposable UiContext()
+    {
+        var old = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(_pump ??= new PumpContext());
+        return new Restore(old);
+    }
+
     /// <summary>Clicks b so that what its handler awaits comes back through Until.</summary>
     public static void Click(PillButton b)
     {

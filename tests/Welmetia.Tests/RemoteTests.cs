@@ -5,17 +5,7 @@ namespace Welmetia.Tests;
 [Collection("Relay")]
 public class RemoteTests(RelayFixture relay)
 {
-    private static bool Until(Func<bool> done, int ms = 15000)
-    {
-        var sw = System.Diagnostics.Stopwatch.StartNew();
-        while (!done())
-        {
-            if (sw.ElapsedMilliseconds > ms) return false;
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-        return true;
-    }
+    private static bool Until(Func<bool> done, int ms = 15000) => FormDriver.Until(done, ms);
 
     /// <summary>Waits while the UI thread goes on (continuations come back to it).</summary>
     private static T Run<T>(Task<T> task)
@@ -29,7 +19,7 @@ public class RemoteTests(RelayFixture relay)
     /// <summary>A sharing host whose user answers the consent question with accept.</summary>
     private static HostService Host(bool accept)
     {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        FormDriver.UiContext();
         var host = new HostService(_ => Task.FromResult(accept));
         Assert.Null(Run(host.StartAsync()));
         return host;

@@ -18,7 +18,7 @@ public class ScreenRecorderTests
     [Fact]
     public void FullScreenRecordingIsPlayableAndNotBlack()
     {
-        using var ui = new UiContext();
+        using var ui = FormDriver.UiContext();
         using var bright = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual,
             Bounds = new Rectangle(40, 40, 300, 300), BackColor = Color.Yellow, TopMost = true };
         bright.Show();
@@ -56,7 +56,7 @@ public class ScreenRecorderTests
     [Fact]
     public void RegionRecordingAsGifKeepsTheRegionSize()
     {
-        using var ui = new UiContext();
+        using var ui = FormDriver.UiContext();
         var output = Path.Combine(Path.GetTempPath(), "bolge.gif");
         var recorder = new ScreenRecorder();
         recorder.Start(ScreenRecorder.FindFfmpeg()!, output, new Rectangle(100, 100, 320, 240), 10,
@@ -73,7 +73,7 @@ public class ScreenRecorderTests
     [Fact]
     public void RecordingWithSystemSoundAndMicrophoneHasAnAudioStream()
     {
-        using var ui = new UiContext();
+        using var ui = FormDriver.UiContext();
         var mic = Assert.Single(ScreenRecorder.ListMicrophones());
         var output = Path.Combine(Path.GetTempPath(), "sesli.mp4");
         var recorder = new ScreenRecorder();
@@ -90,7 +90,7 @@ public class ScreenRecorderTests
     [Fact]
     public void HotkeysStartPauseAndStopAndPausedTimeIsLeftOut()
     {
-        using var ui = new UiContext();
+        using var ui = FormDriver.UiContext();
         var started = DateTime.Now.AddSeconds(-1);
         var form = ScreenRecorderForm.ShowOrActivate();
         try
@@ -142,22 +142,11 @@ public class ScreenRecorderTests
         form.Close();
     }
 
-    /// <summary>Like the program, the recorder's awaits come back to this thread (run by Pump).</summary>
-    private sealed class UiContext : IDisposable
-    {
-        private readonly SynchronizationContext? _previous = SynchronizationContext.Current;
-        public UiContext() => SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        public void Dispose() => SynchronizationContext.SetSynchronizationContext(_previous);
-    }
-
     private static IEnumerable<Control> Controls(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(c => Controls(c).Prepend(c));
 
-    private static void Pump(int ms)
-    {
-        var clock = Stopwatch.StartNew();
-        while (clock.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(15); }
-    }
+    /// <summary>Runs the message loop and the recorder's awaits (they come back to this thread).</summary>
+    private static void Pump(int ms) => FormDriver.Until(() => false, ms);
 
     private static T Wait<T>(Task<T> task)
     {
