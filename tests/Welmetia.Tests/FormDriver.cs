@@ -82,7 +82,13 @@ internal static class FormDriver
         return cond();
     }
 
-    /// <summary>Answers every message box with r while the returned timer lives.</summary>
+    /// <summary>Mono's Timer.Dispose leaves the timer ticking: it is stopped first.</summary>
+    private sealed class Stopping(System.Windows.Forms.Timer timer) : IDisposable
+    {
+        public void Dispose() { timer.Stop(); timer.Dispose(); }
+    }
+
+    /// <summary>Answers every message box with r until the result is disposed.</summary>
     public static IDisposable Answer(DialogResult r)
     {
         var t = new System.Windows.Forms.Timer { Interval = 100 };
@@ -92,7 +98,7 @@ internal static class FormDriver
                 f.DialogResult = r;
         };
         t.Start();
-        return t;
+        return new Stopping(t);
     }
 
     public static string TempDir() =>

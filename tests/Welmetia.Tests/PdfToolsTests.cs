@@ -92,6 +92,7 @@ internal sealed class Modal : IDisposable
 
     public void Dispose()
     {
+        _timer.Stop();
         _timer.Dispose();
         SynchronizationContext.SetSynchronizationContext(_oldContext);
     }

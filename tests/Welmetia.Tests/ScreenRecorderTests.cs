@@ -117,6 +117,7 @@ public class ScreenRecorderTests
             ScreenRecorderForm.HotkeyToggle();                    // recording: stops it
             var clock = Stopwatch.StartNew();
             while (!answered && clock.Elapsed.TotalSeconds < 20) Pump(50);
+            dismiss.Stop();
             Assert.True(answered);
         }
         finally

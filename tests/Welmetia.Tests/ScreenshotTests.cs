@@ -12,6 +12,7 @@ public class ScreenshotTests
         t.Tick += (_, _) =>
         {
             if (Application.OpenForms.OfType<RegionSelector>().FirstOrDefault(f => f.Visible && !f.InvokeRequired) is not { } s) return;
+            t.Stop();
             t.Dispose();
             act(s);
         };
