@@ -313,6 +313,8 @@ internal sealed class AnnotCanvas : Control
         var text = tb.Text.Trim();
         Controls.Remove(tb);
         tb.Dispose();
+        // Focus goes back to the canvas, so the form's shortcuts keep working (Mono moves it nowhere).
+        Focus();
         // Empty or whitespace-only input adds no annotation.
         if (text.Length > 0) _owner.Add(new TextAnnot(_textAt, text, _owner.CurrentColor));
     }
@@ -323,6 +325,7 @@ internal sealed class AnnotCanvas : Control
         if (tb == null) return;
         _textBox = null;
         Controls.Remove(tb); tb.Dispose();
+        Focus();
     }
 
     protected override void OnPaint(PaintEventArgs e)

@@ -642,23 +642,18 @@ public sealed class PdfToolsForm : Form
     // PDF'i açar; parola korumalıysa parola kullanıcıya sorulur ve girilen parola _openedPassword'da
     // tutulur. Vazgeçilirse OperationCanceledException (RunBusyAsync altında "iptal" sayılır).
     private PdfDocument OpenPdf(string path, PdfDocumentOpenMode mode)
-    {
-        // PdfReader asks again after a wrong password; the repeated prompt says so.
-        var asked = false;
-        return PdfReader.Open(path, mode, new PdfPasswordProvider(args =>
+        => PdfReader.Open(path, mode, new PdfPasswordProvider(args =>
         {
             // The password callback runs on the worker thread, so the prompt is marshalled to the
             // UI thread with Invoke. This is why the form must stay open while a job runs.
             var openedPassword = (string?)Invoke(new Func<string?>(() => DarkPrompt.Ask(this, "Parola gerekli",
-                (asked ? "Parola yanlış. " : "") + "\"" + Path.GetFileName(path) + "\" parola korumalı. Parolayı girin:", "", true)));
-            asked = true;
+                "\"" + Path.GetFileName(path) + "\" parola korumalı. Parolayı girin:", "", true)));
             if (openedPassword == null) { args.Abort = true; return; }
             args.Password = openedPassword;
             // Lets the Pages tab pass this password on to thumbnail rendering. RunBusyAsync clears
             // it at the start of the next job.
             _openedPassword = (path, openedPassword);
         })) ?? throw new OperationCanceledException("Parola girilmedi.");
-    }
 
     // --- Sayfa 4: Sayfaları düzenle (döndür / sırala / sil — görsel ızgara) ---
 

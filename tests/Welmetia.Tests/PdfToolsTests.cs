@@ -270,7 +270,7 @@ public class PdfToolsTests
         Modal.Button(page, "Parolayı kaldır…").PerformClick();
         modal.Until(() => true);
         Assert.Equal([301, 302], Widths(Path.Combine(dir, "belge_parolasiz.pdf")));
-        Assert.StartsWith("Parola yanlış. ", modal.Messages[modal.Messages.Count - 2]);
+        Assert.Equal(2, modal.Messages.Count(m => m.EndsWith("\"belge_parolali.pdf\" parola korumalı. Parolayı girin:")));
         form.Close();
     }
 

@@ -99,6 +99,18 @@ public class ScreenshotTests
         Assert.Equal(new Size(100, 50), ed.Composite.Size);
         Assert.Contains("100 × 50", ed.Text);
 
+        // After a text box ends (Enter or Esc) the keys come back to the window.
+        var canvas = ed.Controls.OfType<AnnotCanvas>().Single();
+        Pill(ed, "\uE8D2");   // Yazı
+        foreach (var key in new[] { Keys.Enter, Keys.Escape })
+        {
+            Drag(ed, new Point(20, 20), new Point(20, 20));
+            var box = canvas.Controls.OfType<TextBox>().Single();
+            box.Text = "Hi";
+            FormDriver.Raise(box, "OnKeyDown", new KeyEventArgs(key));
+            Assert.True(canvas.Focused);
+        }
+
         Assert.True(ClipboardSafe.TrySetText("metin", out _));
         Key(ed, Keys.Control | Keys.C);
         Assert.True(Clipboard.ContainsImage());
