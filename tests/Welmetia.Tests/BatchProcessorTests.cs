@@ -5,7 +5,7 @@ namespace Welmetia.Tests;
 [Collection("Forms 3-12")]
 public class BatchProcessorTests
 {
-    [Fact]
+    [UiFact]
     public void ImagesShrinkToJpegAndOverwriteReplacesInPlace()
     {
         var dir = FormDriver.TempDir();
@@ -35,7 +35,7 @@ public class BatchProcessorTests
         Assert.True(File.Exists(Path.Combine(dir, "saydam.jpg")));
     }
 
-    [Fact]
+    [UiFact]
     public void RenameWithTemplateThenUndo()
     {
         var dir = FormDriver.TempDir();

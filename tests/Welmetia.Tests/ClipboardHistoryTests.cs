@@ -10,7 +10,7 @@ public class ClipboardHistoryTests
 
     private static string[] Texts() => ClipboardHistoryStore.Entries.Select(e => e.Text).ToArray();
 
-    [Fact]
+    [UiFact]
     public void RecordsNewestFirstWithoutDuplicates()
     {
         ClipboardHistoryStore.Load();
@@ -31,7 +31,7 @@ public class ClipboardHistoryTests
         Assert.Equal(96, image.Thumb!.Width);
     }
 
-    [Fact]
+    [UiFact]
     public void ClearKeepsPinnedAndEmptiesClipboard()
     {
         ClipboardHistoryStore.Load();
@@ -47,7 +47,7 @@ public class ClipboardHistoryTests
         Assert.Empty(ClipboardHistoryStore.Entries);
     }
 
-    [Fact]
+    [UiFact]
     public void ApplyPutsOlderEntryBackWithoutReordering()
     {
         ClipboardHistoryStore.Load();
@@ -59,7 +59,7 @@ public class ClipboardHistoryTests
         Assert.Equal(new[] { "yeni", "eski" }, Texts());
     }
 
-    [Fact]
+    [UiFact]
     public void OptionsSurviveReload()
     {
         ClipboardHistoryStore.SaveOptions(new ClipboardOptions { IgnoredApps = ["Gizli.exe"], AutoClearMinutes = 5 });
@@ -69,7 +69,7 @@ public class ClipboardHistoryTests
         ClipboardHistoryStore.SaveOptions(new ClipboardOptions());
     }
 
-    [Fact]
+    [UiFact]
     public void PersistenceKeepsEncryptedTextsOnlyWhileOn()
     {
         var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Welmetia", "clipboard-history.dat");

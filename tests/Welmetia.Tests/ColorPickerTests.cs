@@ -9,7 +9,7 @@ public class ColorPickerTests
 
     private static MouseEventArgs At(int x, int y, MouseButtons b = MouseButtons.Left) => new(b, 1, x, y, 0);
 
-    [Fact]
+    [UiFact]
     public void TextsOfKnownColours()
     {
         Assert.Equal("#FF0000", ColorPickerForm.Hex(Color.FromArgb(255, 0, 0)));
@@ -18,7 +18,7 @@ public class ColorPickerTests
         Assert.Equal("hsl(220, 60%, 50%)", ColorPickerForm.Hsl(Color.FromArgb(0x33, 0x66, 0xCC)));
     }
 
-    [Fact]
+    [UiFact]
     public void ClickPicksThePixelAfterAnArrowNudge()
     {
         using var shot = new Bitmap(40, 40);
@@ -34,7 +34,7 @@ public class ColorPickerTests
         Assert.Equal("#FF0000", ColorPickerForm.Hex(overlay.Picked));
     }
 
-    [Fact]
+    [UiFact]
     public void DragMeasuresTheDistance()
     {
         using var shot = new Bitmap(400, 300);

@@ -31,7 +31,7 @@ public class ConverterTests
         ConverterForm.ConvertAsync("ffmpeg", input, Path.ChangeExtension(input, ext),
             ConverterForm.Targets.Single(t => t.Ext == ext).Args, null, ct);
 
-    [Fact]
+    [UiFact]
     public async Task Mp4ToMp3KeepsTheDuration()
     {
         var clip = Clip(NewDir());
@@ -41,7 +41,7 @@ public class ConverterTests
         Assert.InRange(duration, 2.8, 3.3);
     }
 
-    [Fact]
+    [UiFact]
     public async Task Mp4ToGifIsAnimated()
     {
         var clip = Clip(NewDir());
@@ -50,7 +50,7 @@ public class ConverterTests
         Assert.True(int.Parse(frames.Trim()) > 10);
     }
 
-    [Fact]
+    [UiFact]
     public async Task StopRemovesThePartialFile()
     {
         var wav = Path.Combine(NewDir(), "uzun.wav");
@@ -65,7 +65,7 @@ public class ConverterTests
         Assert.False(File.Exists(mp3));
     }
 
-    [Fact]
+    [UiFact]
     public async Task NonMediaReportsFfmpegsErrorAndLeavesNothing()
     {
         var dir = NewDir();

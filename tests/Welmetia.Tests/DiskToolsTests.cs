@@ -11,7 +11,7 @@ public class DiskToolsTests
         File.WriteAllBytes(path, Enumerable.Repeat(fill, size).ToArray());
     }
 
-    [Fact]
+    [UiFact]
     public void ScanSizesBiggestFilesAndDeletingADeepFileUpdatesTheTree()
     {
         var dir = FormDriver.TempDir();
@@ -51,7 +51,7 @@ public class DiskToolsTests
         Assert.Equal(new[] { "orta.bin", "iki.bin" }, big.Items.Cast<BigFile>().Select(b => Path.GetFileName(b.Path)));
     }
 
-    [Fact]
+    [UiFact]
     public void TempCleanupDeletesOnlyFilesOlderThanADay()
     {
         var (_, before) = ((long, int))FormDriver.Call(typeof(DiskToolsForm), "MeasureTemp", true)!;
@@ -71,7 +71,7 @@ public class DiskToolsTests
         Assert.True(File.Exists(newFile));
     }
 
-    [Fact]
+    [UiFact]
     public void DuplicatesGroupByWasteAndAutoSelectKeepsTheOldest()
     {
         var dir = FormDriver.TempDir();

@@ -1,9 +1,64 @@
+using System.Collections.Concurrent;
 using System.Reflection;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 // WinForms state is shared: the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Welmetia.Tests;
+
+/// <summary>A test that runs on the test run's one UI thread (UiTestCase).</summary>
+[XunitTestCaseDiscoverer("Welmetia.Tests.UiFactDiscoverer", "Welmetia.Tests")]
+public sealed class UiFactAttribute : FactAttribute;
+
+public sealed class UiFactDiscoverer(IMessageSink sink) : IXunitTestCaseDiscoverer
+{
+    public IEnumerable<IXunitTestCase> Discover(ITestFrameworkDiscoveryOptions options, ITestMethod method, IAttributeInfo attribute) =>
+        [new UiTestCase(sink, options.MethodDisplayOrDefault(), options.MethodDisplayOptionsOrDefault(), method)];
+}
+
+/// <summary>
+/// WinForms under Mono binds message queues, timers and its synchronisation context to the thread
+/// that made them. So every test runs on one dedicated STA thread that pumps its messages while the
+/// test runs, as the program's own UI thread does.
+/// </summary>
+public sealed class UiTestCase : XunitTestCase
+{
+    private static BlockingCollection<Action>? _work;
+
+    private static BlockingCollection<Action> Start()
+    {
+        var work = new BlockingCollection<Action>();
+        var ui = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var run in work.GetConsumingEnumerable()) run();
+        }) { IsBackground = true, Name = "UI" };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        return work;
+    }
+
+    [Obsolete("For the deserializer only", true)]
+    public UiTestCase() { }
+
+    public UiTestCase(IMessageSink sink, TestMethodDisplay display, TestMethodDisplayOptions options, ITestMethod method)
+        : base(sink, display, options, method) { }
+
+    public override Task<RunSummary> RunAsync(IMessageSink sink, IMessageBus bus, object[] args, ExceptionAggregator aggregator, CancellationTokenSource cts)
+    {
+        var done = new TaskCompletionSource<RunSummary>();
+        (_work ??= Start()).Add(() =>
+        {
+            var run = base.RunAsync(sink, bus, args, aggregator, cts);
+            while (!run.IsCompleted) { Application.DoEvents(); Thread.Sleep(5); }
+            try { done.SetResult(run.Result); }
+            catch (Exception e) { done.SetException(e); }
+        });
+        return done.Task;
+    }
+}
 
 /// <summary>Reaches the forms' own members the way the program's events do.</summary>
 internal static class FormDriver

@@ -10,7 +10,7 @@ public class HashPassTests
         "ddaf35a193617abacc417349ae20413112e6fa4e89a97ea20a9eeee64b55d39a2192992a274fc1a836ba3c23a3feebbd454d4423643ce80e2a9ac94fa54ca49f",
     };
 
-    [Fact]
+    [UiFact]
     public void FourDigestsOfAKnownFile()
     {
         var f = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
@@ -18,7 +18,7 @@ public class HashPassTests
         Assert.Equal(Abc, HashPassForm.ComputeHashes(f, null, CancellationToken.None));
     }
 
-    [Fact]
+    [UiFact]
     public void VerifyIgnoresCaseAndSpaces()
     {
         Assert.Equal("SHA-256", HashPassForm.MatchName(" BA7816BF8F01CFEA 414140DE5DAE2223B00361A396177A9CB410FF61F20015AD\n", Abc));
@@ -27,7 +27,7 @@ public class HashPassTests
         Assert.Null(HashPassForm.MatchName("abc", new[] { "", "", "", "" }));
     }
 
-    [Fact]
+    [UiFact]
     public void PasswordUsesOnlyTheChosenSets()
     {
         var all = HashPassForm.MakePassword(20, true, true, true, true);
@@ -37,7 +37,7 @@ public class HashPassTests
         Assert.Equal("", HashPassForm.MakePassword(20, false, false, false, false));
     }
 
-    [Fact]
+    [UiFact]
     public void PassphraseIsWordsJoinedBySeparator()
     {
         var words = HashPassForm.MakePassphrase(5, "-").Split('-');

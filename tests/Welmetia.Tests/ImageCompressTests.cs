@@ -19,7 +19,7 @@ public class ImageCompressTests
 
     private static string Hash(string path) => Convert.ToBase64String(SHA256.Create().ComputeHash(File.ReadAllBytes(path)));
 
-    [Fact]
+    [UiFact]
     public void PresetShrinksLargeImagesAndKeepsOriginals()
     {
         var dir = NewDir();
@@ -44,7 +44,7 @@ public class ImageCompressTests
         Assert.True(new FileInfo(Path.Combine(dir, "foto_eposta.jpg")).Length < new FileInfo(jpg).Length);
     }
 
-    [Fact]
+    [UiFact]
     public void SmallImageIsCopiedWhenReencodingDoesNotShrinkIt()
     {
         var dir = NewDir();

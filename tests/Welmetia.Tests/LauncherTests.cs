@@ -13,7 +13,7 @@ public class LauncherTests
     private static void Enter(LauncherForm f) =>
         typeof(LauncherForm).GetMethod("RunSelected", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(f, null);
 
-    [Fact]
+    [UiFact]
     public void ToggleShowsThenHides()
     {
         LauncherForm.Toggle();
@@ -23,7 +23,7 @@ public class LauncherTests
         Assert.False(f.Visible);
     }
 
-    [Fact]
+    [UiFact]
     public void ToolIsFoundWithItsHotkeyAndOpenedByKey()
     {
         string? opened = null;
@@ -36,7 +36,7 @@ public class LauncherTests
         Assert.EndsWith(keys ?? "Welmetia aracı", LauncherForm.Search("renk seç").Single().Sub);
     }
 
-    [Fact]
+    [UiFact]
     public void CalculatorKeepsPrecedenceAndReportsErrors()
     {
         Assert.Equal(84, LauncherForm.Calculate("12*(3+4)", out _));
@@ -54,7 +54,7 @@ public class LauncherTests
         Assert.Equal("0,5", LauncherForm.Search("1/2")[0].Title);
     }
 
-    [Fact]
+    [UiFact]
     public void UnitsConvertWithinEachFamilyOnly()
     {
         Assert.Equal((5000d, "m"), LauncherForm.ConvertUnits("5 km m"));
@@ -66,7 +66,7 @@ public class LauncherTests
         Assert.Equal("212 °F", LauncherForm.Search("100 c f")[0].Title);
     }
 
-    [Fact]
+    [UiFact]
     public void SettingsPageFailsToStartWithMessage()
     {
         var f = ShowWith("ekran");

@@ -4,7 +4,7 @@ namespace Welmetia.Tests;
 
 public class MicMuteTests
 {
-    [Fact]
+    [UiFact]
     public void ToggleFlipsTheEndpointMuteAndIsMutedReportsIt()
     {
         using var en = new MMDeviceEnumerator();
@@ -20,7 +20,7 @@ public class MicMuteTests
         Assert.Equal(before, mic.AudioEndpointVolume.Mute);
     }
 
-    [Fact]
+    [UiFact]
     public void OptionsAreSavedToMicmuteJson()
     {
         MicMute.Corner = 2;

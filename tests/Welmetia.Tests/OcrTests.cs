@@ -16,7 +16,7 @@ public class OcrTests
         return bmp;
     }
 
-    [Fact]
+    [UiFact]
     public void OpenedImageIsRecognisedInTurkish()
     {
         var path = Path.Combine(Modal.Dir(), "yazi.png");
@@ -33,7 +33,7 @@ public class OcrTests
         form.Close();
     }
 
-    [Fact]
+    [UiFact]
     public void LayoutKeepsTwoColumnsApartWithTabs()
     {
         using var bmp = Draw(900, ("Ürün adı", 10, 10), ("Fiyat", 520, 10), ("Çilek reçeli", 10, 70), ("45 lira", 520, 70));
@@ -51,7 +51,7 @@ public class PathCollection;
 [Collection("PATH")]
 public class OcrWithoutTesseractTests
 {
-    [Fact]
+    [UiFact]
     public void FormSaysNoLanguageAndRecognitionFailsWithItsMessage()
     {
         var path = Environment.GetEnvironmentVariable("PATH");

@@ -155,7 +155,7 @@ public class PdfToolsTests
         return (form, Modal.All<RoundedPanel>(form).Where(p => p.Visible && p.Parent == form).Last());
     }
 
-    [Fact]
+    [UiFact]
     public void MergeKeepsListOrderAfterMovingUp()
     {
         var dir = Modal.Dir();
@@ -171,7 +171,7 @@ public class PdfToolsTests
         form.Close();
     }
 
-    [Fact]
+    [UiFact]
     public void SplitNamesEachPageAndRange()
     {
         var dir = Modal.Dir();
@@ -194,7 +194,7 @@ public class PdfToolsTests
         form.Close();
     }
 
-    [Fact]
+    [UiFact]
     public void ImagesToPdfMakesOnePagePerImageInBothSizes()
     {
         var dir = Modal.Dir();
@@ -218,7 +218,7 @@ public class PdfToolsTests
         form.Close();
     }
 
-    [Fact]
+    [UiFact]
     public void PageEditShowsThumbnailsAndSavesRotationMoveAndDeletion()
     {
         var dir = Modal.Dir();
@@ -248,7 +248,7 @@ public class PdfToolsTests
         form.Close();
     }
 
-    [Fact]
+    [UiFact]
     public void PasswordAddThenRemoveReportsWrongPassword()
     {
         var dir = Modal.Dir();
@@ -274,7 +274,7 @@ public class PdfToolsTests
         form.Close();
     }
 
-    [Fact]
+    [UiFact]
     public void ExtractImagesWritesTheJpegAsIsAndThePngAsPng()
     {
         var dir = Modal.Dir();

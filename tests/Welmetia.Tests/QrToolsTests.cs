@@ -3,7 +3,7 @@ namespace Welmetia.Tests;
 [Collection("WinForms")]
 public class QrToolsTests
 {
-    [Fact]
+    [UiFact]
     public void SavedQrReadsBackAndLinkAsksBeforeOpening()
     {
         var png = Path.Combine(Modal.Dir(), "qr-kod.png");
@@ -26,7 +26,7 @@ public class QrToolsTests
         form.Close();
     }
 
-    [Fact]
+    [UiFact]
     public void ContentOver2000BytesIsRefused()
     {
         var form = new QrToolsForm();

@@ -54,7 +54,7 @@ public class RemoteTests(RelayFixture relay)
 
     private static string Log(ChatPanel chat) => All(chat).OfType<TextBox>().Single(b => b.ReadOnly).Text;
 
-    [Fact]
+    [UiFact]
     public void AcceptedSessionShowsTheHostScreen()
     {
         using var marker = new Form { BackColor = Color.Magenta, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(0, 0, 300, 200), TopMost = true };
@@ -78,7 +78,7 @@ public class RemoteTests(RelayFixture relay)
         }, 30000));
     }
 
-    [Fact]
+    [UiFact]
     public void DeniedViewerIsTold()
     {
         using var host = Host(false);
@@ -88,7 +88,7 @@ public class RemoteTests(RelayFixture relay)
         Assert.False(Application.OpenForms.OfType<HostSessionForm>().Any());
     }
 
-    [Fact]
+    [UiFact]
     public void ChatGoesBothWays()
     {
         using var host = Host(true);
@@ -103,7 +103,7 @@ public class RemoteTests(RelayFixture relay)
         Assert.True(Until(() => Log(viewerChat).Contains("Karşı taraf: selam")));
     }
 
-    [Fact]
+    [UiFact]
     public void FileGoesEachWay()
     {
         using var host = Host(true);
@@ -132,7 +132,7 @@ public class RemoteTests(RelayFixture relay)
         Assert.Equal("sahibin dosyası", File.ReadAllText(logs.Single()["Dosya alındı: ".Length..]));
     }
 
-    [Fact]
+    [UiFact]
     public void ClipboardTextGoesBothWays()
     {
         using var host = Host(true);
@@ -145,7 +145,7 @@ public class RemoteTests(RelayFixture relay)
         Assert.True(Until(() => { lock (got) return got.Any(g => g.Type == MsgType.Clipboard && Encoding.UTF8.GetString(g.Data, 1, g.Data.Length - 1) == "yerelde kopyalandı"); }));
     }
 
-    [Fact]
+    [UiFact]
     public void ViewOnlyPermissionsBlockInput()
     {
         var s = Settings.Load();
@@ -171,7 +171,7 @@ public class RemoteTests(RelayFixture relay)
         Assert.True(Until(() => infos.Contains("Uzaktan fare ve klavye bu bilgisayarda uygulanamadı.")));
     }
 
-    [Fact]
+    [UiFact]
     public void SavedDeviceQuickConnects()
     {
         using var host = Host(true);

@@ -22,7 +22,7 @@ public class ScreenAnnotateTests
         return png.GetPixel(x, y);
     }
 
-    [Fact]
+    [UiFact]
     public void DrawSessionSavesTheStrokeAndEscEndsIt()
     {
         int ended = 0;
@@ -49,7 +49,7 @@ public class ScreenAnnotateTests
         finally { ScreenAnnotate.Ended -= onEnded; ScreenAnnotate.Current?.Close(); }
     }
 
-    [Fact]
+    [UiFact]
     public void ZoomStaysBetweenOneAndAQuarterAndEight()
     {
         Assert.True(ScreenAnnotate.StartZoom());
@@ -64,7 +64,7 @@ public class ScreenAnnotateTests
         finally { f.Close(); }
     }
 
-    [Fact]
+    [UiFact]
     public void ToggleOpensThenClosesAndABusyCaptureRefusesTheStart()
     {
         int ended = 0;

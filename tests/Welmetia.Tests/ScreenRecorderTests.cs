@@ -15,7 +15,7 @@ public class ScreenRecorderTests
             Environment.SetEnvironmentVariable("PATH", Path.Combine(dir.FullName, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
     }
 
-    [Fact]
+    [UiFact]
     public void FullScreenRecordingIsPlayableAndNotBlack()
     {
         using var ui = FormDriver.UiContext();
@@ -53,7 +53,7 @@ public class ScreenRecorderTests
         Assert.True(lit > 100, "frame is black");
     }
 
-    [Fact]
+    [UiFact]
     public void RegionRecordingAsGifKeepsTheRegionSize()
     {
         using var ui = FormDriver.UiContext();
@@ -70,7 +70,7 @@ public class ScreenRecorderTests
         Assert.Contains("height=240", probe);
     }
 
-    [Fact]
+    [UiFact]
     public void RecordingWithSystemSoundAndMicrophoneHasAnAudioStream()
     {
         using var ui = FormDriver.UiContext();
@@ -87,7 +87,7 @@ public class ScreenRecorderTests
         Assert.Contains("codec_type=audio", probe);
     }
 
-    [Fact]
+    [UiFact]
     public void HotkeysStartPauseAndStopAndPausedTimeIsLeftOut()
     {
         using var ui = FormDriver.UiContext();
@@ -133,7 +133,7 @@ public class ScreenRecorderTests
         Assert.InRange(Duration(Probe(video.FullName)), 1.2, 3.4);
     }
 
-    [Fact]
+    [UiFact]
     public void WindowModeShowsWhyTheWindowListIsEmpty()
     {
         using var form = new ScreenRecorderForm();

@@ -42,7 +42,7 @@ public class ScreenshotTests
 
     private static void Key(Form f, Keys k) => FormDriver.Call(f, "OnKeyDown", new KeyEventArgs(k));
 
-    [Fact]
+    [UiFact]
     public void PickRegionCropsTheDragInScreenCoordinates()
     {
         using var red = new Form { FormBorderStyle = FormBorderStyle.None, BackColor = Color.Red, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(100, 100, 200, 150) };
@@ -63,7 +63,7 @@ public class ScreenshotTests
         Assert.Equal(Color.Red.ToArgb(), shot.GetPixel(25, 20).ToArgb());
     }
 
-    [Fact]
+    [UiFact]
     public void EditorBoxAsksBeforeClosingAndSavesAChangedPng()
     {
         var ed = Editor(300, 200);
@@ -86,7 +86,7 @@ public class ScreenshotTests
         Assert.True(ed.IsDisposed);
     }
 
-    [Fact]
+    [UiFact]
     public void CropUndoRedoAndCtrlCThroughTheKeyboard()
     {
         var ed = Editor(300, 200);
@@ -118,7 +118,7 @@ public class ScreenshotTests
         Assert.True(ed.IsDisposed);
     }
 
-    [Fact]
+    [UiFact]
     public void EscInTheSelectorOpensNothingAndBringsTheEditorBack()
     {
         var ed = Editor(120, 80);
@@ -133,7 +133,7 @@ public class ScreenshotTests
         ed.Close();
     }
 
-    [Fact]
+    [UiFact]
     public void GateRefusesASecondPick()
     {
         Assert.True(CaptureGate.TryEnter());
@@ -148,7 +148,7 @@ public class ScreenshotTests
         CaptureGate.Exit();
     }
 
-    [Fact]
+    [UiFact]
     public void CardFullScreenOpensTheEditorAndWindowTakesItsFailurePath()
     {
         using var card = new ScreenshotForm();

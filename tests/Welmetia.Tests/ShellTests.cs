@@ -4,7 +4,7 @@ namespace Welmetia.Tests;
 
 public class ShellTests
 {
-    [Fact]
+    [UiFact]
     public void ErrorLogWritesAndTails()
     {
         ErrorLog.Write(new InvalidOperationException("birinci"), "deneme");
@@ -14,7 +14,7 @@ public class ShellTests
         Assert.Contains("ikinci", File.ReadAllText(ErrorLog.FilePath));
     }
 
-    [Fact]
+    [UiFact]
     public void HubSearchFiltersCardsAndEscClears()
     {
         using var hub = new HubForm();
@@ -35,7 +35,7 @@ public class ShellTests
         Assert.All(cards, c => Assert.True(c.Card.Visible));
     }
 
-    [Fact]
+    [UiFact]
     public void OpeningToolsFromCardsFillsTheRecentRowMostUsedFirst()
     {
         using var hub = new HubForm();
@@ -53,35 +53,24 @@ public class ShellTests
         foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != hub).ToList()) f.Dispose();
     }
 
-    [Fact]
+    [UiFact]
     public void ClosingHidesToTrayOnceHintedAndTrayExitCloses()
     {
-        // Mono's Application.Exit posts a quit message to the calling thread's queue: a thread of
-        // its own keeps that from ending the modal loops of later tests.
-        Exception? failure = null;
-        var thread = new Thread(() =>
-        {
-            try
-            {
-                var hub = new HubForm();
-                hub.Show();
-                hub.Close();
-                Assert.False(hub.IsDisposed);
-                Assert.False(hub.Visible);
-                Assert.True(AppPrefs.Load().TrayHintShown);
-                var menu = FormDriver.Get<ContextMenuStrip>(hub, "_trayMenu");
-                menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Çıkış").PerformClick();
-                Assert.True(hub.IsDisposed);
-            }
-            catch (Exception ex) { failure = ex; }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure != null) throw failure;
+        var hub = new HubForm();
+        hub.Show();
+        hub.Close();
+        Assert.False(hub.IsDisposed);
+        Assert.False(hub.Visible);
+        Assert.True(AppPrefs.Load().TrayHintShown);
+        var menu = FormDriver.Get<ContextMenuStrip>(hub, "_trayMenu");
+        menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Çıkış").PerformClick();
+        Assert.True(hub.IsDisposed);
+        // Mono's Application.Exit posts a quit message to this thread's queue: taken off here, it
+        // cannot end the modal loops of later tests.
+        Application.DoEvents();
     }
 
-    [Fact]
+    [UiFact]
     public void AutoStartWritesAndRemovesTheRunValueWithTheTrayFlag()
     {
         AutoStart.SetEnabled(true);
@@ -92,7 +81,7 @@ public class ShellTests
         Assert.False(AutoStart.IsEnabled());
     }
 
-    [Fact]
+    [UiFact]
     public void SecondStartHandsItsToolToTheFirstInstance()
     {
         var got = new TaskCompletionSource<string?>();
@@ -108,7 +97,7 @@ public class ShellTests
         finally { SingleInstance.ShowRequested -= handler; }
     }
 
-    [Fact]
+    [UiFact]
     public void HotkeyCaptureRejectsShiftOnlyAndStoresAValidCombination()
     {
         using var form = new SettingsForm();

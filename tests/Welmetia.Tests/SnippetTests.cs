@@ -18,7 +18,7 @@ public class SnippetTests
         Type(" ");
     }
 
-    [Fact]
+    [UiFact]
     public void SaveSurvivesRestartAndReportsWriteErrors()
     {
         var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Welmetia", "snippets.json");
@@ -42,7 +42,7 @@ public class SnippetTests
         Assert.Null(SnippetService.LastSaveError);
     }
 
-    [Fact]
+    [UiFact]
     public void MatchesByCaseRulesAndShorterTriggerFirst()
     {
         Use(new Snippet { Trigger = ";imza", Text = "İ" },
@@ -57,7 +57,7 @@ public class SnippetTests
         Assert.Null(Type("es"));
     }
 
-    [Fact]
+    [UiFact]
     public void ExpandsPlaceholdersAndMovesCaret()
     {
         var tr = new CultureInfo("tr-TR");
@@ -69,7 +69,7 @@ public class SnippetTests
         Assert.Equal(("\b\b" + day + " [pano]", 6), Type(" ;m"));
     }
 
-    [Fact]
+    [UiFact]
     public void NeverExpandsInTaggedField()
     {
         Use(new Snippet { Trigger = ";imza", Text = "Ad Soyad" });

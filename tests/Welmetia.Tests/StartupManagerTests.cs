@@ -8,7 +8,7 @@ public class StartupManagerTests
     private const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private const string Approved = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
 
-    [Fact]
+    [UiFact]
     public void MissingRunEntryIsFlaggedTogglesAndIsRemoved()
     {
         string name = "WelmetiaTest" + Guid.NewGuid().ToString("N");

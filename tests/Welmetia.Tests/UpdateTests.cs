@@ -44,7 +44,7 @@ public class UpdateTests : IClassFixture<UpdateServerFixture>
         return (form, status);
     }
 
-    [Fact]
+    [UiFact]
     public void CheckFindsTheNewerVersion()
     {
         var info = Announce(Newer);
@@ -52,10 +52,10 @@ public class UpdateTests : IClassFixture<UpdateServerFixture>
         Assert.Contains("deneme sunucusu", info.Notes);
     }
 
-    [Fact]
+    [UiFact]
     public void CurrentVersionIsNotOffered() => Assert.Null(Announce(Updater.CurrentVersion));
 
-    [Fact]
+    [UiFact]
     public void UpdateNowDownloadsAndVerifiesTheInstaller()
     {
         var (form, _) = ClickUpdate(Announce(Newer)!);
@@ -67,7 +67,7 @@ public class UpdateTests : IClassFixture<UpdateServerFixture>
         }
     }
 
-    [Fact]
+    [UiFact]
     public void BadHashIsRefusedAndTheFileRemoved()
     {
         var (form, status) = ClickUpdate(Announce(Newer, badHash: true)!);
@@ -79,7 +79,7 @@ public class UpdateTests : IClassFixture<UpdateServerFixture>
         }
     }
 
-    [Fact]
+    [UiFact]
     public void HotkeyWindowIsReleasedBeforeTheInstallerTakesOver()
     {
         var hotkeys = new GlobalHotkeys(new());
@@ -87,7 +87,7 @@ public class UpdateTests : IClassFixture<UpdateServerFixture>
         Assert.NotSame(hotkeys, GlobalHotkeys.Instance);
     }
 
-    [Fact]
+    [UiFact]
     public void SkipStoresTheVersion()
     {
         using var form = new UpdateForm(new UpdateInfo(Newer, "https://updates.example/x.exe", new string('0', 64), "", ""), true, null);

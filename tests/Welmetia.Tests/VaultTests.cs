@@ -5,7 +5,7 @@ namespace Welmetia.Tests;
 
 public class VaultTests
 {
-    [Fact]
+    [UiFact]
     public void RoundTripWrongPasswordAndDamagedLaterChunk()
     {
         var dir = Modal.Dir();
