@@ -76,7 +76,7 @@ public class ScreenshotTests
         var before = Directory.Exists(folder) ? Directory.GetFiles(folder) : Array.Empty<string>();
         Pill(ed, "\uE74E");   // Kaydet
         string saved = Directory.GetFiles(folder).Except(before).Single();
-        Assert.Matches(@"ekran-\d{8}-\d{6}\.png$", saved);
+        Assert.Matches(@"ekran-\d{8}-\d{6}(-\d+)?\.png$", saved);   // -1 when another save shared the second
         using (var png = new Bitmap(saved))
         {
             Assert.NotEqual(Color.White.ToArgb(), png.GetPixel(50, 80).ToArgb());
