@@ -32,7 +32,6 @@ public sealed class UiTestCase : XunitTestCase
         var work = new BlockingCollection<Action>();
         var ui = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             foreach (var run in work.GetConsumingEnumerable()) run();
         }) { IsBackground = true, Name = "UI" };
         ui.SetApartmentState(ApartmentState.STA);
@@ -51,10 +50,16 @@ public sealed class UiTestCase : XunitTestCase
         var done = new TaskCompletionSource<RunSummary>();
         (_work ??= Start()).Add(() =>
         {
-            var run = base.RunAsync(sink, bus, args, aggregator, cts);
-            while (!run.IsCompleted) { Application.DoEvents(); Thread.Sleep(5); }
-            try { done.SetResult(run.Result); }
-            catch (Exception e) { done.SetException(e); }
+            // A fault here fails the test instead of ending the thread that every test waits for.
+            try
+            {
+                if (SynchronizationContext.Current is not WindowsFormsSynchronizationContext)
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                var run = base.RunAsync(sink, bus, args, aggregator, cts);
+                while (!run.IsCompleted) { Application.DoEvents(); Thread.Sleep(5); }
+                done.SetResult(run.Result);
+            }
+            catch (Exception e) { done.TrySetException(e); }
         });
         return done.Task;
     }
