@@ -313,6 +313,7 @@ internal sealed class AnnotCanvas : Control
         var text = tb.Text.Trim();
         Controls.Remove(tb);
         tb.Dispose();
+        tb.Font.Dispose();
         // Focus goes back to the canvas, so the form's shortcuts keep working (Mono moves it nowhere).
         Focus();
         // Empty or whitespace-only input adds no annotation.
@@ -324,7 +325,7 @@ internal sealed class AnnotCanvas : Control
         var tb = _textBox;
         if (tb == null) return;
         _textBox = null;
-        Controls.Remove(tb); tb.Dispose();
+        Controls.Remove(tb); tb.Dispose(); tb.Font.Dispose();
         Focus();
     }
 
@@ -363,7 +364,8 @@ internal sealed class AnnotCanvas : Control
         {
             case AnnotTool.Arrow:
                 {
-                    using var p = new Pen(_owner.CurrentColor, pen) { CustomEndCap = new AdjustableArrowCap(4, 4, true) };
+                    using var cap = new AdjustableArrowCap(4, 4, true);
+                    using var p = new Pen(_owner.CurrentColor, pen) { CustomEndCap = cap };
                     g.DrawLine(p, a, b);
                     break;
                 }

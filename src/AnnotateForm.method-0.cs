@@ -588,7 +588,8 @@ public sealed partial class AnnotateForm : Form
         switch (a)
         {
             case ArrowAnnot ar:
-                using (var pen = new Pen(ar.Color, stroke) { StartCap = LineCap.Round, CustomEndCap = new AdjustableArrowCap(4f, 4f, true) })
+                using (var cap = new AdjustableArrowCap(4f, 4f, true))
+                using (var pen = new Pen(ar.Color, stroke) { StartCap = LineCap.Round, CustomEndCap = cap })
                     g.DrawLine(pen, ar.A, ar.B);
                 break;
             case BoxAnnot bo:

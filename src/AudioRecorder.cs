@@ -59,22 +59,30 @@ internal sealed class AudioRecorder : IDisposable
                 StartWarning = "Sistem sesi için sessizlik çalıcısı başlatılamadı (" + ex.Message + "); sessiz anlarda ses görüntüden kayabilir.";
             }
 
-            _loop = new WasapiLoopbackCapture();
-            var path = _basePath + "-sistem.wav";
-            // Each file keeps its device's own format; nothing is converted.
-            _loopWriter = new WaveFileWriter(path, _loop.WaveFormat);
-            Files.Add(path);
-            _loop.DataAvailable += (_, e) =>
+            try
             {
-                // Paused buffers are dropped, so the file is shorter than the wall-clock time by
-                // the paused spans.
-                if (Paused) return;   // duraklatılmış: eklenmiş süre sayılmaz
-                lock (_lock) _loopWriter?.Write(e.Buffer, 0, e.BytesRecorded);
-            };
-            // _stopped is set before StopRecording, so a stop requested by Stop is never reported
-            // as an early end.
-            _loop.RecordingStopped += (_, e) => { if (!_stopped) _loopEnded = Reason(e); };
-            _loop.StartRecording();
+                _loop = new WasapiLoopbackCapture();
+                var path = _basePath + "-sistem.wav";
+                // Each file keeps its device's own format; nothing is converted.
+                _loopWriter = new WaveFileWriter(path, _loop.WaveFormat);
+                Files.Add(path);
+                _loop.DataAvailable += (_, e) =>
+                {
+                    // Paused buffers are dropped, so the file is shorter than the wall-clock time by
+                    // the paused spans.
+                    if (Paused) return;   // duraklatılmış: eklenmiş süre sayılmaz
+                    lock (_lock) _loopWriter?.Write(e.Buffer, 0, e.BytesRecorded);
+                };
+                // _stopped is set before StopRecording, so a stop requested by Stop is never reported
+                // as an early end.
+                _loop.RecordingStopped += (_, e) => { if (!_stopped) _loopEnded = Reason(e); };
+                _loop.StartRecording();
+            }
+            catch (Exception ex)
+            {
+                // Without loopback the microphone below still starts; the reason goes into the warning.
+                StartWarning = "Sistem sesi kaydedilemiyor (" + ex.Message + "); kayıt sistem sesi olmadan sürüyor.";
+            }
         }
         if (!string.IsNullOrEmpty(micId))
         {

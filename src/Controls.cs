@@ -296,7 +296,7 @@ internal sealed class DarkCombo : DarkControl
         if (!Enabled || Items.Count == 0) return;
         // With nothing selected (-1), both Down and Up land on item 0, because Max(0, -2) is 0. At
         // either end of the list the index stays put, and no event is raised.
-        if (e.KeyCode == Keys.Down) { SelectedIndex = Math.Min(Items.Count - 1, _selected + 1); return; }
+        if (e.KeyCode == Keys.Down && !e.Alt) { SelectedIndex = Math.Min(Items.Count - 1, _selected + 1); return; }
         if (e.KeyCode == Keys.Up) { SelectedIndex = Math.Max(0, _selected - 1); return; }
         if (e.KeyCode is Keys.Space or Keys.F4 || (e.Alt && e.KeyCode == Keys.Down)) OpenList();
     }
@@ -312,6 +312,8 @@ internal sealed class DarkCombo : DarkControl
             Font = Font,
             MinimumSize = new Size(Width, 0)
         };
+        var bold = new Font(Font, FontStyle.Bold);
+        menu.Disposed += (_, _) => bold.Dispose();
         for (var i = 0; i < Items.Count; i++)
         {
             // The loop variable is copied so that each Click closure selects its own row rather
@@ -320,7 +322,7 @@ internal sealed class DarkCombo : DarkControl
             var item = new ToolStripMenuItem(Items[i]?.ToString() ?? "")
             {
                 Padding = new Padding(4, 6, 4, 6),
-                Font = i == _selected ? new Font(Font, FontStyle.Bold) : Font
+                Font = i == _selected ? bold : Font
             };
             item.Click += (_, _) => SelectedIndex = index;
             menu.Items.Add(item);
@@ -531,6 +533,12 @@ internal sealed class PillButton : DarkControl, IButtonControl
         Invalidate();
         base.OnMouseUp(e);
     }
+
+    /// <summary>
+    /// Enter is claimed as this control's own key, so the form's default-button handling does not
+    /// click it on key-down as well as OnKeyUp.
+    /// </summary>
+    protected override bool IsInputKey(Keys keyData) => keyData == Keys.Enter || base.IsInputKey(keyData);
 
     protected override void OnKeyUp(KeyEventArgs e)
     {

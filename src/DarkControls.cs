@@ -126,9 +126,9 @@ sealed class DarkProgress : DarkControl
     int _maximum = 100;
     int _value;
     /// <summary>
-    /// At least 1 so the fill fraction never divides by zero.
+    /// At least 1 so the fill fraction never divides by zero. Lowering it below Value lowers Value too.
     /// </summary>
-    public int Maximum { get => _maximum; set { _maximum = Math.Max(1, value); Invalidate(); } }
+    public int Maximum { get => _maximum; set { _maximum = Math.Max(1, value); _value = Math.Min(_value, _maximum); Invalidate(); } }
     public int Value { get => _value; set { _value = Math.Clamp(value, 0, _maximum); Invalidate(); } }
 
     public DarkProgress() => Height = 12;

@@ -467,6 +467,8 @@ public sealed class FileSendForm : Form
                 // delay takes no token.
                 var w = await Task.WhenAny(early.Task, Task.Delay(1200));
                 if (w == early.Task) { lastError = early.Task.Result; c.Dispose(); continue; }
+                // The window is over: set the source, so a later relay error is shown.
+                early.TrySetCanceled();
                 conn = c; _recvId = id; _recvPass = pass;
             }
             catch (Exception ex) { c.Dispose(); lastError = ex.Message; break; }

@@ -1271,12 +1271,13 @@ public sealed class HubForm : Form
         if (candidates.Count == 0)
             _recentRow.Controls.Add(DarkUi.MakeText("Açtığınız araçlar burada görünecek.",
                 new Rectangle(0, 0, 400, 38), 10.0F, UiKit.InkSoft));
+        using var measureFont = new Font("Segoe UI", 9.75F);
         foreach (var title in candidates)
         {
             var btn = new PillButton
             {
                 Text = title,
-                Size = new Size(TextRenderer.MeasureText(title, new Font("Segoe UI", 9.75F)).Width + 40, 38),
+                Size = new Size(TextRenderer.MeasureText(title, measureFont).Width + 40, 38),
                 Margin = new Padding(0, 0, 10, 0),
             };
             btn.Click += (_, _) => OpenByTitle(title);

@@ -260,9 +260,9 @@ public sealed class ScreenRecorderForm : Form
                 // there is none.
                 var note = _recordingNote != null ? "\n" + _recordingNote : "\n" + HotkeyHint;
                 if (_recorder.IsPaused)
-                    SetStatus("Duraklatıldı:", "⏸ " + elapsed.ToString(@"mm\:ss") + "  (devam etmek için Devam et)" + note, DarkUi.Orange);
+                    SetStatus("Duraklatıldı:", "⏸ " + elapsed.ToString(elapsed.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss") + "  (devam etmek için Devam et)" + note, DarkUi.Orange);
                 else
-                    SetStatus("Kaydediliyor:", "● " + elapsed.ToString(@"mm\:ss") + note, DarkUi.Red);
+                    SetStatus("Kaydediliyor:", "● " + elapsed.ToString(elapsed.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss") + note, DarkUi.Red);
             }
         };
         _clock.Start();

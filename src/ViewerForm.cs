@@ -716,10 +716,12 @@ public sealed class ViewerForm : Form
     {
         // The monitor picker appears only for more than one screen and never in view-only mode.
         // The audio checkbox moves right to make room for it.
-        _monitorLabel.Visible = _monitors.Visible = !_viewOnly && count > 1;
-        _audioCheck.Left = _monitorLabel.Visible ? 290 : 12;
+        // Read from a local: Visible reads false while the toolbar is hidden in full screen.
+        bool show = !_viewOnly && count > 1;
+        _monitorLabel.Visible = _monitors.Visible = show;
+        _audioCheck.Left = show ? 290 : 12;
         LayoutToolbar();
-        if (!_monitorLabel.Visible) return;
+        if (!show) return;
         // This flag stops the refill from echoing a "monitor" command back to the host.
         _fillingMonitors = true;
         _monitors.Items.Clear();

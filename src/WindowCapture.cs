@@ -374,6 +374,8 @@ internal sealed class WindowPickOverlay : Form
     private readonly Rectangle _virtual;
     private int _hover = -1;
     private string _hoverTitle = "";
+    // Where the last label was drawn; it can be wider than its window.
+    private Rectangle _labelBox;
 
     public nint Picked { get; private set; }
 
@@ -420,6 +422,7 @@ internal sealed class WindowPickOverlay : Form
         _hoverTitle = index >= 0 ? WindowCapture.TitleOf(_windows[index].Hwnd) : "";
         // Inflated to include the border and the label box drawn above or inside the window.
         if (previous >= 0) Invalidate(Rectangle.Inflate(ToClient(_windows[previous].Bounds), 8, 40));
+        Invalidate(_labelBox);
         if (index >= 0) Invalidate(Rectangle.Inflate(ToClient(_windows[index].Bounds), 8, 40));
     }
 
@@ -475,6 +478,7 @@ internal sealed class WindowPickOverlay : Form
             // When the label does not fit above the window, it moves just inside the window's top
             // edge.
             if (box.Y < 0 || box.Bottom > hover.Y) box.Y = Math.Max(0, hover.Y + 4);
+            _labelBox = box;
             using (var bg = new SolidBrush(Color.FromArgb(220, 10, 16, 32)))
                 g.FillRectangle(bg, box);
             TextRenderer.DrawText(g, label, font, box, Color.White,

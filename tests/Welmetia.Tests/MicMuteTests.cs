@@ -21,6 +21,24 @@ public class MicMuteTests
     }
 
     [UiFact]
+    public void EnterOnTheFocusedToggleFlipsTheMuteOnce()
+    {
+        using var form = new MicMuteForm();
+        var toggle = FormDriver.Get<PillButton>(form, "_toggle");
+        // Windows makes the focused button the form's default one; under Mono AcceptButton does.
+        form.AcceptButton = toggle;
+        form.Show();
+        toggle.Focus();
+        var before = MicMute.IsMuted();
+        var down = Message.Create(toggle.Handle, 0x100 /* WM_KEYDOWN */, (IntPtr)Keys.Enter, IntPtr.Zero);
+        if (!toggle.PreProcessMessage(ref down)) FormDriver.Raise(toggle, "OnKeyDown", new KeyEventArgs(Keys.Enter));
+        FormDriver.Raise(toggle, "OnKeyUp", new KeyEventArgs(Keys.Enter));
+        var after = MicMute.IsMuted();
+        if (after != before) MicMute.Toggle();
+        Assert.Equal(!before, after);
+    }
+
+    [UiFact]
     public void OptionsAreSavedToMicmuteJson()
     {
         MicMute.Corner = 2;
