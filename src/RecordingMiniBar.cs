@@ -37,7 +37,7 @@ internal sealed class RecordingMiniBar : Form
 
     public void UpdateState(TimeSpan elapsed, bool paused)
     {
-        _time.Text = (paused ? "⏸ " : "● ") + elapsed.ToString(elapsed.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss");
+        _time.Text = (paused ? "⏸ " : "● ") + ScreenRecorderForm.ClockText(elapsed);
         _time.ForeColor = paused ? DarkUi.Orange : DarkUi.Red;
         _pause.Text = paused ? "Devam" : "Duraklat";
         _pause.Glyph = paused ? Glyphs.Play : "\uE769";

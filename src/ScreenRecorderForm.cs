@@ -260,9 +260,9 @@ public sealed class ScreenRecorderForm : Form
                 // there is none.
                 var note = _recordingNote != null ? "\n" + _recordingNote : "\n" + HotkeyHint;
                 if (_recorder.IsPaused)
-                    SetStatus("Duraklatıldı:", "⏸ " + elapsed.ToString(elapsed.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss") + "  (devam etmek için Devam et)" + note, DarkUi.Orange);
+                    SetStatus("Duraklatıldı:", "⏸ " + ClockText(elapsed) + "  (devam etmek için Devam et)" + note, DarkUi.Orange);
                 else
-                    SetStatus("Kaydediliyor:", "● " + elapsed.ToString(elapsed.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss") + note, DarkUi.Red);
+                    SetStatus("Kaydediliyor:", "● " + ClockText(elapsed) + note, DarkUi.Red);
             }
         };
         _clock.Start();
@@ -681,6 +681,9 @@ public sealed class ScreenRecorderForm : Form
         }
         return false;
     }
+
+    /// <summary>The elapsed recording time as mm:ss, or h:mm:ss from the first hour on.</summary>
+    internal static string ClockText(TimeSpan elapsed) => elapsed.ToString(elapsed.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss");
 
     private void UpdateRecordingAids(TimeSpan elapsed)
     {
