@@ -72,10 +72,10 @@ public sealed class BatchProcessorForm : Form
         _format.Items.AddRange(new object[] { "Aynı kalsın", "JPEG", "PNG" });
         _format.SelectedIndex = 0;
 
-        var page = new Rectangle(20, y + 44, 740, 512);
+        var pageBounds = new Rectangle(20, y + 44, 740, 512);
 
-        BuildImageTab(_tabs.Add(this, "Resim İşlemci", "\uE91B", new Rectangle(20, y, 250, 44), page));
-        BuildRenameTab(_tabs.Add(this, "Toplu Yeniden Adlandırma", "\uE8AC", new Rectangle(276, y, 300, 44), page));
+        BuildImageTab(_tabs.Add(this, "Resim İşlemci", "\uE91B", new Rectangle(20, y, 250, 44), pageBounds));
+        BuildRenameTab(_tabs.Add(this, "Toplu Yeniden Adlandırma", "\uE8AC", new Rectangle(276, y, 300, 44), pageBounds));
         _tabs.Select(0);
 
         // While a job runs, closing is always refused. If the user confirms, the job is cancelled
@@ -259,13 +259,13 @@ public sealed class BatchProcessorForm : Form
             });
 
             // Eski dosyaları (üzerine yazarak format değiştirenler) topluca geri dönüşüm kutusuna gönder.
-            int recycled = 0;
+            int notRecycled = 0;
             // All originals go to the Recycle Bin in one call, joined with NUL characters. Any
             // that still exist afterwards are counted as not deleted.
             if (toRecycle.Count > 0 && !IsDisposed)
             {
                 DiskToolsForm.ShellRecycle(string.Join("\0", toRecycle), Handle);
-                recycled = toRecycle.Count(File.Exists);
+                notRecycled = toRecycle.Count(File.Exists);
             }
 
             // The form may have been closed while awaiting, and from here on only UI work remains.
@@ -280,7 +280,7 @@ public sealed class BatchProcessorForm : Form
             if (skippedMulti > 0) parts.Add($"{skippedMulti} resim animasyonlu/çok sayfalı, atlandı");
             if (copied > 0) parts.Add($"{copied} resim değişiklik gerekmediği için olduğu gibi kopyalandı");
             if (failed > 0) parts.Add($"{failed} resim işlenemedi");
-            if (recycled > 0) parts.Add($"{recycled} eski dosya silinmedi (iptal edildi ya da erişilemedi)");
+            if (notRecycled > 0) parts.Add($"{notRecycled} eski dosya silinmedi (iptal edildi ya da erişilemedi)");
 
             string head = cts.IsCancellationRequested ? $"Durduruldu ({done}/{files.Count}): " : "Tamamlandı: ";
             _imgStatus.Text = head + string.Join(", ", parts) + ".";
@@ -755,11 +755,11 @@ public sealed class BatchProcessorForm : Form
             try { attr = File.GetAttributes(fullPath); }
             catch { hidden++; continue; } // okunamayanı yeniden adlandırma
 
-            bool c1 = (attr & (FileAttributes.Hidden | FileAttributes.System)) != 0;
-            bool c2 = fileName.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase);
-            bool c3 = fileName.Equals("Thumbs.db", StringComparison.OrdinalIgnoreCase);
-            bool c4 = fileName.StartsWith("~welmetia_tmp_", StringComparison.OrdinalIgnoreCase);
-            if (c1 || c2 || c3 || c4) { hidden++; continue; }
+            bool hiddenOrSystem = (attr & (FileAttributes.Hidden | FileAttributes.System)) != 0;
+            bool isDesktopIni = fileName.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase);
+            bool isThumbsDb = fileName.Equals("Thumbs.db", StringComparison.OrdinalIgnoreCase);
+            bool isLeftoverTemp = fileName.StartsWith("~welmetia_tmp_", StringComparison.OrdinalIgnoreCase);
+            if (hiddenOrSystem || isDesktopIni || isThumbsDb || isLeftoverTemp) { hidden++; continue; }
 
             files.Add(fileName);
         }
@@ -1043,8 +1043,7 @@ public sealed class BatchProcessorForm : Form
 
     private void UpdateUndoButton()
     {
-        var record = LoadUndo();
-        _renameUndo.Enabled = record is not null;
+        _renameUndo.Enabled = LoadUndo() is not null;
     }
 
     private void UndoLastRename()
@@ -1059,7 +1058,7 @@ public sealed class BatchProcessorForm : Form
 
         // Old names that are also among the new names are exempt from the occupied check, because
         // the temporary-name phase moves those files aside first.
-        var news = new HashSet<string>(record.Items.Select(i => i.New), StringComparer.OrdinalIgnoreCase);
+        var newNames = new HashSet<string>(record.Items.Select(i => i.New), StringComparer.OrdinalIgnoreCase);
 
         var missingNew = record.Items.Where(i => !File.Exists(Path.Combine(folder, i.New))).Select(i => i.New).ToList();
         if (missingNew.Count > 0)
@@ -1068,7 +1067,7 @@ public sealed class BatchProcessorForm : Form
             return;
         }
 
-        var occupied = record.Items.Where(i => !news.Contains(i.Old) && (File.Exists(Path.Combine(folder, i.Old)) || Directory.Exists(Path.Combine(folder, i.Old)))).Select(i => i.Old).ToList();
+        var occupied = record.Items.Where(i => !newNames.Contains(i.Old) && (File.Exists(Path.Combine(folder, i.Old)) || Directory.Exists(Path.Combine(folder, i.Old)))).Select(i => i.Old).ToList();
         if (occupied.Count > 0)
         {
             MessageBox.Show(this, $"{occupied.Count} eski adı artık başka bir dosya kullanıyor:\n" + string.Join("\n", occupied.Take(10)) + (occupied.Count > 10 ? "\n…" : "") + "\n\nGeri alma yapılmadı.", "Welmetia");
