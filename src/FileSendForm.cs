@@ -44,13 +44,12 @@ public sealed class FileSendForm : Form
 
     private static TextBox NewText(float size, bool bold = false, bool password = false)
     {
-        var tb = new TextBox
+        return new TextBox
         {
             BorderStyle = BorderStyle.None, BackColor = UiKit.Field, ForeColor = UiKit.Ink,
             Font = new Font(bold ? "Segoe UI Semibold" : "Segoe UI", size),
             UseSystemPasswordChar = password,
         };
-        return tb;
     }
 
     /// <summary>
@@ -231,19 +230,19 @@ public sealed class FileSendForm : Form
             // The sender joins as "viewer" with the receiver's ID and password. The receiver
             // registers as "host".
             await conn.ConnectAsync(url, "viewer", id, pass);
-            var jw = await WaitAsync(joined.Task, TimeSpan.FromSeconds(20), token, "error:Sunucu yanıt vermedi.");
+            var joinResult = await WaitAsync(joined.Task, TimeSpan.FromSeconds(20), token, "error:Sunucu yanıt vermedi.");
             // Every result is either "ok" or starts with "error:", timeouts included. [6..] drops
             // that six-character prefix to show only the message.
-            if (jw != "ok") { SendStatus(jw[6..], DarkUi.Red); return; }
+            if (joinResult != "ok") { SendStatus(joinResult[6..], DarkUi.Red); return; }
 
             string fromName = Environment.UserName + " (" + Environment.MachineName + ")";
             await conn.SendJsonAsync(MsgType.Control, new FsMsg("fs-offer", fromName, files.Select(f => new FsFile(f.Name, f.Length)).ToList(), ""));
             SendStatus("Alıcının onayı bekleniyor…");
-            var aw = await WaitAsync(answer.Task, TimeSpan.FromMinutes(2), token, "error:Alıcı 2 dakika içinde yanıt vermedi.");
-            if (aw != "ok") { SendStatus(aw[6..], DarkUi.Red); return; }
+            var answerResult = await WaitAsync(answer.Task, TimeSpan.FromMinutes(2), token, "error:Alıcı 2 dakika içinde yanıt vermedi.");
+            if (answerResult != "ok") { SendStatus(answerResult[6..], DarkUi.Red); return; }
 
             long sent = 0;
-            byte[] buf = new byte[65536];
+            byte[] buf = new byte[Transfer.ChunkSize];
             for (int fi = 0; fi < files.Count; fi++)
             {
                 var f = files[fi];
@@ -611,8 +610,8 @@ public sealed class FileSendForm : Form
             (name, size) =>
             {
                 if (expected.Count == 0) return false;
-                var ex = expected.Peek();
-                if (SafeName(ex.Name) != name || ex.Size != size) return false;
+                var next = expected.Peek();
+                if (SafeName(next.Name) != name || next.Size != size) return false;
                 expected.Dequeue();
                 return true;
             },
