@@ -40,7 +40,7 @@ public static class Transfer
         {
             // The cancel notice and FileEnd are not awaited, and their results are ignored. A
             // ConnectionLostException skips this path entirely.
-            _ = conn.SendJsonAsync(MsgType.Control, new ControlMsg("filecancel", 1, 0, info.Name, false));
+            _ = conn.SendJsonAsync(MsgType.Control, new ControlMsg("filecancel", ControlCodes.CancelBySender, 0, info.Name, false));
             _ = conn.SendAsync(MsgType.FileEnd);
             throw;
         }
