@@ -72,14 +72,13 @@ public sealed class HostAudioStreamer : IDisposable
     {
         if (count <= 0 || _capture == null) return;
         int channels = Math.Max(1, fmt.Channels);
-        // This is bytes per sample, not bits.
-        int bits = fmt.BitsPerSample / 8;
+        int bytesPerSample = fmt.BitsPerSample / 8;
         // Extensible 32-bit data is always read as float, never as Int32.
         bool isFloat = fmt.Encoding == WaveFormatEncoding.IeeeFloat ||
                        (fmt.Encoding == WaveFormatEncoding.Extensible && fmt.BitsPerSample == 32);
-        int frame = bits * channels;
-        if (frame == 0) return;
-        int frames = count / frame;
+        int frameBytes = bytesPerSample * channels;
+        if (frameBytes == 0) return;
+        int frames = count / frameBytes;
         if (frames == 0) return;
 
         // Monoya indirgenmiş tek örnek dizisi (ortalama).
@@ -87,11 +86,11 @@ public sealed class HostAudioStreamer : IDisposable
         for (int i = 0; i < frames; i++)
         {
             float acc = 0;
-            int o = i * frame;
+            int o = i * frameBytes;
             for (int c = 0; c < channels; c++)
             {
-                int p = o + c * bits;
-                float v = bits switch
+                int p = o + c * bytesPerSample;
+                float v = bytesPerSample switch
                 {
                     4 => isFloat ? BitConverter.ToSingle(buffer, p)
                                  : BitConverter.ToInt32(buffer, p) / 2147483648f,
@@ -106,7 +105,7 @@ public sealed class HostAudioStreamer : IDisposable
 
         // Doğrusal enterpolasyon ile aygıt örnekleme hızı → 24 kHz. Kesirli
         // konum dilimler arasında taşınır; önceki dilimin son örneği _last'ta tutulur.
-        double step = fmt.SampleRate / 24000.0;
+        double step = fmt.SampleRate / (double)RemoteAudioFormat.SampleRate;
         byte[]? ready = null;
         lock (_lock)
         {
@@ -130,7 +129,7 @@ public sealed class HostAudioStreamer : IDisposable
             _last = mono[frames - 1];
 
             // ~960 B (~40 ms) paketler halinde misafirlere dağıtılır.
-            if (_pending.Length >= 960)
+            if (_pending.Length >= RemoteAudioFormat.ChunkBytes)
             {
                 ready = _pending.ToArray();
                 _pending.SetLength(0);
