@@ -184,9 +184,9 @@ public static class MicMute
         try
         {
             using var en = new MMDeviceEnumerator();
-            var l = ActiveDevices(en);
-            foreach (var d in l) Release(d);
-            return l.Count;
+            var devices = ActiveDevices(en);
+            foreach (var d in devices) Release(d);
+            return devices.Count;
         }
         catch { return 0; }
     }
@@ -233,9 +233,9 @@ public static class MicMute
         using var en = new MMDeviceEnumerator();
         var def = ReadDefaultMuted(en);
         if (def.HasValue) return def;
-        var l = ActiveDevices(en);
-        try { return l.Count == 0 ? null : ReadMuted(l[0]); }
-        finally { foreach (var d in l) Release(d); }
+        var devices = ActiveDevices(en);
+        try { return devices.Count == 0 ? null : ReadMuted(devices[0]); }
+        finally { foreach (var d in devices) Release(d); }
     }
 
     private static void Release(MMDevice? d)
@@ -269,7 +269,6 @@ public static class MicMute
     {
         try
         {
-            // SetLast notifies subscribers on change.
             SetLast(ReadState());                                 // notifies subscribers on change
             if (_indicator != null && !_indicator.IsDisposed && _indicator.Visible)
             {
@@ -435,7 +434,7 @@ public static class MicMute
 
         public PillWindow(double opacity)
         {
-            // Scaling is done by hand from DeviceDpi in SetContent, so WinForms autoscale must not
+            // Scaling is done by hand from ScreenDpi in SetContent, so WinForms autoscale must not
             // resize the window as well.
             AutoScaleMode = AutoScaleMode.None;                    // fixed px size, like the hotkeys overlay
             FormBorderStyle = FormBorderStyle.None;
