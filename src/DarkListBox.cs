@@ -65,14 +65,14 @@ sealed class DarkListBox : ListBox
         var flags = TextFormatFlags.Left | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix
             | TextFormatFlags.EndEllipsis;
         string? secondary = SecondaryText?.Invoke(obj);
-        // Used as a width: it leaves 10 px padding before the cell's right edge.
-        int rightEdge = cell.Right - textLeft - 10;
+        // Leaves 10 px padding before the cell's right edge.
+        int textWidth = cell.Right - textLeft - 10;
         // Without secondary text the primary line centers vertically; otherwise the two lines meet
         // at mid-height.
         if (string.IsNullOrEmpty(secondary))
         {
             TextRenderer.DrawText(g, PrimaryText(obj), Font,
-                new Rectangle(textLeft, cell.Y, rightEdge, cell.Height), UiKit.Ink, flags | TextFormatFlags.VerticalCenter);
+                new Rectangle(textLeft, cell.Y, textWidth, cell.Height), UiKit.Ink, flags | TextFormatFlags.VerticalCenter);
         }
         else
         {
@@ -80,9 +80,9 @@ sealed class DarkListBox : ListBox
             using var bold = new Font("Segoe UI Semibold", 9.75f);
             using var small = new Font("Segoe UI", 8.25f);
             TextRenderer.DrawText(g, PrimaryText(obj), bold,
-                new Rectangle(textLeft, cell.Y + 4, rightEdge, cell.Height / 2), UiKit.Ink, flags | TextFormatFlags.Bottom);
+                new Rectangle(textLeft, cell.Y + 4, textWidth, cell.Height / 2), UiKit.Ink, flags | TextFormatFlags.Bottom);
             TextRenderer.DrawText(g, secondary, small,
-                new Rectangle(textLeft, cell.Y + cell.Height / 2, rightEdge, cell.Height / 2 - 4), UiKit.InkSoft, flags | TextFormatFlags.Top);
+                new Rectangle(textLeft, cell.Y + cell.Height / 2, textWidth, cell.Height / 2 - 4), UiKit.InkSoft, flags | TextFormatFlags.Top);
         }
     }
 }
