@@ -27,7 +27,7 @@ public sealed class HubForm : Form
     private ScreenAnnotateForm? _annotate;
     private MicMuteForm? _micMute;
     private readonly List<NavItem> _navItems = new();
-    private readonly List<(ModuleCard Card, string Haz)> _cards = new();
+    private readonly List<(ModuleCard Card, string SearchText)> _cards = new();
     private readonly Dictionary<string, Action> _openByTitle = new();
     /// <summary>OpenTool'un tanıdığı araç anahtarları.</summary>
     public static readonly string[] ToolKeys =
@@ -704,9 +704,9 @@ public sealed class HubForm : Form
         // reflection. If a tool form renames or drops one of these fields, PrivateField returns
         // null and that check reports nothing.
         if (f is IBusyWindow busy) return busy.BusyReason;
-        if (f is VaultForm && PrivateField(f, "_busy") is bool v1 && v1)
+        if (f is VaultForm && PrivateField(f, "_busy") is bool vaultBusy && vaultBusy)
             return "Dosya Kasası'nda bir işlem sürüyor. Bitmesini bekleyin, sonra tekrar deneyin.";
-        if (f is PdfToolsForm && PrivateField(f, "_busy") is bool v2 && v2)
+        if (f is PdfToolsForm && PrivateField(f, "_busy") is bool pdfBusy && pdfBusy)
             return "PDF Araç Kutusu'nda bir işlem sürüyor. Bitmesini bekleyin, sonra tekrar deneyin.";
         // A non-null cancellation source counts as work in progress.
         if (f is BatchProcessorForm && PrivateField(f, "_imgCts") != null)
@@ -716,7 +716,7 @@ public sealed class HubForm : Form
         if (f is FileSendForm && PrivateField(f, "_sendCts") != null)
             return "Dosya Gönder'de aktarım sürüyor. Bitmesini bekleyin ya da durdurun.";
         // Unsaved screenshot edits block the update only while the window is visible.
-        if (f is AnnotateForm && PrivateField(f, "_dirty") is bool v3 && v3 && f.Visible)
+        if (f is AnnotateForm && PrivateField(f, "_dirty") is bool dirty && dirty && f.Visible)
             return "Ekran görüntüsünde kaydedilmemiş düzenlemeler var. Kaydedin ya da kopyalayın, sonra tekrar deneyin.";
         // Devre dışı ya da bekleme imleci gösteren görünür bir pencerede işlem sürüyor sayılır.
         if (f.Visible && (!f.Enabled || f.UseWaitCursor))
@@ -762,7 +762,7 @@ public sealed class HubForm : Form
 
     private void BuildSidebar(Panel sidebar)
     {
-        // Logo dosyası yoksa yeşil zemin üzerinde "U" harfi gösterilir.
+        // Logo dosyası yoksa vurgu renginde zemin üzerinde "U" harfi gösterilir.
         var mark = TryLoadLogo("logo-icon.png");
         if (mark != null)
         {
@@ -821,7 +821,7 @@ public sealed class HubForm : Form
         AddNav(sidebar, "💽", "Disk Analizi ve Temizlik", y, onClick: OpenDiskTools); y += 33;
         AddNav(sidebar, "🚀", "Başlangıç Programları", y, onClick: OpenStartup); y += 33;
         AddNav(sidebar, "🔄", "Medya Dönüştürücü", y, onClick: OpenConverter); y += 33;
-        AddNav(sidebar, "🔎", "Hızlı Başlatıcı", y, onClick: OpenLauncherInfo); y += 33;
+        AddNav(sidebar, "🔎", "Hızlı Başlatıcı", y, onClick: OpenLauncher); y += 33;
         AddNav(sidebar, "⌨", "Metin Kısayolları", y, onClick: OpenSnippets); y += 33;
         AddNav(sidebar, "#", "Hash ve Parola", y, onClick: () => OpenHashPass()); y += 33;
         AddNav(sidebar, "🗜", "Resim Küçültme", y, onClick: OpenCompress); y += 33;
@@ -889,16 +889,16 @@ public sealed class HubForm : Form
         var logo = TryLoadLogo("logo-full.png");
         if (logo != null)
         {
-            const int mark = 48;
+            const int logoH = 48;
             // The logo is scaled to 48 px high while keeping its aspect ratio. For example, a 400
             // by 100 image gets a width of 192.
-            int markW = (int)(mark * (double)logo.Width / logo.Height);
+            int logoW = (int)(logoH * (double)logo.Width / logo.Height);
             var pb = new PictureBox
             {
                 Image = logo,
                 SizeMode = PictureBoxSizeMode.Zoom,
                 Location = new Point(x, y),
-                Size = new Size(markW, mark),
+                Size = new Size(logoW, logoH),
                 BackColor = Color.Transparent,
             };
             content.Controls.Add(pb);
@@ -969,21 +969,21 @@ public sealed class HubForm : Form
 
         var clipboard = MakeCard("Pano Geçmişi", "Son kopyaladığınız metin ve resimlere geri dönün.",
             new[] { "Metin ve resim geçmişi", "Hızlı yapıştırma" },
-            Color.FromArgb(0x8B, 0x5C, 0xF6), "📋", icons.GetValueOrDefault("clipboard"),
+            DarkUi.Purple, "📋", icons.GetValueOrDefault("clipboard"),
             OpenClipboardHistory,
             new Point(x + cardW + gap, gridY), new Size(cardW, rowH));
         content.Controls.Add(clipboard);
 
         var recorder = MakeCard("Ekran Kaydedici", "Ekranınızı MP4 video olarak kaydedin.",
             new[] { "Tam ekran veya alan seçimi", "ffmpeg ile video kaydı", "Win + Alt + E ile başlat / durdur" },
-            Color.FromArgb(0xEF, 0x44, 0x44), "🎥", icons.GetValueOrDefault("record"),
+            DarkUi.Red, "🎥", icons.GetValueOrDefault("record"),
             OpenScreenRecorder,
             new Point(x, gridY + rowH + gap), new Size(cardW, rowH));
         content.Controls.Add(recorder);
 
         var batch = MakeCard("Toplu Dosya/Resim İşlemci", "Birden çok resmi/dosyayı tek seferde işleyin.",
             new[] { "Toplu yeniden adlandırma", "Toplu küçültme/dönüştürme" },
-            Color.FromArgb(0x10, 0xB9, 0x81), "🗂", icons.GetValueOrDefault("batch"),
+            DarkUi.Green, "🗂", icons.GetValueOrDefault("batch"),
             OpenBatchProcessor,
             new Point(x + cardW + gap, gridY + rowH + gap), new Size(cardW, rowH));
         content.Controls.Add(batch);
@@ -1011,7 +1011,7 @@ public sealed class HubForm : Form
         var more = new[]
         {
             ("PDF Araç Kutusu", "Birleştir, böl, düzenle, parola koy.", new[] { "PDF birleştirme ve bölme", "Sayfa düzenleme, döndürme", "Parola ekleme ve kaldırma" },
-                Color.FromArgb(0xF9, 0x73, 0x16), "📄", "pdf", (Action)OpenPdfTools),
+                DarkUi.Orange, "📄", "pdf", (Action)OpenPdfTools),
             ("Metin Okuma (OCR)", "Ekrandaki yazıyı metne çevirin.", new[] { "Ekrandaki yazıyı tanıma", "Windows dilleriyle çalışır", "İnternetsiz, yerel çalışır" },
                 OcrForm.AccentLime, "🔤", "ocr", (Action)(() => OpenOcr())),
             ("QR Kod", "QR kod oluşturun ve okuyun.", new[] { "Metin, link, Wi-Fi QR kodu", "Ekran, resim, panodan okuma", "İnternetsiz çalışır" },
@@ -1023,7 +1023,7 @@ public sealed class HubForm : Form
             ("Başlangıç Programları", "Açılışta başlayanları yönetin.", new[] { "Başlangıç listesini görme", "Açılışta çalışanları yönetme", "Gereksizleri devre dışı bırak" },
                 StartupManagerForm.AccentViolet, "🚀", "startup", (Action)OpenStartup),
             ("Hızlı Başlatıcı", "Win + Alt + Boşluk ile her şeyi bulun.", new[] { "Program ve Windows ayarı açma", "Hesap makinesi, birim çevirme", "Welmetia araçlarına hızlı erişim" },
-                LauncherForm.AccentAmber, "🔎", "launcher", (Action)OpenLauncherInfo),
+                LauncherForm.AccentAmber, "🔎", "launcher", (Action)OpenLauncher),
             ("Metin Kısayolları", "Kısa yazın, uzun metin gelsin.", new[] { "\";imza\" yazınca imzanız gelir", "Tarih, saat, pano yer tutucuları", "Her programda çalışır" },
                 SnippetsForm.AccentTeal, "⌨", "snippets", (Action)OpenSnippets),
             ("Hash ve Parola", "Dosya doğrulayın, güçlü parola üretin.", new[] { "SHA-256, SHA-1, MD5, SHA-512", "İndirilen dosyayı doğrulama", "Güçlü parola ve parola cümlesi" },
@@ -1079,7 +1079,6 @@ public sealed class HubForm : Form
         // shows all cards.
         var words = Norm(_search.Text.Trim()).Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
-        const int rowHLocal = CardH;
         // Children of a scrolled panel are positioned in display coordinates. AutoScrollPosition
         // is zero or negative, so each logical position gets this offset added. For example, a
         // card at logical y 400 with the panel scrolled 250 px down is placed at y 150.
@@ -1087,7 +1086,7 @@ public sealed class HubForm : Form
 
         _content.SuspendLayout();
         if (_searchBox != null)
-            _searchBox.Location = new Point(36 + usableW - _searchBox.Width + scroll.X, 34 + scroll.Y);
+            _searchBox.Location = new Point(PadX + usableW - _searchBox.Width + scroll.X, 34 + scroll.Y);
         _recentRow.Bounds = new Rectangle(176 + scroll.X, 112 + scroll.Y, Math.Max(100, usableW - 140), 40);
         int row = 0;
         // With no visible card, this stays at the grid top, so the spacer and scroll range
@@ -1095,15 +1094,15 @@ public sealed class HubForm : Form
         int usedTop = _gridTop; // En az bir kart olduğu sürece dolaşırken güncellenir
         // Cards are placed in registration order, and hidden cards leave no gap. The positions set
         // in BuildContent are always overwritten here.
-        foreach (var (card, haz) in _cards)
+        foreach (var (card, searchText) in _cards)
         {
-            bool visible = words.Length == 0 || words.All(w => haz.Contains(w));
+            bool visible = words.Length == 0 || words.All(w => searchText.Contains(w));
             card.Visible = visible;
             if (!visible) continue;
             int col = row % cols;
-            int rr = row / cols;
-            int cx = 36 + col * (cardW + CardGap);
-            int cy = _gridTop + rr * (rowHLocal + CardGap);
+            int gridRow = row / cols;
+            int cx = PadX + col * (cardW + CardGap);
+            int cy = _gridTop + gridRow * (CardH + CardGap);
             card.Bounds = new Rectangle(cx + scroll.X, cy + scroll.Y, cardW, CardH);
             usedTop = cy + CardH;
             row++;
@@ -1113,13 +1112,13 @@ public sealed class HubForm : Form
         if (words.Length > 0 && row == 0)
         {
             if (_noResult.Parent == null) _content.Controls.Add(_noResult);
-            _noResult.Bounds = new Rectangle(36 + scroll.X, _gridTop + 10 + scroll.Y, Math.Min(600, usableW), 40);
+            _noResult.Bounds = new Rectangle(PadX + scroll.X, _gridTop + 10 + scroll.Y, Math.Min(600, usableW), 40);
             _noResult.Visible = true;
         }
         else _noResult.Visible = false;
 
         // The spacer sits 14 px below the last visible card so the scroll range reaches past it.
-        _bottomSpacer.Location = new Point(36 + scroll.X, usedTop + 14 + scroll.Y);
+        _bottomSpacer.Location = new Point(PadX + scroll.X, usedTop + 14 + scroll.Y);
         _content.ResumeLayout();
 
         // kaydır çubuğunu güncelle
@@ -1475,7 +1474,7 @@ public sealed class HubForm : Form
 
     private void OpenMicMute() => ShowTool(GetOrCreate(ref _micMute, () => new MicMuteForm()));
 
-    private void OpenLauncherInfo() => SafeRun(LauncherForm.Toggle, "hızlı başlatıcı");
+    private void OpenLauncher() => SafeRun(LauncherForm.Toggle, "hızlı başlatıcı");
 
     #endregion
 }

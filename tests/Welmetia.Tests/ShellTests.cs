@@ -20,7 +20,7 @@ public class ShellTests
         using var hub = new HubForm();
         hub.Show();
         var search = FormDriver.Get<TextBox>(hub, "_search");
-        var cards = FormDriver.Get<List<(ModuleCard Card, string Haz)>>(hub, "_cards");
+        var cards = FormDriver.Get<List<(ModuleCard Card, string SearchText)>>(hub, "_cards");
         Assert.Equal(20, cards.Count);
 
         search.Text = "pdf";
@@ -40,7 +40,7 @@ public class ShellTests
     {
         using var hub = new HubForm();
         hub.Show();
-        var cards = FormDriver.Get<List<(ModuleCard Card, string Haz)>>(hub, "_cards");
+        var cards = FormDriver.Get<List<(ModuleCard Card, string SearchText)>>(hub, "_cards");
         void Open(string title) => FormDriver.Raise(cards.Single(c => c.Card.Title == title).Card, "OnClick", EventArgs.Empty);
         int Uses() => AppPrefs.Load().ToolUses.TryGetValue("Medya Dönüştürücü", out int n) ? n : 0;
         int before = Uses();
