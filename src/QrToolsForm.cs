@@ -70,11 +70,11 @@ public sealed class QrToolsForm : Form
         _openResult = new PillButton { Text = "Bağlantıyı aç", Glyph = "\uE71B", Enabled = false };
 
         DarkUi.PrepareForm(this, "Welmetia: QR Kod", new Size(720, 560));
-        int content = DarkUi.AddHeader(this, "\uED14", AccentSky, "Welmetia: QR Kod Oluşturucu ve Okuyucu");
+        int top = DarkUi.AddHeader(this, "\uED14", AccentSky, "Welmetia: QR Kod Oluşturucu ve Okuyucu");
 
-        var pageBounds = new Rectangle(20, content + 44, 680, 416);
-        BuildCreateTab(_tabs.Add(this, "Oluştur", "\uE710", new Rectangle(20, content, 150, 44), pageBounds));
-        BuildReadTab(_tabs.Add(this, "Oku", "\uE721", new Rectangle(176, content, 130, 44), pageBounds));
+        var pageBounds = new Rectangle(20, top + 44, 680, 416);
+        BuildCreateTab(_tabs.Add(this, "Oluştur", "\uE710", new Rectangle(20, top, 150, 44), pageBounds));
+        BuildReadTab(_tabs.Add(this, "Oku", "\uE721", new Rectangle(176, top, 130, 44), pageBounds));
         _tabs.Select(0);
 
         // PictureBox does not dispose its Image, so both bitmaps this form owns are released here.
