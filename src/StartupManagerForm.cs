@@ -485,8 +485,8 @@ public sealed class StartupManagerForm : Form
                 UiKit.FillRounded(g, sw, 12, track);
             // An 18 px knob inset by 3 px sits on the right when on and on the left when off.
             var knob = new Rectangle(on ? sw.Right - 21 : sw.X + 3, sw.Y + 3, 18, 18);
-            using (var white = new SolidBrush(editable ? Color.White : Color.FromArgb(170, 176, 190)))
-                g.FillEllipse(white, knob);
+            using (var knobBrush = new SolidBrush(editable ? Color.White : Color.FromArgb(170, 176, 190)))
+                g.FillEllipse(knobBrush, knob);
         }
     }
 }
