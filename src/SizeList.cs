@@ -51,12 +51,12 @@ internal sealed class SizeList : ListBox
         using var rf = new Font("Segoe UI", 8.75f);
         // Reserved for the size text; the name box subtracts it plus 10 px so the two don't
         // overlap.
-        int right_w = 150;
+        int rightW = 150;
         // NoPrefix keeps an ampersand in a file name from being drawn as a mnemonic underline.
         var nameFlags = TextFormatFlags.Left | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix;
         TextRenderer.DrawText(g, it.Name, Font,
-            new Rectangle(row.X + 40, row.Y + 4, row.Width - 40 - right_w - 10, 20), UiKit.Ink, nameFlags);
-        TextRenderer.DrawText(g, right, rf, new Rectangle(row.Right - right_w - 8, row.Y + 4, right_w, 20),
+            new Rectangle(row.X + 40, row.Y + 4, row.Width - 40 - rightW - 10, 20), UiKit.Ink, nameFlags);
+        TextRenderer.DrawText(g, right, rf, new Rectangle(row.Right - rightW - 8, row.Y + 4, rightW, 20),
             UiKit.InkSoft, TextFormatFlags.Right | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix);
 
         // proportional bar
@@ -66,7 +66,7 @@ internal sealed class SizeList : ListBox
         int w = (int)(bar.Width * frac);
         // A fill narrower than 6 px, twice the corner radius, is skipped so only the track shows.
         if (w >= 6)
-            using (var bb = new LinearGradientBrush(bar, DiskToolsForm.AccentAmber, Color.FromArgb(249, 115, 22), LinearGradientMode.Horizontal))
+            using (var bb = new LinearGradientBrush(bar, DiskToolsForm.AccentAmber, DarkUi.Orange, LinearGradientMode.Horizontal))
                 UiKit.FillRounded(g, new Rectangle(bar.X, bar.Y, w, bar.Height), 3, bb);
     }
 }
