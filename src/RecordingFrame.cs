@@ -20,11 +20,11 @@ internal sealed class RecordingFrame : Form
 
     public void SetArea(Rectangle area)
     {
-        var o = Rectangle.Inflate(area, Thickness, Thickness);
-        Bounds = new Rectangle(o.X, o.Y, o.Width, Thickness);
+        var outer = Rectangle.Inflate(area, Thickness, Thickness);
+        Bounds = new Rectangle(outer.X, outer.Y, outer.Width, Thickness);
         _edges[0].Bounds = new Rectangle(area.Right, area.Y, Thickness, area.Height);
-        _edges[1].Bounds = new Rectangle(o.X, area.Bottom, o.Width, Thickness);
-        _edges[2].Bounds = new Rectangle(o.X, area.Y, Thickness, area.Height);
+        _edges[1].Bounds = new Rectangle(outer.X, area.Bottom, outer.Width, Thickness);
+        _edges[2].Bounds = new Rectangle(outer.X, area.Y, Thickness, area.Height);
     }
 
     protected override void OnVisibleChanged(EventArgs e)
