@@ -297,12 +297,12 @@ public sealed class SnippetsForm : Form
         string text = _text.Text.Replace("\r\n", "\n");
         // Length is checked after trimming and must be 2 to 30 characters.
         if (trig.Length < 2 || trig.Length > 30)
-        { Warn($"Kısayol {2}–{30} karakter olmalı."); return; }
+        { Warn("Kısayol 2–30 karakter olmalı."); return; }
         if (trig.Any(char.IsWhiteSpace))
         { Warn("Kısayolda boşluk olamaz."); return; }
         if (text.Length == 0) { Warn("Yerine yazılacak metni girin."); return; }
         if (text.Length > 5000)
-        { Warn($"Metin en fazla {5000} karakter olabilir."); return; }
+        { Warn("Metin en fazla 5000 karakter olabilir."); return; }
 
         // The item being edited is excluded, so saving it unchanged does not conflict with itself.
         // For a new draft (_sel -1), all items are checked.
