@@ -329,7 +329,7 @@ public sealed partial class AnnotateForm : Form
         }
         x += Dpi(level >= 3 ? 3 : 6);
         Place(_undo, "Geri al", level >= 2, Dpi(3));
-        Place(_redoBtn, "İleri al", level >= 2, 0);
+        Place(_redo, "İleri al", level >= 2, 0);
 
         // Undo/redo stay clicked by muscle memory — they never wrap. The
         // delivery group pays for the newline instead, and ends up right-
@@ -517,7 +517,7 @@ public sealed partial class AnnotateForm : Form
     {
         Text = $"Welmetia: Ekran görüntüsü ({Composite.Width} × {Composite.Height})";
         _undo.Enabled = _history.Count > 0;
-        _redoBtn.Enabled = _future.Count > 0;
+        _redo.Enabled = _future.Count > 0;
     }
 
     /// <summary>

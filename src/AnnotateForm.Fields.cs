@@ -37,7 +37,7 @@ public sealed partial class AnnotateForm : Form
     private readonly Panel _bar;
     private readonly PillButton _newShot;
     private readonly PillButton _undo;
-    private readonly PillButton _redoBtn;
+    private readonly PillButton _redo;
     private readonly PillButton _saveAs;
     private readonly PillButton _save;
     private readonly PillButton _copy;

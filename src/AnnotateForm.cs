@@ -80,7 +80,7 @@ public sealed partial class AnnotateForm
             _colorMenu.Items.Add(name, img, (_, _) => SetColor(color));
         }
         _undo = Pill("\uE7A7", "Geri al (Ctrl+Z)", Undo_Click);
-        _redoBtn = Pill("\uE7A6", "İleri al (Ctrl+Y)", Redo_Click);
+        _redo = Pill("\uE7A6", "İleri al (Ctrl+Y)", Redo_Click);
         _saveAs = Pill("\uE792", "Farklı kaydet (PNG veya JPEG)", SaveAs_Click);
         _save = Pill("\uE74E", "Kaydet (Ctrl+S)", Save_Click);
         _copy = Pill("\uE8C8", "Panoya kopyala (Ctrl+C)", Copy_Click, primary: true);
