@@ -94,26 +94,26 @@ public sealed class ScreenRecorder
     /// Ekran/sanal masaüstü alanını yakalayıp MP4 olarak kaydetmeye başlar.
     /// bounds Windows ekran koordinatları (Screen.Bounds), çok monitör dahil.
     /// </summary>
-    public void Start(string ffmpegPath, string outputMp4, Rectangle bounds, int fps, Options opts)
+    public void Start(string ffmpegPath, string outputPath, Rectangle bounds, int fps, Options opts)
     {
         var size = EvenSize(bounds.Size);
         // The captured area shrinks with the rounded size, so the copied pixels match the frame
         // size exactly.
         var area = new Rectangle(bounds.Location, size); // boyut yuvarlandıysa alanı da buna uy
-        StartCore(ffmpegPath, outputMp4, size, fps, opts, () => new ScreenSource(area, opts.ShowCursor));
+        StartCore(ffmpegPath, outputPath, size, fps, opts, () => new ScreenSource(area, opts.ShowCursor));
     }
 
     /// <summary>
     /// Tek pencere kaydı. Pencere boyutu değişirse içerik ölçeklenip siyah zemine ortalanır
     /// (kare boyutu sabit kalsın diye); kapanırsa kayıt normal biter.
     /// </summary>
-    public void StartWindow(string ffmpegPath, string outputMp4, nint hwnd, int fps, Options opts)
+    public void StartWindow(string ffmpegPath, string outputPath, nint hwnd, int fps, Options opts)
     {
         var b = WindowCapture.VisibleBounds(hwnd);
         // Each side is at least 64 before rounding. This size is fixed for the whole recording,
         // and later window resizes are scaled into it by WindowSource.
         var size = EvenSize(new Size(Math.Max(64, b.Width), Math.Max(64, b.Height)));
-        StartCore(ffmpegPath, outputMp4, size, fps, opts, () => new WindowSource(hwnd, opts.ShowCursor));
+        StartCore(ffmpegPath, outputPath, size, fps, opts, () => new WindowSource(hwnd, opts.ShowCursor));
     }
 
     /// <summary>
@@ -122,7 +122,7 @@ public sealed class ScreenRecorder
     /// </summary>
     private static Size EvenSize(Size s) => new(Math.Max(2, s.Width & ~1), Math.Max(2, s.Height & ~1));
 
-    private void StartCore(string ffmpegPath, string outputMp4, Size size, int fps, Options opts,
+    private void StartCore(string ffmpegPath, string outputPath, Size size, int fps, Options opts,
         Func<IFrameSource> sourceFactory)
     {
         // Start is ignored while a recording or its stop is in progress, because _ffmpeg is only
@@ -133,18 +133,18 @@ public sealed class ScreenRecorder
         CleanupStaleTemp();
 
         _ffmpegPath = ffmpegPath;
-        _finalOutput = outputMp4;
+        _finalOutput = outputPath;
         _paused = false;
         _fatal = false;
         _framesWritten = 0;
         _fps = fps;
-        _gifOutput = opts.Gif ? outputMp4 : null;
+        _gifOutput = opts.Gif ? outputPath : null;
         bool wantAudio = !opts.Gif && (opts.SystemAudio || !string.IsNullOrEmpty(opts.MicDeviceId));
         // Sesli/GIF kayıtta görüntü önce geçici MP4'e yazılır (sonra birleştirilir/GIF'e çevrilir).
         _videoPath = (wantAudio || opts.Gif)
-            ? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(outputMp4))!,
-                Path.GetFileNameWithoutExtension(outputMp4) + ".goruntu.mp4")
-            : outputMp4;
+            ? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(outputPath))!,
+                Path.GetFileNameWithoutExtension(outputPath) + ".goruntu.mp4")
+            : outputPath;
         // Yüksek kare hızında CPU yetişsin diye daha hızlı preset.
         var preset = fps > 30 ? "superfast" : "veryfast";
         // Frames arrive on stdin ("-i -"). "-r" makes each written frame last 1/fps, which is why
@@ -217,14 +217,14 @@ public sealed class ScreenRecorder
     {
         try
         {
-            using var frame = sourceFactory();
+            using var source = sourceFactory();
             var rowBytes = size.Width * 3;
             // Tightly packed bgr24 frame sized to match the "-s WxH" given to ffmpeg. For example,
             // 1280x720 gives 3840 bytes per row and 2,764,800 per frame. Format24bppRgb keeps
             // bytes in B,G,R order, which matches bgr24.
             var frameBuffer = new byte[rowBytes * size.Height];
             using var bmp = new Bitmap(size.Width, size.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-            using (var g0 = Graphics.FromImage(bmp)) g0.Clear(Color.Black);
+            using (var g = Graphics.FromImage(bmp)) g.Clear(Color.Black);
             var stdin = ff.StandardInput.BaseStream;
             // A 1 ms timer period makes the short Task.Delay waits closer to their requested
             // length. PeriodScope undoes it on every exit from the loop.
@@ -246,7 +246,7 @@ public sealed class ScreenRecorder
                 if (!clock.IsRunning) clock.Start();
 
                 FrameState state;
-                try { state = frame.Render(bmp); }
+                try { state = source.Render(bmp); }
                 catch (OperationCanceledException) { throw; } // durdurma sinyali, "atlanan kare" değil
                 catch { state = FrameState.Skipped; }
                 // A closed window ends the loop without Fatal. SourceEnded is raised on the loop's
@@ -276,7 +276,7 @@ public sealed class ScreenRecorder
                 // Pacing example at 30 fps. After 1.0 s, target is 31 frames. If 25 were written,
                 // 6 copies of the current frame go out. Each turn writes at least one frame and at
                 // most fps frames, so a long stall is only partly made up.
-                for (long y = 0; y < toWrite; y++)
+                for (long i = 0; i < toWrite; i++)
                 {
                     await stdin.WriteAsync(frameBuffer, ct);
                     written++;
@@ -466,8 +466,8 @@ public sealed class ScreenRecorder
         {
             if (!File.Exists(video)) return Join(notes, "Görüntü dosyası oluşmadı.");
             // Boş ya da neredeyse boş ses dosyalarını atla.
-            var ayList = audio.Files.Where(f => File.Exists(f) && new FileInfo(f).Length > 4096).ToList();
-            if (ayList.Count == 0)
+            var audioFiles = audio.Files.Where(f => File.Exists(f) && new FileInfo(f).Length > 4096).ToList();
+            if (audioFiles.Count == 0)
             {
                 File.Move(video, output, overwrite: true);
                 return Join(notes, "Ses alınamadı; video sessiz kaydedildi.");
@@ -475,9 +475,9 @@ public sealed class ScreenRecorder
 
             // Input 0 is the video and audio files are inputs 1 and 2, matching [1:a] and [2:a] in
             // the filter.
-            var inputs = $"-i \"{video}\" " + string.Join(" ", ayList.Select(f => $"-i \"{f}\""));
+            var inputs = $"-i \"{video}\" " + string.Join(" ", audioFiles.Select(f => $"-i \"{f}\""));
             // Ses erken biterse sessizlikle uzatılır; iki kaynak varsa karıştırılır.
-            var filter = ayList.Count == 1
+            var filter = audioFiles.Count == 1
                 ? "[1:a]apad[a]"
                 : "[1:a]apad[a1];[2:a]apad[a2];[a1][a2]amix=inputs=2:duration=longest:normalize=0[a]";
 
