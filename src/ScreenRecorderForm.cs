@@ -39,11 +39,11 @@ public sealed class ScreenRecorderForm : Form
     private readonly DarkCombo _screenPicker = new();
     private readonly DarkCombo _windowPicker = new() { Placeholder = "Kaydedilecek uygulamayı seçin" };
     private readonly PillButton _refreshBtn = new() { Glyph = "\uE72C" };               // Yenile
-    private readonly PillButton _pickWindowBtn = new() { Glyph = "\uE7C9" };            // İmleçle seç
-    private readonly PillButton _regionBtn = new() { Text = "Bölge seçmek için tıklayın", Glyph = "\uE7A8" };
+    private readonly PillButton _pickWindowBtn = new() { Glyph = GlyphPointer };            // İmleçle seç
+    private readonly PillButton _regionBtn = new() { Text = "Bölge seçmek için tıklayın", Glyph = GlyphRegion };
     private readonly PillButton _modeScreen = new() { Text = "Tüm ekran", Glyph = "\uE7F4" };
-    private readonly PillButton _modeRegion = new() { Text = "Bölge", Glyph = "\uE7A8" };
-    private readonly PillButton _modeWindow = new() { Text = "Uygulama", Glyph = "\uE737" };  // DevWindow
+    private readonly PillButton _modeRegion = new() { Text = "Bölge", Glyph = GlyphRegion };
+    private readonly PillButton _modeWindow = new() { Text = "Uygulama", Glyph = GlyphApp };
     private readonly Label _sourceLabel = DarkUi.MakeText("Ekran:", Rectangle.Empty, 11f);
     private readonly DarkCheck _systemAudio = new() { Text = "Sistem sesi" };
     private readonly DarkCombo _mic = new();
@@ -127,9 +127,9 @@ public sealed class ScreenRecorderForm : Form
         source.Controls.Add(DarkUi.IconBadge("\uE714", new Rectangle(16, 16, 44, 44))); // Camera
         source.Controls.Add(DarkUi.MakeText("Kaynak:", new Rectangle(76, 16, 100, 44), 11f));
 
-        _modeScreen.Bounds = new Rectangle(180, 18, 116, 40) with { };
-        _modeRegion.Bounds = new Rectangle(303, 18, 116, 40) with { };
-        _modeWindow.Bounds = new Rectangle(426, 18, 116, 40) with { };
+        _modeScreen.Bounds = new Rectangle(180, 18, 116, 40);
+        _modeRegion.Bounds = new Rectangle(303, 18, 116, 40);
+        _modeWindow.Bounds = new Rectangle(426, 18, 116, 40);
         source.Controls.Add(_modeScreen);
         source.Controls.Add(_modeRegion);
         source.Controls.Add(_modeWindow);
@@ -167,7 +167,7 @@ public sealed class ScreenRecorderForm : Form
             if (!_recorder.IsRecording) SetStatus("Durum:", gif ? "GIF sessizdir; kısa kayıtlar için uygundur (uzun kayıtlarda dosya büyür)." : "Hazır.", UiKit.InkSoft);
         };
 
-        source.Controls.Add(DarkUi.IconBadge("\uE767", new Rectangle(16, 184, 44, 44))); // Volume
+        source.Controls.Add(DarkUi.IconBadge(GlyphVolume, new Rectangle(16, 184, 44, 44)));
         source.Controls.Add(DarkUi.MakeText("Ses:", new Rectangle(76, 184, 100, 44), 11f));
         _systemAudio.Bounds = new Rectangle(180, 195, 120, 22);
         _mic.Bounds = new Rectangle(306, 186, 236, 40);
@@ -175,7 +175,7 @@ public sealed class ScreenRecorderForm : Form
         source.Controls.Add(_systemAudio);
         source.Controls.Add(_mic);
 
-        source.Controls.Add(DarkUi.IconBadge("\uE962", new Rectangle(16, 240, 44, 44))); // Mouse
+        source.Controls.Add(DarkUi.IconBadge(GlyphMouse, new Rectangle(16, 240, 44, 44)));
         source.Controls.Add(DarkUi.MakeText("Fare:", new Rectangle(76, 240, 100, 44), 11f));
         _showCursor.Bounds = new Rectangle(180, 251, 362, 22);
         source.Controls.Add(_showCursor);
@@ -549,7 +549,7 @@ public sealed class ScreenRecorderForm : Form
         }
         catch (Exception ex) { SetStatus("Hata:", "Açık uygulamalar listelenemedi: " + ex.Message, DarkUi.Red); }
         int idx = previous == null ? -1 : _windowPicker.Items.FindIndex(o => o is WindowInfo w && w.Handle == previous.Handle);
-        _windowPicker.SelectedIndex = idx >= 0 ? idx : -1;
+        _windowPicker.SelectedIndex = idx;
         if (idx < 0 && _windowPicker.Items.Count > 0)
             _windowPicker.SelectedIndex = 0;
         _windowPicker.Invalidate();
@@ -614,10 +614,9 @@ public sealed class ScreenRecorderForm : Form
             var workArea = SafeWorkingArea(rect);
             // Bottom centre of the working area. Example: working area 0,0,1920,1040 and a 300x48
             // bar give x = 810 and y = 1040 - 48 - 16 = 976.
-            var wanted = new Point(
+            bar.Location = new Point(
                 workArea.X + (workArea.Width - bar.Width) / 2,
                 workArea.Bottom - bar.Height - 16);
-            bar.Location = wanted;
             bar.Show();
             _miniBar = bar;
             // If the bar cannot be excluded from capture and a capture area is known, it is moved
@@ -932,7 +931,7 @@ public sealed class ScreenRecorderForm : Form
         }
         catch (Exception ex)
         {
-            try { TrySetAffinity(this, 0); } catch { }
+            try { TrySetAffinity(this, WDA_NONE); } catch { }
             MessageBox.Show(this, "Kayıt başlatılamadı: " + ex.Message, "Welmetia");
         }
     }
@@ -1022,7 +1021,7 @@ public sealed class ScreenRecorderForm : Form
         catch (Exception ex) { note = "Kayıt sonlandırılırken hata oluştu: " + ex.Message; }
         // The form may have been closed while waiting for the recorder.
         if (IsDisposed) return;
-        try { TrySetAffinity(this, 0); } catch { }
+        try { TrySetAffinity(this, WDA_NONE); } catch { }
         _startStop.Enabled = true;
         _pauseBtn.Enabled = true;
         SetButton(false);
