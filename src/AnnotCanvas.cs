@@ -243,16 +243,16 @@ internal sealed class AnnotCanvas : Control
         }
         if (_dragStart is not { } s) return;
         _dragStart = null; Capture = false;
-        var e2 = ToImage(e.Location);
+        var end = ToImage(e.Location);
         // Normalized so that dragging in any direction gives a positive-size rectangle.
-        var r = Rectangle.FromLTRB(Math.Min(s.X, e2.X), Math.Min(s.Y, e2.Y), Math.Max(s.X, e2.X), Math.Max(s.Y, e2.Y));
+        var r = Rectangle.FromLTRB(Math.Min(s.X, end.X), Math.Min(s.Y, end.Y), Math.Max(s.X, end.X), Math.Max(s.Y, end.Y));
         switch (_owner.Tool)
         {
             case AnnotTool.Arrow:
                 // Arrows of 6 image pixels or less, by Manhattan length, are dropped as stray
                 // clicks.
-                if (Math.Abs(s.X - e2.X) + Math.Abs(s.Y - e2.Y) > 6)
-                    _owner.Add(new ArrowAnnot(s, e2, _owner.CurrentColor));
+                if (Math.Abs(s.X - end.X) + Math.Abs(s.Y - end.Y) > 6)
+                    _owner.Add(new ArrowAnnot(s, end, _owner.CurrentColor));
                 break;
             case AnnotTool.Box:
                 // Boxes, ellipses, highlights, crops and blurs need both sides above 3 image
@@ -344,12 +344,12 @@ internal sealed class AnnotCanvas : Control
         g.SmoothingMode = SmoothingMode.HighQuality;
         // The preview stroke follows the image stroke scaled to screen, but at least 2px so it
         // stays visible when zoomed far out.
-        float pen = Math.Max(2, AnnotateForm.StrokeFor(_owner.StrokeBasis) * zoom);
+        float penWidth = Math.Max(2, AnnotateForm.StrokeFor(_owner.StrokeBasis) * zoom);
 
         // DrawLines needs at least two points.
         if (_pen is { Count: >= 2 } pts)
         {
-            using var p = new Pen(_owner.CurrentColor, pen) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round };
+            using var p = new Pen(_owner.CurrentColor, penWidth) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round };
             g.DrawLines(p, pts.Select(ToScreen).ToArray());
         }
 
@@ -365,27 +365,26 @@ internal sealed class AnnotCanvas : Control
             case AnnotTool.Arrow:
                 {
                     using var cap = new AdjustableArrowCap(4, 4, true);
-                    using var p = new Pen(_owner.CurrentColor, pen) { CustomEndCap = cap };
+                    using var p = new Pen(_owner.CurrentColor, penWidth) { CustomEndCap = cap };
                     g.DrawLine(p, a, b);
                     break;
                 }
             case AnnotTool.Box:
                 {
-                    using var p = new Pen(_owner.CurrentColor, pen);
+                    using var p = new Pen(_owner.CurrentColor, penWidth);
                     g.DrawRectangle(p, r);
                     break;
                 }
             case AnnotTool.Ellipse:
                 {
-                    using var p = new Pen(_owner.CurrentColor, pen);
+                    using var p = new Pen(_owner.CurrentColor, penWidth);
                     g.DrawEllipse(p, r);
                     break;
                 }
             case AnnotTool.Highlight:
                 {
-                    // Alpha 102 is 40%.
-                    using var b2 = new SolidBrush(Color.FromArgb(102, _owner.CurrentColor));
-                    g.FillRectangle(b2, r);
+                    using var fill = new SolidBrush(Color.FromArgb(AnnotateForm.HighlightAlpha, _owner.CurrentColor));
+                    g.FillRectangle(fill, r);
                     break;
                 }
             case AnnotTool.Crop:
