@@ -54,7 +54,7 @@ public sealed class ClipboardHistoryForm : Form
         _deleteBtn = new PillButton { Text = "Sil", Glyph = "\uE74D" };
         _copyBtn = new PillButton { Text = "Panoya kopyala", Glyph = "\uE8C8", Primary = true };
         _clearBtn = new PillButton { Text = "Hepsini temizle", Glyph = "\uEA99", Danger = true };
-        _pinBtn = new PillButton { Text = "Sabitle", Glyph = "\uE718" };
+        _pinBtn = new PillButton { Text = "Sabitle", Glyph = ClipList.GlyphPin };
         _toast = DarkUi.MakeText("", Rectangle.Empty, 9.5F, UiKit.AccentCyan, ContentAlignment.MiddleCenter);
         _toastTimer = new System.Windows.Forms.Timer { Interval = 2200 };
         _tips = new ToolTip();
@@ -259,7 +259,7 @@ public sealed class ClipboardHistoryForm : Form
         // The pin button switches its text and glyph to match the selected entry's pin state.
         bool pinned = selected != null && ClipboardHistoryStore.IsPinned(selected);
         _pinBtn.Text = pinned ? "Sabitlemeyi kaldır" : "Sabitle";
-        _pinBtn.Glyph = pinned ? "\uE77A" : "\uE718";
+        _pinBtn.Glyph = pinned ? ClipList.GlyphUnpin : ClipList.GlyphPin;
         if (selected == null)
         {
             _imagePreview.Visible = false;

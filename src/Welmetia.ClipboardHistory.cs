@@ -192,7 +192,7 @@ internal sealed class ClipList : ListBox
         }
         else
         {
-            using var fill = new SolidBrush(Color.FromArgb(14, 24, 50));
+            using var fill = new SolidBrush(UiKit.PanelFill);
             UiKit.FillRounded(graphics, card, 10, fill);
             using var ring = new Pen(Color.FromArgb(30, 44, 78));
             UiKit.BorderRounded(graphics, card, 10, ring);
@@ -274,22 +274,22 @@ internal sealed class ClipList : ListBox
 
         // Pinned indicator lives in the title row only — the time stays on its own second line.
         var left = tile.Right + 16;
-        // This is a width, not an x coordinate: the span from left to 12 px short of the pill. A
-        // pin moves left by 22, so the width shrinks by 22 to keep the right edge put.
-        var rightBound = pill.X - left - 12;
+        // The span from left to 12 px short of the pill. A pin moves left by 22, so the width
+        // shrinks by 22 to keep the right edge put.
+        var textWidth = pill.X - left - 12;
         if (ClipboardHistoryStore.IsPinned(entry))
         {
             using var pinFont = Glyphs.Font(11F);
             TextRenderer.DrawText(graphics, GlyphPin, pinFont, new Rectangle(left, card.Y + 10, 20, 26),
                 selected ? Color.White : DarkUi.Orange, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             left += 22;
-            rightBound -= 22;
+            textWidth -= 22;
         }
 
         const TextFormatFlags oneLine = TextFormatFlags.Left | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis;
-        TextRenderer.DrawText(graphics, TitleOf(entry), Font, new Rectangle(left, card.Y + 10, rightBound, 26), Color.White, oneLine | TextFormatFlags.VerticalCenter);
+        TextRenderer.DrawText(graphics, TitleOf(entry), Font, new Rectangle(left, card.Y + 10, textWidth, 26), Color.White, oneLine | TextFormatFlags.VerticalCenter);
         using var timeFont = new Font("Segoe UI", 9.5F);
-        TextRenderer.DrawText(graphics, entry.When.ToString("HH:mm:ss"), timeFont, new Rectangle(left, card.Y + 36, rightBound, 20),
+        TextRenderer.DrawText(graphics, entry.When.ToString("HH:mm:ss"), timeFont, new Rectangle(left, card.Y + 36, textWidth, 20),
             selected ? Color.FromArgb(200, 220, 255) : UiKit.InkSoft, oneLine | TextFormatFlags.VerticalCenter);
     }
 }
