@@ -53,9 +53,8 @@ internal static class ClipboardSafe
                 error = null;
                 return true;
             }
-            catch (ExternalException ex) when (attempt < 4)
+            catch (ExternalException) when (attempt < 4)
             {
-                _ = ex;
                 Thread.Sleep(50);
             }
             catch (Exception ex)
