@@ -66,10 +66,10 @@ public sealed class PdfToolsForm : Form
         };
     }
 
-    // Uzun işlemi arka planda çalıştırır; pencere ve tüm denetimler kilitlenir, iptal düğmesi gösterilir.
     private Task<T> RunBusyAsync<T>(string status, Func<IProgress<string>, T> work)
         => RunBusyAsync(status, (progress, _) => work(progress), cancellable: false);
 
+    // Uzun işlemi arka planda çalıştırır; pencere ve tüm denetimler kilitlenir, iptal düğmesi gösterilir.
     /// <summary>
     /// Runs work on the thread pool while the UI thread stays responsive. If another job is running
     /// it throws rather than queueing. The cancellable=false overload keeps the cancel button
@@ -88,7 +88,7 @@ public sealed class PdfToolsForm : Form
         var title = Text;
         // Each control's Enabled state is saved so the finally block restores it as it was,
         // instead of enabling everything.
-        var states = new System.Collections.Generic.List<(Control Ctrl, bool Enabled)>();
+        var states = new List<(Control Ctrl, bool Enabled)>();
         foreach (Control c in Controls)
             if (c != _cancelBtn) { states.Add((c, c.Enabled)); c.Enabled = false; }
         Text = title + " — " + status;
@@ -409,7 +409,7 @@ public sealed class PdfToolsForm : Form
 
                     if (eachPage)
                     {
-                        var written = new System.Collections.Generic.List<string>();
+                        var written = new List<string>();
                         try
                         {
                             for (var i = 0; i < doc.PageCount; i++)
@@ -670,17 +670,17 @@ public sealed class PdfToolsForm : Form
     }
 
     // Sayfaların en-boy oranlarını okur; /Rotate 90/270 olan sayfalarda oran ters çevrilir.
-    private System.Collections.Generic.List<float> ReadPageAspects(string path)
+    private List<float> ReadPageAspects(string path)
     {
-        var a = new System.Collections.Generic.List<float>();
+        var aspects = new List<float>();
         using var doc = OpenPdf(path, PdfDocumentOpenMode.Import);
         foreach (var p in doc.Pages)
         {
             var w = (float)p.Width.Point; var h = (float)p.Height.Point;
             var rotated = p.Rotate % 180 != 0;
-            a.Add(h > 0 && w > 0 ? (rotated ? h / w : w / h) : 0.707f);
+            aspects.Add(h > 0 && w > 0 ? (rotated ? h / w : w / h) : 0.707f);
         }
-        return a;
+        return aspects;
     }
 
     /// <summary>
@@ -963,15 +963,15 @@ public sealed class PdfToolsForm : Form
         // Stops thumbnail rendering so it does not touch a disposed grid after the form closes.
         FormClosed += (_, _) => thumbCts?.Cancel();
 
-        void Refresh()
+        void RefreshInfo()
         {
             info.Text = path == null
                 ? "Bir PDF açın. Ctrl ya da Shift ile birden çok sayfa seçebilirsiniz."
-                : $"{System.IO.Path.GetFileName(path)}  ·  {grid.Items.Count} sayfa  ·  {grid.Selected.Count} seçili";
+                : $"{Path.GetFileName(path)}  ·  {grid.Items.Count} sayfa  ·  {grid.Selected.Count} seçili";
             grid.UpdateLayout();
         }
 
-        grid.SelectionChanged += Refresh;
+        grid.SelectionChanged += RefreshInfo;
 
         openBtn.Click += async (_, _) =>
         {
@@ -980,7 +980,7 @@ public sealed class PdfToolsForm : Form
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
             _openedPassword = null;
 
-            System.Collections.Generic.List<float> aspects;
+            List<float> aspects;
             try
             {
                 // Page sizes are read under RunBusyAsync. Thumbnails are made afterwards, outside
@@ -1001,19 +1001,19 @@ public sealed class PdfToolsForm : Form
             for (var i = 0; i < aspects.Count; i++)
                 grid.Items.Add(new PageItem { Source = i, Aspect = aspects[i] });
             path = dlg.FileName;
-            Refresh();
+            RefreshInfo();
 
             // Sayfa önizlemeleri Windows'un yerleşik PDF render hizmetiyle üretilir.
-            var ct = new CancellationTokenSource();
-            thumbCts = ct;
+            var cts = new CancellationTokenSource();
+            thumbCts = cts;
             // Açarken girilen parola önizlemeye aktarılır; parola yeniden sorulmaz.
             var pass = _openedPassword is { } op && op.file == dlg.FileName ? op.password : null;
             _openedPassword = null;
             // This runs on the UI thread, so the renderer can change grid items directly between
             // awaits.
-            var thumbError = await LoadThumbnailsAsync(path, grid, ct.Token, pass);
+            var thumbError = await LoadThumbnailsAsync(path, grid, cts.Token, pass);
             // The error is shown only if no other document was opened meanwhile.
-            if (thumbError != null && path == dlg.FileName && !ct.IsCancellationRequested)
+            if (thumbError != null && path == dlg.FileName && !cts.IsCancellationRequested)
                 info.Text += "  ·  önizleme gösterilemedi: " + thumbError;
         };
 
@@ -1027,7 +1027,7 @@ public sealed class PdfToolsForm : Form
         rotLeft.Click += (_, _) => Rotate(-90);
         rotRight.Click += (_, _) => Rotate(90);
 
-        void Move(int delta)
+        void MoveSelectedPage(int delta)
         {
             grid.PruneSelection();
             // Moving works on exactly one page; multi-selection is refused with a message.
@@ -1042,10 +1042,10 @@ public sealed class PdfToolsForm : Form
             (grid.Items[i], grid.Items[j]) = (grid.Items[j], grid.Items[i]);
             grid.SelectSingle(j);
             grid.EnsureVisible(j);
-            Refresh();
+            RefreshInfo();
         }
-        up.Click += (_, _) => Move(-1);
-        down.Click += (_, _) => Move(1);
+        up.Click += (_, _) => MoveSelectedPage(-1);
+        down.Click += (_, _) => MoveSelectedPage(1);
 
         void DeleteSelected()
         {
@@ -1065,7 +1065,7 @@ public sealed class PdfToolsForm : Form
                 grid.Items.RemoveAt(i);
             }
             grid.ClearSelection();
-            Refresh();
+            RefreshInfo();
         }
         delBtn.Click += (_, _) => DeleteSelected();
         grid.KeyDown += (_, e) => { if (e.KeyCode == Keys.Delete) DeleteSelected(); };
@@ -1081,7 +1081,7 @@ public sealed class PdfToolsForm : Form
             using var save = new SaveFileDialog
             {
                 Filter = "PDF dosyası|*.pdf",
-                FileName = System.IO.Path.GetFileNameWithoutExtension(path) + "_duzenlenmis.pdf",
+                FileName = Path.GetFileNameWithoutExtension(path) + "_duzenlenmis.pdf",
             };
             if (save.ShowDialog(this) != DialogResult.OK) return;
             // The source file is opened again during saving, so writing onto it is refused. The
@@ -1139,8 +1139,8 @@ public sealed class PdfToolsForm : Form
         {
             var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(path);
             doc = password == null
-                ? await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync((Windows.Storage.IStorageFile)file)
-                : await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync((Windows.Storage.IStorageFile)file, password);
+                ? await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file)
+                : await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file, password);
         }
         catch (Exception ex) { return ex.Message; }
 
@@ -1148,8 +1148,8 @@ public sealed class PdfToolsForm : Form
         {
             // Maps each source page to its grid item. Deleted pages are later found missing from
             // grid.Items and skipped.
-            var pagesByPage = new Dictionary<int, PageItem>();
-            foreach (var item in grid.Items) pagesByPage[item.Source] = item;
+            var itemsBySource = new Dictionary<int, PageItem>();
+            foreach (var item in grid.Items) itemsBySource[item.Source] = item;
             // PageCount is unsigned and is capped at int.MaxValue to fit an array length.
             var pageCount = (int)Math.Min(doc.PageCount, int.MaxValue);
             var done = new bool[pageCount];
@@ -1202,7 +1202,7 @@ public sealed class PdfToolsForm : Form
                     next = nextFallback;
                 }
                 done[next] = true;
-                if (!pagesByPage.TryGetValue(next, out var item) || !grid.Items.Contains(item)) continue;
+                if (!itemsBySource.TryGetValue(next, out var item) || !grid.Items.Contains(item)) continue;
                 await Render(next, item);
             }
         }
@@ -1567,25 +1567,24 @@ public sealed class PdfToolsForm : Form
         var row = new byte[width * 3];
         for (var y = 0; y < height; y++)
         {
-            var src = y * width * comps;
+            var rowStart = y * width * comps;
             for (var x = 0; x < width; x++)
             {
-                byte r, gr, b;
+                byte r, g, b;
                 if (comps == 3)
                 {
-                    r = raw[src + x * 3];
-                    gr = raw[src + x * 3 + 1];
-                    b = raw[src + x * 3 + 2];
+                    r = raw[rowStart + x * 3];
+                    g = raw[rowStart + x * 3 + 1];
+                    b = raw[rowStart + x * 3 + 2];
                 }
                 else
                 {
                     // Gray samples are copied into all three channels.
-                    var v = raw[src + x];
-                    r = gr = b = v;
+                    r = g = b = raw[rowStart + x];
                 }
                 // GDI+ 24bppRgb BGR dizilimi: 0=mavi kanal, 1=yeşil, 2=kırmızı
                 row[x * 3] = b;
-                row[x * 3 + 1] = gr;
+                row[x * 3 + 1] = g;
                 row[x * 3 + 2] = r;
             }
             Marshal.Copy(row, 0, data.Scan0 + y * data.Stride, row.Length);
