@@ -51,7 +51,7 @@ public sealed class HostService : IDisposable
 
     public bool InputAllowed => _live && (_perms & ControlCodes.PermControl) != 0 && !_viewerViewOnly;
     public bool AllowFiles => _live && (_perms & ControlCodes.PermFiles) != 0;
-    private bool ClipboardOn => _live && (_perms & (ControlCodes.PermControl | ControlCodes.PermClipboard)) == 3 && !_viewerViewOnly;
+    private bool ClipboardOn => _live && (_perms & (ControlCodes.PermControl | ControlCodes.PermClipboard)) == (ControlCodes.PermControl | ControlCodes.PermClipboard) && !_viewerViewOnly;
     public string? ViewerName { get; private set; }
 
     public event Action<string>? ChatReceived;
@@ -507,16 +507,16 @@ public sealed class HostService : IDisposable
 
     private static List<Rectangle> Diff(int[] a, int[] b, int w, int h)
     {
-        const int T = 64;
+        const int Tile = 64;
         var dirty = new List<Rectangle>();
-        for (int ty = 0; ty < h; ty += T)
+        for (int ty = 0; ty < h; ty += Tile)
         {
-            int th = Math.Min(T, h - ty), run = -1;
-            for (int tx = 0; ; tx += T)
+            int th = Math.Min(Tile, h - ty), run = -1;
+            for (int tx = 0; ; tx += Tile)
             {
                 bool end = tx >= w, changed = false;
                 for (int y = ty; !end && !changed && y < ty + th; y++)
-                    changed = !a.AsSpan(y * w + tx, Math.Min(T, w - tx)).SequenceEqual(b.AsSpan(y * w + tx, Math.Min(T, w - tx)));
+                    changed = !a.AsSpan(y * w + tx, Math.Min(Tile, w - tx)).SequenceEqual(b.AsSpan(y * w + tx, Math.Min(Tile, w - tx)));
                 if (changed && run < 0) run = tx;
                 else if (!changed && run >= 0) { dirty.Add(new Rectangle(run, ty, Math.Min(tx, w) - run, th)); run = -1; }
                 if (end) break;
@@ -577,11 +577,11 @@ public sealed class HostService : IDisposable
 
         public static void Send(InputMsg m, Rectangle screen)
         {
-            Input i;
+            Input input;
             if (m.K == "key")
-                i = new Input { Type = 1, U = new Union { Ki = new KeybdInput { Vk = (ushort)m.Vk, Flags = (m.Up ? 2u : 0) | (Extended(m.Vk) ? 1u : 0) } } };
+                input = new Input { Type = 1, U = new Union { Ki = new KeybdInput { Vk = (ushort)m.Vk, Flags = (m.Up ? 2u : 0) | (Extended(m.Vk) ? 1u : 0) } } };
             else if (m.K == "wheel")
-                i = new Input { U = new Union { Mi = new MouseInput { Data = m.D, Flags = 0x0800 } } };
+                input = new Input { U = new Union { Mi = new MouseInput { Data = m.D, Flags = 0x0800 } } };
             else
             {
                 // Normalised position on the shared screen → absolute 0..65535 on the virtual desktop.
@@ -591,11 +591,11 @@ public sealed class HostService : IDisposable
                 uint flags = 0x0001 | 0x8000 | 0x4000;   // MOVE | ABSOLUTE | VIRTUALDESK
                 if (m.K is "down" or "up")
                     flags |= m.B switch { "r" => 0x0008u, "m" => 0x0020u, _ => 0x0002u } << (m.K == "up" ? 1 : 0);
-                i = new Input { U = new Union { Mi = new MouseInput {
+                input = new Input { U = new Union { Mi = new MouseInput {
                     Dx = (int)Math.Round(px * 65535 / Math.Max(1, vs.Width - 1)),
                     Dy = (int)Math.Round(py * 65535 / Math.Max(1, vs.Height - 1)), Flags = flags } } };
             }
-            if (SendInput(1, new[] { i }, Marshal.SizeOf<Input>()) != 1) throw new Win32Exception();
+            if (SendInput(1, new[] { input }, Marshal.SizeOf<Input>()) != 1) throw new Win32Exception();
         }
 
         // Arrows, Page Up/Down, Home/End, Insert/Delete, the Windows and menu keys, right Ctrl/Alt, NumLock, divide.
