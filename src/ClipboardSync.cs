@@ -11,7 +11,7 @@ internal sealed class ClipboardSync : IDisposable
 {
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = 500 };
     private string? _lastText;
-    private string? _lastImage;   // hash of the last image's pixels
+    private string? _lastImageHash;
     private bool _primed;
 
     public event Action<string>? TextChanged;
@@ -34,7 +34,7 @@ internal sealed class ClipboardSync : IDisposable
                 string text = Clipboard.GetText();
                 if (text == _lastText) return;
                 _lastText = text;
-                _lastImage = null;
+                _lastImageHash = null;
                 if (_primed) TextChanged?.Invoke(text);
             }
             else if (Clipboard.ContainsImage() && ClipboardSafe.TryGetImage(out _) is { } img)
@@ -42,8 +42,8 @@ internal sealed class ClipboardSync : IDisposable
                 using (img)
                 {
                     string hash = Hash(img);
-                    if (hash == _lastImage) return;
-                    _lastImage = hash;
+                    if (hash == _lastImageHash) return;
+                    _lastImageHash = hash;
                     _lastText = null;
                     if (!_primed) return;
                     using var ms = new MemoryStream();
@@ -60,13 +60,13 @@ internal sealed class ClipboardSync : IDisposable
     public void ResetLast()
     {
         _lastText = null;
-        _lastImage = null;
+        _lastImageHash = null;
     }
 
     public void ApplyRemoteText(string text)
     {
         _lastText = text;
-        _lastImage = null;
+        _lastImageHash = null;
         ClipboardSafe.TrySetText(text, out _);
     }
 
@@ -76,7 +76,7 @@ internal sealed class ClipboardSync : IDisposable
         {
             using var ms = new MemoryStream(png);
             using var img = new Bitmap(ms);
-            _lastImage = Hash(img);
+            _lastImageHash = Hash(img);
             _lastText = null;
             ClipboardSafe.TrySetImage(img, out _);
         }
