@@ -146,58 +146,56 @@ public static class Updater
         using var idle = CancellationTokenSource.CreateLinkedTokenSource(ct);
         try
         {
+            // The first window covers connecting plus waiting for headers: 20 + 30 = 50
+            // seconds.
+            idle.CancelAfter(ConnectTimeout + IdleTimeout); // başlık bekleme + indirme sinyali, bağlı tek pencere
+            using var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, idle.Token);
+            resp.EnsureSuccessStatusCode();
+
+            // Son URL yalnız aynı güvenilen alanda kalırsa kabul edilir.
+            var finalUri = resp.RequestMessage?.RequestUri;
+            if (finalUri != null)
             {
-                // The first window covers connecting plus waiting for headers: 20 + 30 = 50
-                // seconds.
-                idle.CancelAfter(ConnectTimeout + IdleTimeout); // başlık bekleme + indirme sinyali, bağlı tek pencere
-                using var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, idle.Token);
-                resp.EnsureSuccessStatusCode();
-
-                // Son URL yalnız aynı güvenilen alanda kalırsa kabul edilir.
-                var finalUri = resp.RequestMessage?.RequestUri;
-                if (finalUri != null)
-                {
-                    RequireSecure(finalUri);
-                    // HttpClient follows redirects and updates RequestMessage.RequestUri, so this
-                    // checks where the bytes actually came from.
-                    if (!string.Equals(finalUri.Host, expectedHost, StringComparison.OrdinalIgnoreCase))
-                        throw new InvalidDataException("Güncelleme başka bir sunucuya yönlendirildi.");
-                }
-
-                long? total = resp.Content.Headers.ContentLength;
-                idle.CancelAfter(IdleTimeout); // başlık geldi; bundan sonra yalnız indirme süresi sınırlanır
-                using var src = await resp.Content.ReadAsStreamAsync(idle.Token);
-                // Create truncates a leftover file of the same version. FileShare.None keeps other
-                // openers out while writing, and throws if the file is still open elsewhere.
-                using var dst = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
-                var buffer = new byte[80 * 1024];
-                long read = 0;
-                int lastPercent = -1;
-                while (true)
-                {
-                    // CancelAfter restarts the timer, so each read gets a fresh 30 seconds. Only
-                    // silence is limited, not total download time.
-                    idle.CancelAfter(IdleTimeout);
-                    int n = await src.ReadAsync(buffer, idle.Token);
-                    if (n <= 0) break;
-                    await dst.WriteAsync(buffer.AsMemory(0, n), ct);
-                    read += n;
-                    if (total is > 0)
-                    {
-                        // With 40,960 of 81,920 bytes read this gives 50. Math.Min caps it at 100
-                        // if more bytes arrive than Content-Length said; the length check after
-                        // the loop then throws.
-                        int pct = (int)Math.Min(100, read * 100 / total.Value);
-                        // Reporting only on change means at most 101 progress calls, whatever the
-                        // file size.
-                        if (pct != lastPercent) { lastPercent = pct; progress?.Report(pct); }
-                    }
-                }
-                // A stream that ends early without an error is caught here. With no
-                // Content-Length, only the hash can catch truncation.
-                if (total is > 0 && read != total.Value)
-                    throw new IOException("İndirme yarıda kesildi. Lütfen tekrar deneyin.");
+                RequireSecure(finalUri);
+                // HttpClient follows redirects and updates RequestMessage.RequestUri, so this
+                // checks where the bytes actually came from.
+                if (!string.Equals(finalUri.Host, expectedHost, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException("Güncelleme başka bir sunucuya yönlendirildi.");
             }
+
+            long? total = resp.Content.Headers.ContentLength;
+            idle.CancelAfter(IdleTimeout); // başlık geldi; bundan sonra yalnız indirme süresi sınırlanır
+            using var src = await resp.Content.ReadAsStreamAsync(idle.Token);
+            // Create truncates a leftover file of the same version. FileShare.None keeps other
+            // openers out while writing, and throws if the file is still open elsewhere.
+            using var dst = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+            var buffer = new byte[80 * 1024];
+            long read = 0;
+            int lastPercent = -1;
+            while (true)
+            {
+                // CancelAfter restarts the timer, so each read gets a fresh 30 seconds. Only
+                // silence is limited, not total download time.
+                idle.CancelAfter(IdleTimeout);
+                int n = await src.ReadAsync(buffer, idle.Token);
+                if (n <= 0) break;
+                await dst.WriteAsync(buffer.AsMemory(0, n), ct);
+                read += n;
+                if (total is > 0)
+                {
+                    // With 40,960 of 81,920 bytes read this gives 50. Math.Min caps it at 100
+                    // if more bytes arrive than Content-Length said; the length check after
+                    // the loop then throws.
+                    int pct = (int)Math.Min(100, read * 100 / total.Value);
+                    // Reporting only on change means at most 101 progress calls, whatever the
+                    // file size.
+                    if (pct != lastPercent) { lastPercent = pct; progress?.Report(pct); }
+                }
+            }
+            // A stream that ends early without an error is caught here. With no
+            // Content-Length, only the hash can catch truncation.
+            if (total is > 0 && read != total.Value)
+                throw new IOException("İndirme yarıda kesildi. Lütfen tekrar deneyin.");
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
