@@ -16,9 +16,7 @@ internal sealed class DirNode
     public List<DirNode> Dirs { get; } = new();
     public List<BigFile> BigFiles { get; } = new();
 
-    /// <summary>
-    /// Counters are plain fields so they can be updated in place.
-    /// </summary>
+    // Counters are plain fields so they can be updated in place.
     public long OwnSize;
     public long OwnFiles;
     public long SmallSize;
