@@ -446,8 +446,8 @@ internal sealed class DarkCheck : DarkControl
             {
                 UiKit.FillRounded(g, boxRect, 4, fill);
             }
-            using var glyph = Glyphs.Font(9);
-            TextRenderer.DrawText(g, Glyphs.Check, glyph, boxRect, Color.White,
+            using var glyphFont = Glyphs.Font(9);
+            TextRenderer.DrawText(g, Glyphs.Check, glyphFont, boxRect, Color.White,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
         else
@@ -555,22 +555,22 @@ internal sealed class PillButton : DarkControl, IButtonControl
 
         if (_danger)
         {
-            var a = _pressed ? Color.FromArgb(70, 14, 30) : _hover ? Color.FromArgb(128, 30, 52) : Color.FromArgb(108, 24, 44);
-            var b = _pressed ? Color.FromArgb(60, 12, 26) : Color.FromArgb(78, 16, 34);
-            if (!Enabled) { a = DarkTheme.Dim(a, under, 140); b = DarkTheme.Dim(b, under, 140); }
-            using (var fill = new LinearGradientBrush(new Rectangle(0, 0, Width, Height + 1), a, b, LinearGradientMode.Vertical))
+            var topColor = _pressed ? Color.FromArgb(70, 14, 30) : _hover ? Color.FromArgb(128, 30, 52) : Color.FromArgb(108, 24, 44);
+            var bottomColor = _pressed ? Color.FromArgb(60, 12, 26) : Color.FromArgb(78, 16, 34);
+            if (!Enabled) { topColor = DarkTheme.Dim(topColor, under, 140); bottomColor = DarkTheme.Dim(bottomColor, under, 140); }
+            using (var fill = new LinearGradientBrush(new Rectangle(0, 0, Width, Height + 1), topColor, bottomColor, LinearGradientMode.Vertical))
             {
                 UiKit.FillRounded(g, rect, 9, fill);
             }
-            using var pen = new Pen(Enabled ? Color.FromArgb(239, 68, 68) : DarkTheme.Dim(UiKit.FieldLine, under, 60));
+            using var pen = new Pen(Enabled ? DarkUi.Red : DarkTheme.Dim(UiKit.FieldLine, under, 60));
             UiKit.BorderRounded(g, rect, 9, pen);
         }
         else if (_primary)
         {
-            var a = _pressed ? Color.FromArgb(37, 99, 235) : _hover ? Color.FromArgb(80, 160, 255) : Color.FromArgb(59, 145, 255);
-            var b = _pressed ? Color.FromArgb(29, 78, 216) : Color.FromArgb(29, 99, 230);
-            if (!Enabled) { a = DarkTheme.Dim(a, under, 140); b = DarkTheme.Dim(b, under, 140); }
-            using (var fill = new LinearGradientBrush(new Rectangle(0, 0, Width, Height + 1), a, b, LinearGradientMode.Vertical))
+            var topColor = _pressed ? Color.FromArgb(37, 99, 235) : _hover ? Color.FromArgb(80, 160, 255) : Color.FromArgb(59, 145, 255);
+            var bottomColor = _pressed ? Color.FromArgb(29, 78, 216) : Color.FromArgb(29, 99, 230);
+            if (!Enabled) { topColor = DarkTheme.Dim(topColor, under, 140); bottomColor = DarkTheme.Dim(bottomColor, under, 140); }
+            using (var fill = new LinearGradientBrush(new Rectangle(0, 0, Width, Height + 1), topColor, bottomColor, LinearGradientMode.Vertical))
             {
                 UiKit.FillRounded(g, rect, 9, fill);
             }
@@ -594,29 +594,29 @@ internal sealed class PillButton : DarkControl, IButtonControl
         }
 
         var color = _primary || _danger ? Color.White : UiKit.Ink;
-        var gColor = _danger ? Color.FromArgb(252, 165, 165) : _primary ? Color.White : _checked ? UiKit.AccentCyan : UiKit.AccentSoft;
-        if (!Enabled) { color = DarkTheme.Dim(color, under, 130); gColor = DarkTheme.Dim(gColor, under, 130); }
+        var glyphColor = _danger ? Color.FromArgb(252, 165, 165) : _primary ? Color.White : _checked ? UiKit.AccentCyan : UiKit.AccentSoft;
+        if (!Enabled) { color = DarkTheme.Dim(color, under, 130); glyphColor = DarkTheme.Dim(glyphColor, under, 130); }
         using var font = new Font(
-            _primary && Height >= 40 ? "Segoe UI Semibold" : _primary || _danger ? "Segoe UI Semibold" : "Segoe UI",
-            _primary && Height >= 40 ? 11f : _primary || _danger ? 10.25f : 10.25f,
+            _primary || _danger ? "Segoe UI Semibold" : "Segoe UI",
+            _primary && Height >= 40 ? 11f : 10.25f,
             _primary && Height >= 40 ? FontStyle.Bold : FontStyle.Regular);
         using var glyphFont = Glyphs.Font(_primary ? 13f : 14f);
         const TextFormatFlags fmt = TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding;
         var textSize = TextRenderer.MeasureText(g, Text, font, Size.Empty, fmt);
-        var gs = _glyph.Length > 0 ? TextRenderer.MeasureText(g, _glyph, glyphFont, Size.Empty, fmt) : Size.Empty;
+        var glyphSize = _glyph.Length > 0 ? TextRenderer.MeasureText(g, _glyph, glyphFont, Size.Empty, fmt) : Size.Empty;
         // Empty text measures as zero width, and the 12 px gap is only used when both glyph and
         // text are present. This lets a glyph-only button centre its icon.
         if (string.IsNullOrEmpty(Text)) textSize = Size.Empty;
         var gap = _glyph.Length > 0 && textSize.Width > 0 ? 12 : 0;
-        var total = gs.Width + gap + textSize.Width;
+        var total = glyphSize.Width + gap + textSize.Width;
         // Glyph and text are centred as a single block. Example: glyph 20, gap 12, text 60 gives a
         // total of 92; in a 140 px button, start is 24 and the text begins at 56.
         var start = (Width - total) / 2;
         if (_glyph.Length > 0)
         {
-            TextRenderer.DrawText(g, _glyph, glyphFont, new Rectangle(start, 0, gs.Width, Height), gColor, fmt | TextFormatFlags.VerticalCenter);
+            TextRenderer.DrawText(g, _glyph, glyphFont, new Rectangle(start, 0, glyphSize.Width, Height), glyphColor, fmt | TextFormatFlags.VerticalCenter);
         }
-        TextRenderer.DrawText(g, Text, font, new Rectangle(start + gs.Width + gap, 0, textSize.Width + 2, Height), color, fmt | TextFormatFlags.VerticalCenter);
+        TextRenderer.DrawText(g, Text, font, new Rectangle(start + glyphSize.Width + gap, 0, textSize.Width + 2, Height), color, fmt | TextFormatFlags.VerticalCenter);
     }
 }
 
@@ -683,10 +683,10 @@ internal sealed class TabButton : DarkControl
         using var glyphFont = Glyphs.Font(14);
         const TextFormatFlags fmt = TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding;
         var textSize = TextRenderer.MeasureText(g, Text, font, Size.Empty, fmt);
-        var gs = TextRenderer.MeasureText(g, Glyph, glyphFont, Size.Empty, fmt);
+        var glyphSize = TextRenderer.MeasureText(g, Glyph, glyphFont, Size.Empty, fmt);
         // The glyph, a 12 px gap and the text are centred together as one block in the tab.
-        var start = (Width - (gs.Width + 12 + textSize.Width)) / 2;
-        TextRenderer.DrawText(g, Glyph, glyphFont, new Rectangle(start, 0, gs.Width, Height), _selected ? Color.White : UiKit.AccentSoft, fmt | TextFormatFlags.VerticalCenter);
-        TextRenderer.DrawText(g, Text, font, new Rectangle(start + gs.Width + 12, 0, textSize.Width + 2, Height), color, fmt | TextFormatFlags.VerticalCenter);
+        var start = (Width - (glyphSize.Width + 12 + textSize.Width)) / 2;
+        TextRenderer.DrawText(g, Glyph, glyphFont, new Rectangle(start, 0, glyphSize.Width, Height), _selected ? Color.White : UiKit.AccentSoft, fmt | TextFormatFlags.VerticalCenter);
+        TextRenderer.DrawText(g, Text, font, new Rectangle(start + glyphSize.Width + 12, 0, textSize.Width + 2, Height), color, fmt | TextFormatFlags.VerticalCenter);
     }
 }
