@@ -214,8 +214,8 @@ public sealed class DiskToolsForm : Form
         {
             // Passing ct to Task.Run as well means a cancel before the work starts also ends in
             // OperationCanceledException.
-            var (root2, top) = await Task.Run(() => Scan(root, ct), ct);
-            _root = root2;
+            var (scannedRoot, top) = await Task.Run(() => Scan(root, ct), ct);
+            _root = scannedRoot;
             _topFiles = top;
             ShowNode(_root);
             _scanStatus.Text = $"Bitti: {_root.FileCount:N0} dosya, {DarkUi.FormatBytes(_root.Size)} ({(DateTime.Now - started).TotalSeconds:0} sn). Erişilemeyen klasörler atlandı.";
@@ -248,7 +248,7 @@ public sealed class DiskToolsForm : Form
     /// Bağlantı noktaları (reparse point) izlenmez; böylece aynı dosya iki kez sayılmaz.</summary>
     private (DirNode root, List<BigFile> top) Scan(string rootPath, CancellationToken ct)
     {
-        var topQueue = new List<BigFile>();      // en büyük 100, sonda seçilir
+        var allBigFiles = new List<BigFile>();      // en büyük 100, sonda seçilir
         var options = new EnumerationOptions
         {
             IgnoreInaccessible = true,
@@ -293,7 +293,7 @@ public sealed class DiskToolsForm : Form
                         if (len >= BigFileThreshold)
                         {
                             node.BigFiles.Add(new BigFile(f.FullName, len));
-                            topQueue.Add(new BigFile(f.FullName, len));
+                            allBigFiles.Add(new BigFile(f.FullName, len));
                         }
                         else
                         {
@@ -324,7 +324,7 @@ public sealed class DiskToolsForm : Form
         }
 
         // The 100 largest files, the largest first.
-        var top = topQueue.OrderByDescending(b => b.Size).Take(100).ToList();
+        var top = allBigFiles.OrderByDescending(b => b.Size).Take(100).ToList();
         return (root, top);
     }
 
@@ -597,8 +597,8 @@ public sealed class DiskToolsForm : Form
             var (tempBytes, tempFiles) = await Task.Run(() => MeasureTemp(true));
             var (binBytes, binItems) = await RunSta(QueryRecycleBin);
             if (IsDisposed) return;
-            _tempSize.Text = DarkUi.FormatBytes(tempBytes) ?? "";
-            _binSize.Text = binItems < 0 ? "?" : DarkUi.FormatBytes(binBytes) ?? "";
+            _tempSize.Text = DarkUi.FormatBytes(tempBytes);
+            _binSize.Text = binItems < 0 ? "?" : DarkUi.FormatBytes(binBytes);
             _cleanStatus.Text = $"Geçici: {tempFiles:N0} dosya temizlenebilir.  Geri Dönüşüm Kutusu: {(binItems < 0 ? "okunamadı" : $"{binItems:N0} öğe")}.";
         }
         finally
@@ -625,7 +625,7 @@ public sealed class DiskToolsForm : Form
         // The checkbox states are captured before the first await, so changing them during a clean
         // does not change what runs.
         bool cleanTemp = _cleanTemp.Checked;
-        bool doBin = _cleanBin.Checked;
+        bool cleanBin = _cleanBin.Checked;
         _cleanBtn.Enabled = false;
         _measureBtn.Enabled = false;
         long freed = 0;
@@ -636,12 +636,12 @@ public sealed class DiskToolsForm : Form
             if (cleanTemp)
             {
                 _cleanStatus.Text = "Geçici dosyalar temizleniyor…";
-                var (bytes, s) = await Task.Run(CleanTemp);
+                var (bytes, tempSkipped) = await Task.Run(CleanTemp);
                 freed += bytes;
-                skipped += s;
+                skipped += tempSkipped;
             }
 
-            if (doBin)
+            if (cleanBin)
             {
                 if (!IsDisposed) _cleanStatus.Text = "Geri Dönüşüm Kutusu boşaltılıyor…";
                 // The size is queried on the same STA thread just before the bin is emptied,
@@ -972,7 +972,7 @@ public sealed class DiskToolsForm : Form
             if (item is DupFile f)
             {
                 if ((e.State & DrawItemState.Selected) != 0)
-                    using (var sb = new SolidBrush(Color.FromArgb(29, 50, 96))) g.FillRectangle(sb, rect);
+                    using (var selBrush = new SolidBrush(Color.FromArgb(29, 50, 96))) g.FillRectangle(selBrush, rect);
 
                 var box = new Rectangle(rect.X + 14, rect.Y + (rect.Height - 18) / 2, 18, 18);
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
@@ -980,8 +980,8 @@ public sealed class DiskToolsForm : Form
                 {
                     using var fill = new SolidBrush(DarkUi.Red);
                     UiKit.FillRounded(g, box, 4, fill);
-                    using var ic = Glyphs.Font(9f);
-                    TextRenderer.DrawText(g, Glyphs.Check, ic, box, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                    using var glyphFont = Glyphs.Font(9f);
+                    TextRenderer.DrawText(g, Glyphs.Check, glyphFont, box, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 }
                 else
                 {
@@ -1203,7 +1203,7 @@ public sealed class DiskToolsForm : Form
             {
                 // Küçük dosyalar (≤ 128 KB) kısmi karmada zaten tamamen okunuyor —
                 // ikinci bir tam okuma aynı veriyi gereksiz diskten tekrar çekecekti.
-                var fullGroups = size > 128 * 1024
+                var fullGroups = size > PartSize * 2
                     ? GroupByHash(partialGroup, f => FullHash(f.FullName, ct), ct)
                     : new List<List<FileInfo>> { partialGroup };
                 foreach (var fullGroup in fullGroups)
