@@ -34,10 +34,10 @@ public sealed class OcrForm : Form
         int y = DarkUi.AddHeader(this, GlyphOcr, AccentLime, "Welmetia: Ekrandan Metin Okuma (OCR)");
 
         var pick   = new PillButton { Text = "Ekrandan alan seç", Glyph = "\uE7A8", Primary = true, Bounds = new Rectangle(20, y, 210, 44) };
-        var pick2  = new PillButton { Text = "Resim aç…", Glyph = "\uE91B", Bounds = new Rectangle(240, y, 150, 44) };
-        var opt    = new PillButton { Text = "Panodan", Glyph = "\uE77F", Bounds = new Rectangle(400, y, 120, 44) };
+        var openImage = new PillButton { Text = "Resim aç…", Glyph = "\uE91B", Bounds = new Rectangle(240, y, 150, 44) };
+        var fromClipboard = new PillButton { Text = "Panodan", Glyph = "\uE77F", Bounds = new Rectangle(400, y, 120, 44) };
         _lang = new DarkCombo { Bounds = new Rectangle(530, y + 2, 90, 40) };
-        foreach (var c in new Control[] { pick, pick2, opt, _lang }) Controls.Add(c);
+        foreach (var c in new Control[] { pick, openImage, fromClipboard, _lang }) Controls.Add(c);
         new ToolTip().SetToolTip(_lang, "Tanıma dili (Windows'ta yüklü dil paketleri)");
 
         var previewHost = new RoundedPanel { Fill = UiKit.Field, BorderColor = UiKit.FieldLine, Radius = 10, Bounds = new Rectangle(20, y + 56, 600, 150) };
@@ -73,7 +73,7 @@ public sealed class OcrForm : Form
         FillLanguages();
 
         pick.Click += async (_, _) => await CaptureRegionAsync();
-        pick2.Click += async (_, _) =>
+        openImage.Click += async (_, _) =>
         {
             using var dlg = new OpenFileDialog { Title = "Yazı içeren resim", Filter = "Resimler|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff" };
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
@@ -81,7 +81,7 @@ public sealed class OcrForm : Form
             try { using var img = Image.FromFile(dlg.FileName); await RunAsync(new Bitmap(img)); }
             catch (Exception ex) { _status.Text = "Resim açılamadı: " + ex.Message; }
         };
-        opt.Click += async (_, _) =>
+        fromClipboard.Click += async (_, _) =>
         {
             var img = ClipboardSafe.TryGetImage(out var err);
             if (img is null) { _status.Text = err ?? "Panoda resim yok."; return; }
@@ -92,9 +92,9 @@ public sealed class OcrForm : Form
         _copyBtn.Click += (_, _) =>
         {
             if (_text.TextLength == 0) return;
-            _status.Text = ClipboardSafe.TrySetText(_text.Text, out var derr)
+            _status.Text = ClipboardSafe.TrySetText(_text.Text, out var err)
                 ? "Panoya kopyalandı."
-                : "Kopyalanamadı: " + derr;
+                : "Kopyalanamadı: " + err;
         };
         _saveBtn.Click += (_, _) =>
         {
@@ -197,7 +197,7 @@ public sealed class OcrForm : Form
         _status.Text = $"{n} satır okundu.";
         if (copyResult)
         {
-            _status.Text += ClipboardSafe.TrySetText(t, out var cerr) ? " Panoya kopyalandı." : " Panoya kopyalanamadı: " + cerr;
+            _status.Text += ClipboardSafe.TrySetText(t, out var err) ? " Panoya kopyalandı." : " Panoya kopyalanamadı: " + err;
         }
     }
 
