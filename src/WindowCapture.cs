@@ -132,10 +132,10 @@ public static class WindowCapture
     private static bool IsUsable(nint hwnd)
     {
         if (!IsWindowVisible(hwnd)) return false;
-        var ex = ((IntPtr)GetWindowLongPtr(hwnd, GWL_EXSTYLE)).ToInt64();
-        if ((ex & WS_EX_TOOLWINDOW) != 0) return false;
+        var exStyle = ((IntPtr)GetWindowLongPtr(hwnd, GWL_EXSTYLE)).ToInt64();
+        if ((exStyle & WS_EX_TOOLWINDOW) != 0) return false;
         // Owned windows count only when they set WS_EX_APPWINDOW.
-        if (GetWindow(hwnd, GW_OWNER) != IntPtr.Zero && (ex & WS_EX_APPWINDOW) == 0) return false;
+        if (GetWindow(hwnd, GW_OWNER) != IntPtr.Zero && (exStyle & WS_EX_APPWINDOW) == 0) return false;
         // Cloaked windows report visible but are not shown; the flag is trusted only when the call
         // returns 0.
         if (DwmGetWindowAttribute(hwnd, DWMWA_CLOAKED, out int cloaked, 4) == 0 && cloaked != 0) return false;
@@ -189,9 +189,9 @@ public static class WindowCapture
                 // Unlike ListWindows, untitled and owned windows are allowed here; minimized and
                 // click-through windows are not.
                 if (!IsWindowVisible(hwnd) || IsIconic(hwnd)) return true;
-                var ex = ((IntPtr)GetWindowLongPtr(hwnd, GWL_EXSTYLE)).ToInt64();
-                if ((ex & WS_EX_TRANSPARENT) != 0) return true;
-                if ((ex & WS_EX_TOOLWINDOW) != 0 && (ex & WS_EX_APPWINDOW) == 0) return true;
+                var exStyle = ((IntPtr)GetWindowLongPtr(hwnd, GWL_EXSTYLE)).ToInt64();
+                if ((exStyle & WS_EX_TRANSPARENT) != 0) return true;
+                if ((exStyle & WS_EX_TOOLWINDOW) != 0 && (exStyle & WS_EX_APPWINDOW) == 0) return true;
                 if (DwmGetWindowAttribute(hwnd, DWMWA_CLOAKED, out int cloaked, 4) == 0 && cloaked != 0) return true;
                 var cls = GetClass(hwnd);
                 if (cls is "Progman" or "WorkerW" or "Shell_TrayWnd" or "Shell_SecondaryTrayWnd") return true;
