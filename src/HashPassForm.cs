@@ -212,8 +212,8 @@ internal sealed class HashPassForm : Form
     /// <summary>Beklenen değerle eşleşen özetin adı (büyük/küçük harf ve boşluklar yok sayılır); yoksa null.</summary>
     internal static string? MatchName(string expected, string[] values)
     {
-        var e = new string(expected.Where(ch => !char.IsWhiteSpace(ch)).ToArray()).ToLowerInvariant();
-        int i = Array.FindIndex(values, v => v.Length > 0 && v == e);
+        var normalized = new string(expected.Where(ch => !char.IsWhiteSpace(ch)).ToArray()).ToLowerInvariant();
+        int i = Array.FindIndex(values, v => v.Length > 0 && v == normalized);
         return i < 0 ? null : Names[i];
     }
 
