@@ -318,11 +318,11 @@ public sealed partial class AnnotateForm : Form
         {
             // Swatches shrink from 24 to 20 px before they collapse into the single colour button
             // at level 3.
-            int sw = Dpi(level >= 2 ? 20 : 24);
-            int step = sw + Dpi(4);
+            int swatchSize = Dpi(level >= 2 ? 20 : 24);
+            int step = swatchSize + Dpi(4);
             foreach (var s in _swatches)
             {
-                if (apply) { s.SetBounds(x, 12 + (40 - sw) / 2, sw, sw); s.Visible = true; }
+                if (apply) { s.SetBounds(x, 12 + (40 - swatchSize) / 2, swatchSize, swatchSize); s.Visible = true; }
                 x += step;
             }
             if (apply) _colorBtn.Visible = false;
@@ -343,13 +343,13 @@ public sealed partial class AnnotateForm : Form
         if (apply)
         {
             // On the second row of a 112-high bar the pills sit at y 60 instead of 12.
-            int w = wrap ? 60 : 12;
+            int rowY = wrap ? 60 : 12;
             // The delivery group is placed from the right edge leftwards: copy, save, then
             // save-as.
             int dx = _bar.ClientSize.Width - left;
-            SetText(_copy, level >= 3 ? "" : "Kopyala"); _copy.SetBounds(dx - copyW, w, copyW, 40); dx -= copyW + gap;
-            SetText(_save, level >= 2 ? "" : "Kaydet"); _save.SetBounds(dx - saveW, w, saveW, 40); dx -= saveW + gap;
-            _saveAs.SetBounds(dx - icon, w, icon, 40);
+            SetText(_copy, level >= 3 ? "" : "Kopyala"); _copy.SetBounds(dx - copyW, rowY, copyW, 40); dx -= copyW + gap;
+            SetText(_save, level >= 2 ? "" : "Kaydet"); _save.SetBounds(dx - saveW, rowY, saveW, 40); dx -= saveW + gap;
+            _saveAs.SetBounds(dx - icon, rowY, icon, 40);
         }
         // When wrapped, the bar needs whichever row is wider; otherwise both groups share one row
         // with Dpi(10) between them.
@@ -469,7 +469,7 @@ public sealed partial class AnnotateForm : Form
         Rebuild();
     }
 
-    /// <summary>Deletes the selected annotation. Only ever something this student added — never the base image.</summary>
+    /// <summary>Deletes the selected annotation. Only ever something the user added — never the base image.</summary>
     internal bool DeleteSelected()
     {
         int i = SelectedIndex;
@@ -491,7 +491,7 @@ public sealed partial class AnnotateForm : Form
         _future.Push(new List<Annot>(_annots));
         RestoreState(_history.Pop());
         // Undoing back to the original means there's nothing unsaved anymore —
-        // don't make the student confirm closing something they didn't change.
+        // don't make the user confirm closing something they didn't change.
         _dirty = _annots.Count > 0;
         Rebuild();
     }
@@ -640,9 +640,9 @@ public sealed partial class AnnotateForm : Form
         // Two-digit and longer numbers get smaller type so they stay inside the circle.
         float size = radius * (s.Length >= 3 ? 0.75f : s.Length == 2 ? 0.95f : 1.15f);
         using var font = new Font("Segoe UI", size, FontStyle.Bold, GraphicsUnit.Pixel);
-        using var brush2 = new SolidBrush(contrast);
+        using var textBrush = new SolidBrush(contrast);
         using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-        g.DrawString(s, font, brush2, ellipse, format);
+        g.DrawString(s, font, textBrush, ellipse, format);
     }
 
     /// <summary>
@@ -802,22 +802,22 @@ public sealed partial class AnnotateForm : Form
         g.Flush(FlushIntention.Sync);
         int cell = Math.Max(10, Math.Min(rect.Width, rect.Height) / 10);
         int w = Math.Max(1, rect.Width / cell), h = Math.Max(1, rect.Height / cell);
-        using Bitmap small = target.Clone(rect, PixelFormat.Format32bppArgb);
+        using Bitmap area = target.Clone(rect, PixelFormat.Format32bppArgb);
         using Bitmap cellBmp = new(w, h, PixelFormat.Format32bppArgb);
         using (Graphics cg = Graphics.FromImage(cellBmp))
         {
             // Bilinear averaging makes each cell the mean of its pixels; nearest-neighbour on the
             // way back up keeps hard block edges.
             cg.InterpolationMode = InterpolationMode.HighQualityBilinear;
-            cg.DrawImage(small, new Rectangle(0, 0, w, h));
+            cg.DrawImage(area, new Rectangle(0, 0, w, h));
         }
-        var previous = g.InterpolationMode;
+        var prevInterpolation = g.InterpolationMode;
         var prevOffset = g.PixelOffsetMode;   // restored after the scaled blit so later strokes keep their own settings
         g.InterpolationMode = InterpolationMode.NearestNeighbor;
         // Half pixel offset stops the blocks from shifting half a pixel at the edges of rect.
         g.PixelOffsetMode = PixelOffsetMode.Half;
         g.DrawImage(cellBmp, rect);
-        g.InterpolationMode = previous;
+        g.InterpolationMode = prevInterpolation;
         g.PixelOffsetMode = prevOffset;
     }
 
