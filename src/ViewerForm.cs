@@ -22,7 +22,7 @@ public sealed class ViewerForm : Form
     (double x, double y)? _pendingMove;
     readonly bool _viewOnly;
     int _framesApplied;
-    int _hostPerms = -1;            // Host'un okunan izinleri (0..7); -1 = henüz bilinmiyor
+    int _hostPerms = -1;            // Host'un okunan izinleri (0..15); -1 = henüz bilinmiyor
     volatile int _hostQuality;
     long _lastPong;
     bool _actualSize;          // gerçek boyut (1:1) modu
@@ -265,7 +265,7 @@ public sealed class ViewerForm : Form
         _ = _conn.SendJsonAsync(MsgType.Control,
             new ControlMsg("info", 0, 0, Environment.MachineName,
                 _viewOnly));
-        _ = _conn.SendJsonAsync(MsgType.Control, new ControlMsg("caps", 2));
+        _ = _conn.SendJsonAsync(MsgType.Control, new ControlMsg("caps", TilesWire.StreamVersion));
     }
 
     // ---------- bağlantı ----------
@@ -298,12 +298,12 @@ public sealed class ViewerForm : Form
                 // cancellation.
                 if (!_reconnecting)
                     _ = _conn.SendJsonAsync(MsgType.Control,
-                        new ControlMsg("filecancel", 2, 0, name, false));
+                        new ControlMsg("filecancel", ControlCodes.CancelByReceiver, 0, name, false));
             },
         };
 
     // -1: izinler henüz bilinmiyor; gönderim engellenmez.
-    bool HostAllowsFiles => _hostPerms < 0 || (_hostPerms & 4) != 0;
+    bool HostAllowsFiles => _hostPerms < 0 || (_hostPerms & ControlCodes.PermFiles) != 0;
 
     void UpdateFileEnabled()
     {
@@ -516,10 +516,10 @@ public sealed class ViewerForm : Form
         try { await conn.ConnectAsync(_relayUrl!, "viewer", _id!, _pass!); }
         catch { conn.Dispose(); return (null, "retry"); }
         // Karşı tarafın onayı için 90 sn beklenir.
-        var lim = Task.Delay(TimeSpan.FromSeconds(90), ct);
+        var timeout = Task.Delay(TimeSpan.FromSeconds(90), ct);
         // A cancelled delay completes this wait without throwing, so the token is checked
         // explicitly below and surfaces as OperationCanceledException.
-        var any = await Task.WhenAny(result.Task, lim);
+        var any = await Task.WhenAny(result.Task, timeout);
         // Form kapanırken iptal edildiyse bağlantı bırakılır.
         if (ct.IsCancellationRequested) { conn.Dispose(); throw new OperationCanceledException(ct); }
         if (any != result.Task) return (conn, "Zaman aşımı, karşı taraf yanıt vermedi");
@@ -572,7 +572,7 @@ public sealed class ViewerForm : Form
     {
         if (_viewOnly) return;
         // İzinler biliniyorsa pano her iki yönde de açık olmalı.
-        if (_hostPerms >= 0 && ((_hostPerms & 2) == 0 || (_hostPerms & 1) == 0))
+        if (_hostPerms >= 0 && ((_hostPerms & ControlCodes.PermClipboard) == 0 || (_hostPerms & ControlCodes.PermControl) == 0))
             return;
         if (_reconnecting) { _clipDirty = true; return; }   // yeni tünelde tekrar gönderilsin
         // Items up to 64 KB go out as urgent and do not hold back input. Larger ones hold input
@@ -642,7 +642,7 @@ public sealed class ViewerForm : Form
                 if (!_viewOnly &&
                     ClipboardWire.Unpack(payload) is (var ctype, var data))
                 {
-                    if (ctype == 1) Post(() =>
+                    if (ctype == ClipboardWire.KindImage) Post(() =>
                     {
                         _clipboard.ApplyRemoteImage(data);
                         _chat.Append("Sistem", "Karşı taraf panoya bir resim kopyaladı");
@@ -694,8 +694,8 @@ public sealed class ViewerForm : Form
                 {
                     // W = 1 cancels the incoming file. W = 2 names an outgoing file that the host
                     // cancelled.
-                    if (ctrl.W == 1) _files.CancelCurrent(true);
-                    else if (ctrl.W == 2)
+                    if (ctrl.W == ControlCodes.CancelBySender) _files.CancelCurrent(true);
+                    else if (ctrl.W == ControlCodes.CancelByReceiver)
                     {
                         var fn = ctrl.Name ?? "";
                         Post(() => _sender.OnRemoteCancel(fn));
@@ -776,8 +776,8 @@ public sealed class ViewerForm : Form
     {
         try
         {
-            using var img = new MemoryStream(bytes, false);
-            using var bmp = new Bitmap(img);
+            using var ms = new MemoryStream(bytes, false);
+            using var bmp = new Bitmap(ms);
             _view.DrawFull(bmp);
         }
         catch { return; }           // bozuk kare: sonraki Frame hatayı onarır, sayılmaz
@@ -809,7 +809,7 @@ public sealed class ViewerForm : Form
         var dirty = new List<Rectangle>(count);
         var bounds = new Rectangle(0, 0, w, h);
         // Rectangle records start after the 10-byte header.
-        int p = 10;
+        int p = TilesWire.HeaderSize;
         for (int i = 0; i < count; i++)
         {
             if (!TilesWire.TryReadRect(data, ref p,
@@ -820,8 +820,8 @@ public sealed class ViewerForm : Form
             if (rect == bounds) hasFull = true;
             try
             {
-                using var img = new MemoryStream(data, pngOff, pngLen, false);
-                using var bmp = new Bitmap(img);
+                using var ms = new MemoryStream(data, pngOff, pngLen, false);
+                using var bmp = new Bitmap(ms);
                 // Boyutu uyuşmayan yama yine çizilir, ama kare bozuk sayılır.
                 if (bmp.Width != rect.Width || bmp.Height != rect.Height) wireOk = false;
                 _view.DrawTile(bmp, rect);
