@@ -41,7 +41,7 @@ public sealed class GlobalHotkeys : NativeWindow, IDisposable
     /// Mods defaults to Win+Alt. KeysText is shown only while the default combination is in effect.
     /// </summary>
     public sealed record Def(Id Id, string KeysText, string Title, string Short, Keys Key,
-        Func<AppPrefs, bool> IsOn, Action<AppPrefs, bool> SetOn, uint Mods = (uint)(MOD_ALT | MOD_WIN), bool Customizable = true);
+        Func<AppPrefs, bool> IsOn, Action<AppPrefs, bool> SetOn, uint Mods = MOD_ALT | MOD_WIN, bool Customizable = true);
 
     /// <summary>
     /// Apply registers in this order, so Failed lists entries in this order too.
@@ -158,7 +158,7 @@ public sealed class GlobalHotkeys : NativeWindow, IDisposable
     {
         // An unparsable override silently falls back to the default. Entries that are not
         // customizable, such as Print Screen, ignore overrides entirely.
-        if (d.Customizable && p.HotkeyOverrides.TryGetValue(d.Id.ToString(), out var alt) && TryParse(alt, out var m, out var k))
+        if (d.Customizable && p.HotkeyOverrides.TryGetValue(d.Id.ToString(), out var overrideText) && TryParse(overrideText, out var m, out var k))
             return (m, k);
         return (d.Mods, d.Key);
     }

@@ -444,28 +444,26 @@ public sealed partial class SettingsForm
             return true;
         }
 
-        // The bit values are the same as the Win32 MOD_ALT (1), MOD_CONTROL (2), MOD_SHIFT (4) and
-        // MOD_WIN (8) flags.
         uint mods = 0;
 
         if (winDown)
         {
-            mods |= 8u;
+            mods |= GlobalHotkeys.MOD_WIN;
         }
 
         if ((modifiers & Keys.Control) != 0)
         {
-            mods |= 2u;
+            mods |= GlobalHotkeys.MOD_CONTROL;
         }
 
         if ((modifiers & Keys.Alt) != 0)
         {
-            mods |= 1u;
+            mods |= GlobalHotkeys.MOD_ALT;
         }
 
         if ((modifiers & Keys.Shift) != 0)
         {
-            mods |= 4u;
+            mods |= GlobalHotkeys.MOD_SHIFT;
         }
 
         string? why = ValidateCombo(
@@ -501,10 +499,10 @@ public sealed partial class SettingsForm
         Keys key
     )
     {
-        bool win = (mods & 8u) != 0;
-        bool ctrl = (mods & 2u) != 0;
-        bool alt = (mods & 1u) != 0;
-        bool shift = (mods & 4u) != 0;
+        bool win = (mods & GlobalHotkeys.MOD_WIN) != 0;
+        bool ctrl = (mods & GlobalHotkeys.MOD_CONTROL) != 0;
+        bool alt = (mods & GlobalHotkeys.MOD_ALT) != 0;
+        bool shift = (mods & GlobalHotkeys.MOD_SHIFT) != 0;
 
         // Shift alone or no modifier at all is rejected, because such a combination would fire
         // while typing.
