@@ -2,7 +2,7 @@ using System.Drawing.Imaging;
 
 namespace Welmetia.Tests;
 
-[Collection("Forms 3-12")]
+[Collection("Tool forms")]
 public class BatchProcessorTests
 {
     [UiFact]

@@ -2,7 +2,7 @@ using System.Collections;
 
 namespace Welmetia.Tests;
 
-[Collection("Forms 3-12")]
+[Collection("Tool forms")]
 public class DiskToolsTests
 {
     private static void Bytes(string path, int size, byte fill = 1)

@@ -2,7 +2,7 @@ using System.Reflection;
 
 namespace Welmetia.Tests;
 
-[Collection("Forms 3-12")]
+[Collection("Tool forms")]
 public class ScreenshotTests
 {
     /// <summary>Runs act on the region selector once its modal loop shows it.</summary>

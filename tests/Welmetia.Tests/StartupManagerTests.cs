@@ -2,7 +2,7 @@ using Microsoft.Win32;
 
 namespace Welmetia.Tests;
 
-[Collection("Forms 3-12")]
+[Collection("Tool forms")]
 public class StartupManagerTests
 {
     private const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
