@@ -54,7 +54,7 @@ internal sealed class Modal : IDisposable
     public Modal File(string path) => Then(m =>
     {
         All<ComboBox>(m).First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-        ((IButtonControl)m.AcceptButton).PerformClick();
+        m.AcceptButton.PerformClick();
     });
 
     public Modal Folder(string path) => Then(m =>

@@ -138,7 +138,7 @@ public class RemoteTests(RelayFixture relay)
         using var host = Host(true);
         var got = new List<(MsgType Type, byte[] Data)>();
         using var conn = RawViewer(host, got);
-        Assert.True(Until(() => Controls(got).Any(c => c.T == "perms" && c.W == 15)));
+        Assert.True(Until(() => Controls(got).Any(c => c.T == "perms" && c.W == (ControlCodes.PermControl | ControlCodes.PermClipboard | ControlCodes.PermFiles | ControlCodes.PermAudio))));
         Run(conn.SendAsync(MsgType.Clipboard, ClipboardWire.PackText("uzaktan kopyalandı")));
         Assert.True(Until(() => Clipboard.ContainsText() && Clipboard.GetText() == "uzaktan kopyalandı"));
         Clipboard.SetText("yerelde kopyalandı");
@@ -156,7 +156,7 @@ public class RemoteTests(RelayFixture relay)
         host.Info += infos.Add;
         var got = new List<(MsgType Type, byte[] Data)>();
         using var conn = RawViewer(host, got);
-        Assert.True(Until(() => Controls(got).Any(c => c.T == "perms" && c.W == 14)));
+        Assert.True(Until(() => Controls(got).Any(c => c.T == "perms" && c.W == (ControlCodes.PermClipboard | ControlCodes.PermFiles | ControlCodes.PermAudio))));
         Run(conn.SendJsonAsync(MsgType.Input, new InputMsg("key", Vk: 0x41)));
         Assert.True(Until(() => Controls(got).Any(c => c.T == "notice" && c.Name.Contains("yalnızca izlemeye"))));
         Assert.False(host.InputAllowed);
