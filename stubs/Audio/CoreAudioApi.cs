@@ -1,5 +1,5 @@
 // Stand-in for the Windows audio device layer (NAudio.Wasapi's NAudio.CoreAudioApi), written for this
-// program: one virtual machine — a microphone "Mikrofon (sanal)" and speakers "Hoparlör (sanal)", both
+// program: one virtual sound card — a microphone "Mikrofon (sanal)" and speakers "Hoparlör (sanal)", both
 // active and default for every role. Mute is a process-wide flag per endpoint; captures deliver silence.
 using System.Collections;
 using System.Runtime.InteropServices;
@@ -16,7 +16,7 @@ public enum Role { Console = 0, Multimedia = 1, Communications = 2 }
 
 public enum AudioClientShareMode { Shared = 0, Exclusive = 1 }
 
-/// <summary>One endpoint of the virtual machine; shared by every MMDevice that wraps it.</summary>
+/// <summary>One endpoint of the virtual sound card; shared by every MMDevice that wraps it.</summary>
 internal sealed class Endpoint(string id, string name, DataFlow flow)
 {
     public string Id { get; } = id;
