@@ -68,12 +68,12 @@ public sealed class DiskToolsForm : Form
     public DiskToolsForm()
     {
         DarkUi.PrepareForm(this, "Welmetia: Disk Analizi ve Temizlik", new Size(900, 700));
-        int content = DarkUi.AddHeader(this, GlyphDrive, AccentAmber, "Welmetia: Disk Analizi ve Temizlik");
-        var page = new Rectangle(20, content + 44, 860, 556);
+        int top = DarkUi.AddHeader(this, GlyphDrive, AccentAmber, "Welmetia: Disk Analizi ve Temizlik");
+        var pageBounds = new Rectangle(20, top + 44, 860, 556);
 
-        BuildAnalyzeTab(_tabs.Add(this, "Disk analizi", GlyphDrive, new Rectangle(20, content, 200, 44), page));
-        BuildCleanTab(_tabs.Add(this, "Temizlik", Glyphs.Eraser, new Rectangle(226, content, 170, 44), page));
-        BuildDuplicatesTab(_tabs.Add(this, "Kopya dosyalar", Glyphs.Copy, new Rectangle(402, content, 200, 44), page));
+        BuildAnalyzeTab(_tabs.Add(this, "Disk analizi", GlyphDrive, new Rectangle(20, top, 200, 44), pageBounds));
+        BuildCleanTab(_tabs.Add(this, "Temizlik", Glyphs.Eraser, new Rectangle(226, top, 170, 44), pageBounds));
+        BuildDuplicatesTab(_tabs.Add(this, "Kopya dosyalar", Glyphs.Copy, new Rectangle(402, top, 200, 44), pageBounds));
         _tabs.Select(0);
         // The temp and recycle-bin sizes are measured on the first visit to the clean tab (index
         // 1). This repeats on later visits until the temp label shows a result.
